@@ -1,0 +1,13 @@
+#nullable enable
+
+namespace Quavenia.Client;
+
+/// <summary>
+/// None is value 0, so default(TelegraphPhase) means no warning.
+/// </summary>
+public enum TelegraphPhase
+{
+    None,
+    Warning,
+    Active,
+}

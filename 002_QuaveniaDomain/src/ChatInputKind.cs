@@ -1,0 +1,3 @@
+namespace Quavenia.Domain;
+
+public enum ChatInputKind { Nothing, Send, Emote, Social, Error }

@@ -1,0 +1,67 @@
+namespace Quavenia.World;
+
+/// <summary>
+/// Terrain tile types with stable numeric codes; do not reorder existing members.
+/// </summary>
+public enum TerrainTileKind : byte
+{
+    Air = 0,
+    Grass = 1,
+    Dirt = 2,
+    Stone = 3,
+    IronOre = 4,
+    Bedrock = 5,
+    Wood = 6,
+    WoodWall = 7,
+    DirtWall = 8,
+    StoneWall = 9,
+    Sand = 10,
+    Sandstone = 11,
+    Snow = 12,
+    Ice = 13,
+    Mud = 14,
+    MireGrass = 15,
+    Clay = 16,
+    Slate = 17,
+    Basalt = 18,
+    Gravel = 19,
+    CopperOre = 20,
+    Coal = 21,
+    SilverOre = 22,
+    DeepCrystal = 23,
+    SandstoneWall = 24,
+    SnowWall = 25,
+    MudWall = 26,
+    SlateWall = 27,
+    BasaltWall = 28,
+    Obsidian = 29
+}
+
+/// <summary>
+/// Values start at 1, so a zero value is not a valid action.
+/// </summary>
+public enum TerrainActionKind : byte { Mine = 1, PlaceDirt = 2 }
+public enum LiquidKind : byte { None = 0, Water = 1, Lava = 2 }
+public enum TerrainClientUpdateResult { Applied, Stale, RevisionGap, MissingChunk, OutOfInterest, Invalid }
+public enum DurableOperationLookupStatus { NotFound = 0, Replayed = 1, PayloadMismatch = 2 }
+public interface ITerrainPersistence
+{
+    /// <summary>
+    /// PayloadMismatch means the same operation id came with a different fingerprint; Replayed
+    /// returns the stored prior result.
+    /// </summary>
+    DurableOperationLookupStatus LookupOperation(System.Guid characterId, System.Guid operationId, string requestFingerprint, out TerrainActionResult? priorResult);
+    TerrainChunkSnapshot LoadChunk(ChunkKey key);
+    TerrainActionCommitOutcome CommitTerrainAction(DurableTerrainAction action);
+}
+
+public interface IHomesteadPersistence
+{
+    IReadOnlyList<HomesteadClaim> ReadRegionClaims(WorldScope scope);
+    ClaimCreationResult CreateClaim(System.Guid operationId, System.Guid ownerCharacterId, WorldScope scope, TileRectangle bounds, HomesteadConfiguration configuration);
+    /// <summary>
+    /// A null role removes the target's role. expectedPermissionRevision guards against concurrent
+    /// access-list changes.
+    /// </summary>
+    ClaimRoleChangeResult ChangeClaimRole(System.Guid operationId, System.Guid actorCharacterId, System.Guid targetCharacterId, System.Guid claimId, ClaimRole? role, long expectedPermissionRevision, WorldScope scope);
+}

@@ -1,0 +1,14 @@
+namespace Quavenia.World;
+
+/// <summary>
+/// Explicit numeric codes are given, so new species should be appended rather than renumbered.
+/// </summary>
+public enum TreeSpecies
+{
+    Oak = 0,
+    Pine = 1,
+    Palm = 2,
+    Cactus = 3,
+    Mangrove = 4,
+    Fir = 5
+}
