@@ -91,7 +91,7 @@ public partial class ActorView : Node2D
         }
     }
 
-    public void ShowToolUse(bool mining) => _local.PlayAction("tool_swing", mining ? CharacterWeapon.Pickaxe : CharacterWeapon.Tool);
+    public void ShowToolUse(bool mining) => _local.PlayAction("tool_swing", mining ? CharacterWeapon.Pickaxe : CharacterWeapon.Hammer);
     public void PlayRemoteAction(string actorId, string clip, int facing)
     { if (_remotes.TryGetValue(actorId, out var r)) r.PlayAction(clip, CharacterWeapon.Sword, facing); }
     public override void _Process(double delta)

@@ -165,7 +165,7 @@ public partial class ArtTestScene : Node2D
             // one frame.
             frames.AddAnimation(name);
             frames.SetAnimationSpeed(name, fps);
-            frames.SetAnimationLoopMode(name, loop ? SpriteFrames.LoopMode.Linear : SpriteFrames.LoopMode.None);
+            frames.SetAnimationLoop(name, loop);
             for (int i = 0; i < count; i++)
             {
                 var atlas = new AtlasTexture

@@ -30,7 +30,7 @@ public partial class CharacterPainter : Node2D
         _atlas ??= GD.Load<Texture2D>("res://assets/quavenia/characters/chr_human_base_a/v2/chr_human_parts_a.png");
         if (_regions == null)
         {
-            using var document = JsonDocument.Parse(FileAccess.GetFileAsString("res://assets/quavenia/characters/chr_human_base_a/v2/parts.json"));
+            using var document = JsonDocument.Parse(Godot.FileAccess.GetFileAsString("res://assets/quavenia/characters/chr_human_base_a/v2/parts.json"));
             _regions = new Dictionary<string, Rect2>(StringComparer.Ordinal);
             foreach (JsonProperty property in document.RootElement.GetProperty("parts").EnumerateObject())
             {

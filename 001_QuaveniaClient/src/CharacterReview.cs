@@ -89,7 +89,7 @@ public partial class CharacterReview : Node2D
     }
     private Label Label(string text, int x, int y, int size)
     {
-        var l = new Label { Text = text, Position = new(x, y), MouseFilter = MouseFilterEnum.Ignore };
+        var l = new Label { Text = text, Position = new(x, y), MouseFilter = Control.MouseFilterEnum.Ignore };
         l.AddThemeFontSizeOverride("font_size", size); l.AddThemeColorOverride("font_color", new Color("cfdbd8")); AddChild(l); return l;
     }
     private void SelectClip(string name)

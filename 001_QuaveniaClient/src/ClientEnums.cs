@@ -9,6 +9,7 @@ public enum CharacterWeapon
     Sword,
     Pickaxe,
     Hammer,
+    Axe,
 }
 
 /// <summary>

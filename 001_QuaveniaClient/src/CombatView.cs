@@ -26,7 +26,7 @@ public partial class CombatView : Node2D
     private float _cameraY, _playerX, _playerY, _playerHurt;
     private bool _hasCamera;
 
-    public bool ReducedMotion { get; set; } = Environment.GetEnvironmentVariable("QUAVENIA_REDUCED_MOTION") == "1";
+    public bool ReducedMotion { get; set; } = System.Environment.GetEnvironmentVariable("QUAVENIA_REDUCED_MOTION") == "1";
 
     /// <summary>The local stamina bar's (current, maximum) — shown only below full.</summary>
     public (int Current, int Maximum)? LocalStamina { get; set; }

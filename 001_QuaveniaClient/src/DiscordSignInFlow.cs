@@ -24,7 +24,7 @@ public static class DiscordSignInFlow
     /// become '-' and '_', so the state can go into the query string without escaping.
     /// </summary>
     public static string NewState() =>
-        Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     // prompt=none: a user who has already authorized isn't shown the consent screen again.
     // identify is all we ask for.
@@ -112,7 +112,7 @@ public static class DiscordSignInFlow
         return true;
     }
 
-    public static async Task<SignInOutcome> SignInAsync(HttpClient http, string signInUrl,
+    public static async Task<SignInOutcome> SignInAsync(System.Net.Http.HttpClient http, string signInUrl,
         Func<string, bool> openBrowser, TimeSpan timeout, Action<string, object> log,
         CancellationToken cancel = default)
     {
@@ -209,7 +209,7 @@ public static class DiscordSignInFlow
             // The linked token cancels for either reason, so the caller's token is checked to tell
             // a user cancel from the deadline.
             return cancel.IsCancellationRequested
-                ? new SignInOutcome(null, "Sign-in cancelled.", cancelled: true)
+                ? new SignInOutcome(null, "Sign-in cancelled.", Cancelled: true)
                 : new SignInOutcome(null, "Discord sign-in timed out. Try again.");
         }
         catch (Exception e) when (e is IOException or SocketException)

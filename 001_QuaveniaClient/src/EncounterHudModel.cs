@@ -77,8 +77,8 @@ public sealed class EncounterHudModel
                     p.Alive,
                     p.Connected,
                     p.Shield,
-                    Self: p.Id == SelfId,
-                    Note: !p.Alive ? "DOWN" : !p.Connected ? "AWAY" : p.Shield > 0 ? "SHIELD" : ""))
+                    IsSelf: p.Id == SelfId,
+                    Status: !p.Alive ? "DOWN" : !p.Connected ? "AWAY" : p.Shield > 0 ? "SHIELD" : ""))
                 .ToArray();
 
     public string RoomName => Snapshot?.Room switch
@@ -175,7 +175,7 @@ public sealed class EncounterHudModel
                 : $"{name}!";
             cues.Add(new TelegraphCue(
                 cue.Attack, shape, phase, remaining, response, prompt,
-                TargetsSelf: cue.TargetId == SelfId, cue));
+                AimsAtSelf: cue.TargetId == SelfId, cue));
         }
         return cues;
     }

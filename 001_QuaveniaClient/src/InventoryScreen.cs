@@ -181,7 +181,7 @@ public partial class InventoryScreen : CanvasLayer {
                 Name = "Craft_" + e.Key.Replace(':', '_'),
                 Text = text,
                 Icon = ItemIcons.For(e.Item),
-                FocusMode = FocusModeEnum.None,
+                FocusMode = Control.FocusModeEnum.None,
                 Alignment = HorizontalAlignment.Left,
                 CustomMinimumSize = new Vector2(262, 20)
             };

@@ -20,5 +20,5 @@ public sealed record RebindResult(RebindOutcome Outcome, string OtherAction = nu
     /// True when the new binding is now live, whether as a fresh assignment
     /// or as part of a swap.
     /// </summary>
-    public bool Accepted => Outcome is RebindOutcome.Ok or RebindOutcome.Cleared or RebindOutcome.Swapped;
+    public bool Accepted => Outcome is RebindOutcome.Applied or RebindOutcome.Cleared or RebindOutcome.Swapped;
 }

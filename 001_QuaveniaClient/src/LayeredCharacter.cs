@@ -14,7 +14,7 @@ public partial class LayeredCharacter : Node2D
     /// </summary>
     public static CharacterAnimationData AnimationData =>
         _sharedData ??= CharacterAnimationData.Parse(
-            FileAccess.GetFileAsString(ResourceRoot + "animations.json"));
+            Godot.FileAccess.GetFileAsString(ResourceRoot + "animations.json"));
     public CharacterAppearance Appearance { get; private set; } =
         new(true, true, false, false, false, false, CharacterWeapon.None);
     public CharacterAnimationClock? Clock { get; private set; }

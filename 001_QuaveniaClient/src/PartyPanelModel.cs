@@ -57,7 +57,7 @@ public sealed partial class PartyPanelModel
         // Only connected members who are not leader get the empty marker.
         return State.Members.Select(m => new PartyRow(
             m.CharacterId, m.DisplayName, m.IsLeader, m.Connected,
-            Self: m.CharacterId == Self,
+            IsSelf: m.CharacterId == Self,
             Marker: m.IsLeader ? "LEADER" : m.Connected ? "" : "AWAY")).ToArray();
     }
 

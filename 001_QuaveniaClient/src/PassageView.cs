@@ -116,9 +116,9 @@ public partial class PassageView : Node2D
  DrawString(font, new Vector2(x - w / 2, groundY - 59), text, HorizontalAlignment.Left, -1, 8, Color.FromHtml("f1e4c3"));
  }
 
- /// <summary>One silhouette per GatewayShape, drawn as geometry rather than a
+ /// <summary>One silhouette per gateway shape (see GateShapes), drawn as geometry rather than a
  /// texture.</summary>
- private void DrawRealmGate(float x, float baseY, Color colour, GatewayShape shape, Color outline, Color outlineLight, float time, Font font, string label)
+ private void DrawRealmGate(float x, float baseY, Color colour, string shape, Color outline, Color outlineLight, float time, Font font, string label)
  {
  // This uses the same pulse as the beacon glow, so alpha swings between 0.35 and 0.75 at the same
  // rate for every kind of crossing.

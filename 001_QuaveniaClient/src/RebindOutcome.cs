@@ -13,4 +13,5 @@ public enum RebindOutcome
     Unknown,
     Invalid,
     Swapped,
+    Cleared,
 }

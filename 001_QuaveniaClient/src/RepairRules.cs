@@ -2,10 +2,6 @@ using Quavenia.Inventory;
 
 namespace Quavenia.Client;
 
-/// <summary>What one owned item would cost to mend and whether it can be mended right now.</summary>
-/// <param name="Blocked">Why it cannot — "Stand near a Forge." on a sheet, "Needs 1 Iron Ingot." on equipment. Null when it can be mended.</param>
-public sealed record RepairQuote(string InstanceId, string DefinitionId, int Durability, int MaximumDurability, int IngotsHave, string Blocked);
-
 /// <summary>Per-item repair, decided where the item lives (decision: Owned Item Repair).
 ///
 /// A durable item is worn down by its own use — <see cref="BuildingRules.Swing"/> on a sheet,

@@ -10,4 +10,5 @@ public enum TelegraphPhase
     None,
     Warning,
     Active,
+    Resolved,
 }

@@ -43,8 +43,9 @@ public static class UiKit
       AxisStretchVertical = tile ? StyleBoxTexture.AxisStretchMode.Tile : StyleBoxTexture.AxisStretchMode.Stretch
     };
 
-  /// <summary>The HUD icon strip (12 × 12, nearest).</summary>
-  public enum Icon { Heart, Bolt, Online, Connecting, Offline, Check, Cross, Skip, Warn, Book, Bag, Target }
+  /// <summary>The HUD icon strip (12 × 12, nearest). Skull (downed, no building) and HeartLow (the cracked heart of low
+  /// health) follow Target at the strip's end.</summary>
+  public enum Icon { Heart, Bolt, Online, Connecting, Offline, Check, Cross, Skip, Warn, Book, Bag, Target, Skull, HeartLow }
 
   /// <summary>
   /// Each icon is a 12 px cell in one horizontal strip, picked by the enum's ordinal: Check (5)
@@ -65,14 +66,16 @@ public static class UiKit
 
   // ---------------- builders (every menu draws its chrome from these) ----------------
 
-  /// <summary>A card panel (tiled kit panel), or a thin inset when <c>inset</c> is set.</summary>
-  public static Panel Panel(Node parent, Vector2 position, Vector2 size, bool inset = false)
+  /// <summary>A card panel (tiled kit panel), or a thin inset when <c>inset</c> or <c>hairline</c> is set;
+  /// <c>legacy</c> keeps the engine's own panel look instead of the kit's.</summary>
+  public static Panel Panel(Node parent, Vector2 position, Vector2 size, bool inset = false, bool hairline = false, bool legacy = false)
   {
     // Stop keeps clicks on the panel from reaching anything drawn behind it.
     var panel = new Panel { Position = position, Size = size, MouseFilter = Control.MouseFilterEnum.Stop };
     // The inset uses a stretched 4 px border. The card tiles its middle, with an 8 px border and 6
     // px side padding, so top and bottom padding is 4 px.
-    panel.AddThemeStyleboxOverride("panel", inset ? Nine("ui_kit_inset", 4) : Nine("ui_kit_panel", 8, 6, true));
+    if (!legacy)
+      panel.AddThemeStyleboxOverride("panel", inset || hairline ? Nine("ui_kit_inset", 4) : Nine("ui_kit_panel", 8, 6, true));
     parent.AddChild(panel);
     return panel;
   }
@@ -99,21 +102,23 @@ public static class UiKit
   }
 
   /// <summary>Every button is the game's kit button: nine-slice states for normal, hover,
-  /// pressed and disabled, the slot highlight for focus.</summary>
-  public static Button Button(string text, System.Action action, bool focusable = false)
+  /// pressed and disabled, the slot highlight for focus. <c>small</c> sets the small font (else the body font),
+  /// <c>primary</c> the bright text (else the dim), <c>hairline</c> the thin inset frame in place of the button's.</summary>
+  public static Button Button(string text, System.Action action, bool focusable = false, bool small = true, bool primary = true,
+    bool hairline = false)
   {
     // Focus mode defaults to None, so mouse clicks do not leave a focus frame. Pass focusable for
     // keyboard or gamepad menus.
     var button = new Button { Text = text, FocusMode = focusable ? Control.FocusModeEnum.All : Control.FocusModeEnum.None };
-    button.AddThemeFontSizeOverride("font_size", SmallFont);
-    button.AddThemeStyleboxOverride("normal", Nine("ui_kit_button", 5, 5));
+    button.AddThemeFontSizeOverride("font_size", small ? SmallFont : BodyFont);
+    button.AddThemeStyleboxOverride("normal", hairline ? Nine("ui_kit_inset", 4, 5) : Nine("ui_kit_button", 5, 5));
     button.AddThemeStyleboxOverride("hover", Nine("ui_kit_button_hover", 5, 5));
     button.AddThemeStyleboxOverride("pressed", Nine("ui_kit_button_pressed", 5, 5));
     button.AddThemeStyleboxOverride("disabled", Nine("ui_kit_button_disabled", 5, 5));
     // Focus draws the slot highlight with a 6 px border but the same 5 px padding as the other
     // states, so the text does not shift when focus arrives.
     button.AddThemeStyleboxOverride("focus", Nine("ui_kit_slot_hover", 6, 5));
-    button.AddThemeColorOverride("font_color", Text);
+    button.AddThemeColorOverride("font_color", primary ? Text : TextDim);
     button.AddThemeColorOverride("font_hover_color", new Color("fff6dc"));
     button.AddThemeColorOverride("font_pressed_color", Gold);
     button.AddThemeColorOverride("font_focus_color", Gold);

@@ -142,7 +142,7 @@ public partial class WorldHud : CanvasLayer
         _claim = context;
         // The chip also hides while the inventory is open, but only on the next SetClaimContext
         // call; changing InventoryOpen alone does not hide it.
-        _claimChip.Visible = context.Standing != ClaimStanding.None && !InventoryOpen;
+        _claimChip.Visible = context.Standing != ClaimStanding.Unknown && !InventoryOpen;
         _claimIcon.Texture = UiKit.IconTexture(context.CanBuild
             ? UiKit.Icon.Check : UiKit.Icon.Skull);
         // The text is set even while the chip is hidden, so it is current the moment the chip is
@@ -299,7 +299,7 @@ public partial class WorldHud : CanvasLayer
         {
             var tickStep = TutorialProgress.Steps[i];
             var icon = Tutorial.Completed.Contains(tickStep) ? UiKit.Icon.Check
-                : Tutorial.Skipped.Contains(tickStep) ? UiKit.Icon.Lock : UiKit.Icon.Target;
+                : Tutorial.Skipped.Contains(tickStep) ? UiKit.Icon.Skip : UiKit.Icon.Target;
             _guideTicks[i].Texture = UiKit.IconTexture(icon);
             _guideTicks[i].TooltipText = TutorialText.Title(tickStep);
             // The current step is drawn at full opacity, finished or skipped steps at full, and
@@ -349,7 +349,7 @@ public partial class WorldHud : CanvasLayer
     // polls — so the key the player sees is the key that works.
     public static IReadOnlyList<(string Label, string Text)> ControlRows() =>
     [
-        .. ControlBindings.Actions.Select(a => (ControlBindings.Label(a.Action), a.Help)),
+        .. ControlBindings.Actions.Select(a => (ControlBindings.Label(a.Action), a.Label)),
         ("[1]–[0]", "Hotbar slot (the wheel cycles)"),
     ];
 

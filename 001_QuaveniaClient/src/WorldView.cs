@@ -12,6 +12,8 @@ namespace Quavenia.Client;
 /// <summary>The scene-owned child graph for world and presence visuals.</summary>
 public partial class WorldView : Node2D
 {
+    /// <summary>The view's size in pixels; the player stands at x 320.</summary>
+    public const int VirtualWidth = 640, VirtualHeight = 360;
     /// <summary>
     /// Draws players and remote actors; its node comes from the scene, the other children are built
     /// in code.
