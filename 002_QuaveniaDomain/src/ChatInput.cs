@@ -76,7 +76,7 @@ public static class ChatInput
                     : new ChatInputResult(
                         ChatInputKind.Social, "",
                         Target: who,
-                        Action: word == "unfriend" ? "remove" : word);
+                        Command: word == "unfriend" ? "remove" : word);
         }
 
         return new ChatInputResult(

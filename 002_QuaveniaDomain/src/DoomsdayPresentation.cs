@@ -10,19 +10,19 @@ public static class DoomsdayPresentation
 {
     /// <summary>
     /// Exactly one beat per state: Beat uses Single, so a missing or duplicated state throws.
-    /// Restored reuses the "clear" tone with no cue, differing only in headline.
+    /// Aborted reuses the "clear" tone with no cue, differing only in headline.
     /// </summary>
     public static readonly IReadOnlyList<DoomsdayBeat> Beats =
     [
-        new(DoomsdayState.Clear, "clear", "", false, ""),
-        new(DoomsdayState.Dimming, "dimming", "cue_warning", false, "{realm} will fall"),
-        new(DoomsdayState.DuskRed, "dusk_red", "cue_evacuation", true,
+        new(DoomsdayState.Scheduled, "clear", "", false, ""),
+        new(DoomsdayState.Warning, "dimming", "cue_warning", false, "{realm} will fall"),
+        new(DoomsdayState.Evacuation, "dusk_red", "cue_evacuation", true,
             "{realm} is falling: the evacuation gateway is open"),
-        new(DoomsdayState.Storm, "storm", "cue_cataclysm", true, "The Cataclysm of {realm} has awakened"),
-        new(DoomsdayState.Unravel, "unravel", "cue_unravel", true, "{realm} is unravelling"),
-        new(DoomsdayState.WhiteOut, "white_out", "cue_wipe", true, "{realm} is gone"),
-        new(DoomsdayState.Dawn, "dawn", "cue_rebirth", false, "{realm} is reborn"),
-        new(DoomsdayState.Restored, "clear", "", false, "The fall of {realm} was called off")
+        new(DoomsdayState.CataclysmAwake, "storm", "cue_cataclysm", true, "The Cataclysm of {realm} has awakened"),
+        new(DoomsdayState.Unravelling, "unravel", "cue_unravel", true, "{realm} is unravelling"),
+        new(DoomsdayState.Wiped, "white_out", "cue_wipe", true, "{realm} is gone"),
+        new(DoomsdayState.Reborn, "dawn", "cue_rebirth", false, "{realm} is reborn"),
+        new(DoomsdayState.Aborted, "clear", "", false, "The fall of {realm} was called off")
     ];
 
     /// <summary>
@@ -62,16 +62,16 @@ public static class DoomsdayPresentation
     public static string Banner(DoomsdayState state, string realmName, long secondsToReset)
     {
         DoomsdayBeat beat = Beat(state);
-        // Clear has an empty headline, so no banner is shown.
+        // Scheduled has an empty headline, so no banner is shown.
         if (beat.Headline.Length == 0)
         {
             return "";
         }
 
         string headline = beat.Headline.Replace("{realm}", realmName);
-        // Only the four pre-wipe beats carry a countdown; WhiteOut, Dawn and Restored headlines
+        // Only the four pre-wipe beats carry a countdown; Wiped, Reborn and Aborted headlines
         // stand alone.
-        return state is DoomsdayState.Dimming or DoomsdayState.DuskRed or DoomsdayState.Storm or DoomsdayState.Unravel
+        return state is DoomsdayState.Warning or DoomsdayState.Evacuation or DoomsdayState.CataclysmAwake or DoomsdayState.Unravelling
             ? $"{headline} {Countdown(secondsToReset)}"
             : headline;
     }

@@ -3,9 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace Quavenia.Domain;
 
-public readonly record struct RepairQuote(
-    int Durability, long Gold, string Bar, int Bars);
-
 /// <summary>
 /// Repair and the general shop.
 /// Repair renders existing bars back into durability; the shop sells the things a

@@ -13,7 +13,7 @@ public static class GuildStorageRules
     /// on GuildRole's ordering.
     /// </summary>
     public static bool CanWithdraw(GuildRole role, GuildRole minimum) => Enum.IsDefined(role) && role <= minimum;
-    public static bool CanManageProjects(GuildRole role) => role is GuildRole.Elder or GuildRole.Leader;
+    public static bool CanManageProjects(GuildRole role) => role is GuildRole.Officer or GuildRole.Leader;
     public static bool CanSetPolicy(GuildRole role) => role == GuildRole.Leader;
     public static bool ValidDefinition(string definitionId, int contentVersion) =>
         definitionId is not null && DefinitionPattern.IsMatch(definitionId) && contentVersion is >= 1 and <= ushort.MaxValue;

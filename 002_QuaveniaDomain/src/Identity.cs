@@ -45,13 +45,13 @@ public static class SessionTokens
     public static bool LooksLikeToken(string? token) =>
         token is { Length: TokenLength } && token.All(c => c is >= 'A' and <= 'Z' or >= 'a' and <= 'z' or >= '0' and <= '9' or '-' or '_');
 
-    public static string Hash(string token) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
+    public static string Hash(string token) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token))).ToLowerInvariant();
 
     /// <summary>
     /// The pepper is the HMAC key, and '|' separates provider from subject in the hashed message.
     /// </summary>
     public static string SubjectHash(string pepper, string provider, string subject) =>
-        Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(pepper), Encoding.UTF8.GetBytes(provider + "|" + subject)));
+        Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(pepper), Encoding.UTF8.GetBytes(provider + "|" + subject))).ToLowerInvariant();
 }
 
 /// Sliding-window limiter used for login attempts. Keys are opaque strings the

@@ -1,6 +1,3 @@
-using Quavenia.Content;
-using Quavenia.Domain;
-
 namespace Quavenia.Domain;
 
 public sealed record OwnedInstance(

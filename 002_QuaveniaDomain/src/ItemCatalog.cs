@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using Quavenia.Domain.Combat;
-using Quavenia.Domain.Core;
 
 namespace Quavenia.Domain;
 

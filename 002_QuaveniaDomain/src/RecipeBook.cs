@@ -47,8 +47,8 @@ public static class RecipeBookBuilder
         ItemCatalog items, GearCraftingCatalog crafting, AlchemyCatalog alchemy) =>
         [
             .. items.Definitions.Where(crafting.IsCraftable).Select(i => (Kind: Gear, i.Id, i.Tier))
-                .Concat(crafting.Attachments.Select(a => (Kind: Attachment, a.Id, 0)))
-                .Concat(alchemy.Recipes.Select(r => (Kind: Potion, r.Consumable, 0)))
+                .Concat(crafting.Attachments.Select(a => (Kind: Attachment, a.Id, Tier: 0)))
+                .Concat(alchemy.Recipes.Select(r => (Kind: Potion, Id: r.Consumable, Tier: 0)))
                 .OrderBy(r => r.Tier).ThenBy(r => r.Kind, StringComparer.Ordinal)
                 .ThenBy(r => r.Id, StringComparer.Ordinal)
         ];

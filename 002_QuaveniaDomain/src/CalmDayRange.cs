@@ -1,0 +1,4 @@
+namespace Quavenia.Domain;
+
+/// <summary>How many calm days a week draws, both ends inclusive.</summary>
+public sealed record CalmDayRange(int Minimum, int Maximum);
