@@ -38,7 +38,7 @@ public partial class CharacterScreen : CanvasLayer
     public Tab Current { get; private set; }
     public string Summary { get; private set; } = "";
     private string _signature = "";
-    private Discipline _abilityPage = Discipline.Melee;
+    private Discipline _abilityPage = Discipline.Striker;
 
     public CharacterScreen(
         DisciplinePanelModel disciplines,

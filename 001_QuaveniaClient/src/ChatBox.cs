@@ -43,8 +43,8 @@ public sealed partial class ChatBox : CanvasLayer
         // The line closes before dispatch, so a rejected command shows its error with the input
         // hidden.
         var result=ChatInput.Parse(typed);Close();
-        if(result.Kind==ChatInputKind.Rejected){AddLine(result.Error??"");return;}
-        if(result.Kind!=ChatInputKind.Empty)_hooks.Submit(result);
+        if(result.Kind==ChatInputKind.Error){AddLine(result.Error??"");return;}
+        if(result.Kind!=ChatInputKind.Nothing)_hooks.Submit(result);
     }
     /// <summary>
     /// Sixty lines are kept, but Refresh shows only the last ten; with 60 stored it skips 50.

@@ -31,7 +31,7 @@ public sealed partial class MapView : Control
         // gives i 13, byte 3, shift 2. Cells outside the map read as Unknown.
         MapCellClass Cell(int p, int t) =>
             p < 0 || p >= s.Columns || t < 0 || t >= s.Rows
-                ? MapCellClass.Unknown
+                ? MapCellClass.Undiscovered
                 : (MapCellClass)(packed[(t * s.Columns + p) >> 2] >> ((t * s.Columns + p & 3) * 2) & 3);
         float cell;
         int originC, originT, between, down;
@@ -57,7 +57,7 @@ public sealed partial class MapView : Control
             for (var col = 0; col < between; col++)
             {
                 var cellClass = Cell(originC + col, originT + row);
-                if (cellClass == MapCellClass.Unknown) continue;
+                if (cellClass == MapCellClass.Undiscovered) continue;
                 var r = new Rect2(col * cell, row * cell, cell, cell);
                 DrawRect(r, cellClass == MapCellClass.Air ? Air : cellClass == MapCellClass.Mixed ? Mixed : Solid);
                 // Outlines only when cells are at least 3 pixels.
