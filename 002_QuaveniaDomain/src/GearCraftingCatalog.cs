@@ -7,8 +7,8 @@ using System.Text.RegularExpressions;
 namespace Quavenia.Domain;
 
 /// <summary>
-/// How gear is made. An item takes its tier's bars, one lot per unit of its slot's size; each grade adds
-/// the tier's essence, the catalyst and the biome material, names its station and attachment, and sets the
+/// How gear is made. An item takes its tier's bars, one per unit of its slot's size; each grade adds
+/// the essence, the catalyst and the biome material, names its station and attachment, and sets the
 /// profession level and the timer. The Ancient Forge charges a fee per tier and size; dismantling returns
 /// a share of what the plan spends.
 /// </summary>
@@ -27,10 +27,9 @@ public sealed class GearCraftingCatalog
 
     public int SchemaVersion { get; init; }
     public int ContentVersion { get; init; }
-    /// <summary>The bar of each tier, keyed by the tier as text ("0" to "4").</summary>
+    /// <summary>The bar of each item tier, keyed by the tier as text ("0" to "4").</summary>
     public required IReadOnlyDictionary<string, string> TierBars { get; init; }
-    /// <summary>The essence of each tier, keyed like <see cref="TierBars"/>.</summary>
-    public required IReadOnlyDictionary<string, string> TierEssences { get; init; }
+    public required string Essence { get; init; }
     public required string Catalyst { get; init; }
     public required string BiomeMaterial { get; init; }
     /// <summary>How many bars an item of each slot takes.</summary>
@@ -75,7 +74,7 @@ public sealed class GearCraftingCatalog
         var ingredients = new Dictionary<string, int>(StringComparer.Ordinal);
         void Add(string material, int count) { if (count > 0) ingredients[material] = ingredients.GetValueOrDefault(material) + count; }
         Add(TierBars[TierKey(item.Tier)], size);
-        Add(TierEssences[TierKey(item.Tier)], grade.Essence);
+        Add(Essence, grade.Essence);
         Add(Catalyst, grade.Catalyst);
         Add(BiomeMaterial, grade.Biome);
         long fee = grade.Station == AncientForge ? (long)AncientForgeRules.FeePerTierSize * item.Tier * size : 0;
@@ -98,15 +97,12 @@ public sealed class GearCraftingCatalog
             || AncientForgeRules is not { QueueSlots: >= 1 and <= 8, FeePerTierSize: >= 0 and <= 100_000 }
             || Dismantle is not { ReturnPercent: >= 0 and <= 100 })
             throw new JsonException("Profession, forge or dismantle rules are out of range.");
-        // Every tier an item can have needs a bar and an essence: repair quotes look the bar up by tier.
-        for (var tier = 0; tier <= ItemCatalog.MaximumTier; tier++)
-        {
-            if (TierBars?.GetValueOrDefault(TierKey(tier)) is not { } bar || materials.Find(bar) is null
-                || TierEssences?.GetValueOrDefault(TierKey(tier)) is not { } essence || materials.Find(essence) is null)
-                throw new JsonException($"Tier {tier} needs a known bar and essence.");
-        }
-        if (materials.Find(Catalyst ?? "") is null || materials.Find(BiomeMaterial ?? "") is null)
-            throw new JsonException("The catalyst and the biome material must be known materials.");
+        // Every tier items are made in needs a bar: repair quotes look the bar up by the item's tier.
+        if (TierBars is null || items.ItemTiers.Any(t => materials.Find(TierBars.GetValueOrDefault(TierKey(t)) ?? "") is null)
+            || TierBars.Values.Any(b => materials.Find(b ?? "") is null))
+            throw new JsonException("Every item tier needs a known bar.");
+        if (materials.Find(Essence ?? "") is null || materials.Find(Catalyst ?? "") is null || materials.Find(BiomeMaterial ?? "") is null)
+            throw new JsonException("The essence, the catalyst and the biome material must be known materials.");
         if (SlotSizes is null || ItemCatalog.Slots.Any(s => SlotSizes.GetValueOrDefault(s) is < 1 or > 20))
             throw new JsonException("Every slot needs a size of 1 to 20.");
         if (Attachments is null or { Count: > 8 } || Attachments.Select(a => a.Id).Distinct().Count() != Attachments.Count

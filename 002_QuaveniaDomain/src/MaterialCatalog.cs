@@ -18,7 +18,7 @@ public sealed class MaterialCatalog
     };
 
     public static readonly IReadOnlyList<string> Kinds =
-        ["ore", "bar", "wood", "hide", "herb", "essence", "catalyst", "biome"];
+        ["ore", "bar", "wood", "hide", "herb", "gem", "stone", "fuel"];
 
     public int SchemaVersion { get; init; }
     public int ContentVersion { get; init; }
