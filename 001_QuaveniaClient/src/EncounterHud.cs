@@ -128,14 +128,14 @@ public partial class EncounterHud : CanvasLayer
         {
             var partyId = invite.PartyId;
             Add(_partyBody, UiKit.Label(_partyBody, new Vector2(4, y), 9, UiKit.Good), $"Invite from {invite.FromName} ({invite.SecondsLeft}s)");
-            AddButton(_partyBody, "Accept", new Vector2(4, y + 10), 44, _party.CanAccept(partyId, now64), () => Send("accept:" + partyId.ToString("N"), Domain.PartyCommandKind.AcceptInvite, partyId, null, null));
+            AddButton(_partyBody, "Accept", new Vector2(4, y + 10), 44, _party.CanAccept(partyId, now64), () => Send("accept:" + partyId.ToString("N"), Domain.PartyCommandKind.Accept, partyId, null, null));
             y += 30;
         }
         int x = 4;
         if (!_party.InParty) AddButton(_partyBody, "Create party", new Vector2(x, y), 70, _party.CanCreate(now64), () => Send("create", Domain.PartyCommandKind.Create, null, null, null));
         if (_party.InParty)
         {
-            AddButton(_partyBody, _party.EnterLabel, new Vector2(x, y), 92, _party.CanEnter(now64), () => Send("enter", Domain.PartyCommandKind.EnterDungeon, null, null, "broken_mine"));
+            AddButton(_partyBody, _party.EnterLabel, new Vector2(x, y), 92, _party.CanEnter(now64), () => Send("enter", Domain.PartyCommandKind.EnterEncounter, null, null, "broken_mine"));
             AddButton(_partyBody, "Leave", new Vector2(x + 96, y), 44, _party.CanLeave(now64), () => Send("leave", Domain.PartyCommandKind.Leave, null, null, null));
             // Advances by ArenaLeft (20 px), the height of one button row plus spacing.
             y += ArenaLeft;

@@ -22,16 +22,16 @@ public sealed partial class MapView : Control
 
     public override void _Draw()
     {
-        // Fog first, so skipped Unknown cells show it.
+        // Fog first, so skipped Undiscovered cells show it.
         DrawRect(new Rect2(Vector2.Zero, Size), Fog);
         var s = _state;
         if (s is null) return;
         var packed = s.Unpack();                      // two bits per cell
         // Cell i = t*Columns+p sits in byte i>>2 at bit shift (i&3)*2; e.g. Columns 10, p 3, t 1
-        // gives i 13, byte 3, shift 2. Cells outside the map read as Unknown.
+        // gives i 13, byte 3, shift 2. Cells outside the map read as Undiscovered.
         MapCellClass Cell(int p, int t) =>
             p < 0 || p >= s.Columns || t < 0 || t >= s.Rows
-                ? MapCellClass.Unknown
+                ? MapCellClass.Undiscovered
                 : (MapCellClass)(packed[(t * s.Columns + p) >> 2] >> ((t * s.Columns + p & 3) * 2) & 3);
         float cell;
         int originC, originT, between, down;
@@ -57,7 +57,7 @@ public sealed partial class MapView : Control
             for (var col = 0; col < between; col++)
             {
                 var cellClass = Cell(originC + col, originT + row);
-                if (cellClass == MapCellClass.Unknown) continue;
+                if (cellClass == MapCellClass.Undiscovered) continue;
                 var r = new Rect2(col * cell, row * cell, cell, cell);
                 DrawRect(r, cellClass == MapCellClass.Air ? Air : cellClass == MapCellClass.Mixed ? Mixed : Solid);
                 // Outlines only when cells are at least 3 pixels.

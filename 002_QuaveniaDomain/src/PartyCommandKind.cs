@@ -11,5 +11,7 @@ public enum PartyCommandKind : byte
     Leave = 4,
     SetLeader = 5,
     EnterEncounter = 6,
-    ExitEncounter = 7
+    ExitEncounter = 7,
+    Disband = 8,
+    Kick = 9
 }

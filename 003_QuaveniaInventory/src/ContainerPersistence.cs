@@ -66,3 +66,56 @@ public interface IContainerPersistence
         ContainerTransferCommand command,
         WorldScope scope);
 }
+
+/// <summary>One container as the reading actor sees it: where it stands, its revision, the access that actor holds and
+/// the stacks inside, each of which fills one slot.</summary>
+public sealed record ContainerSnapshot(
+    Guid ContainerId,
+    Guid ClaimId,
+    Guid OwnerCharacterId,
+    WorldTileCoordinate Position,
+    int CapacitySlots,
+    long Revision,
+    ContainerAccess Access,
+    IReadOnlyList<ContainerStack> Contents);
+
+public sealed record ContainerStack(Guid StackId, string DefinitionId, int ContentVersion, int Quantity, int MaximumStack);
+
+/// <summary>Result of an idempotent container creation; the container is present once it exists.</summary>
+public sealed record ContainerCreationResult(
+    Guid OperationId,
+    bool Accepted,
+    string? RejectionCode,
+    ContainerSnapshot? Container,
+    bool IsReplay = false);
+
+/// <summary>Result of an idempotent access change, with the container revision it left behind.</summary>
+public sealed record ContainerPermissionResult(
+    Guid OperationId,
+    bool Accepted,
+    string? RejectionCode,
+    Guid ContainerId,
+    long ContainerRevision,
+    bool IsReplay = false);
+
+/// <summary>Result of one deposit or withdrawal: both revisions after it and the quantity that moved.</summary>
+public sealed record ContainerOperationResult(
+    Guid OperationId,
+    bool Accepted,
+    string? RejectionCode,
+    Guid ContainerId,
+    long ContainerRevision,
+    long InventoryRevision,
+    int Quantity,
+    bool IsReplay = false);
+
+/// <summary>Move up to <see cref="Quantity"/> of one definition into or out of a container, guarded by the revision the
+/// actor observed.</summary>
+public sealed record ContainerTransferCommand(
+    Guid OperationId,
+    Guid ContainerId,
+    ContainerActionKind Action,
+    string DefinitionId,
+    int ContentVersion,
+    int Quantity,
+    long ObservedContainerRevision);

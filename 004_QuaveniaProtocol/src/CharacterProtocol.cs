@@ -4,6 +4,32 @@ using Quavenia.Inventory;
 
 namespace Quavenia.Protocol;
 
+public static class CharacterProtocol
+{
+    public const int MinimumMinor = HandshakeProtocol.CharacterProtocolMinor;
+    public static void Require(ProtocolVersion version)
+    {
+        // Rejects null, any other major version, and minors below 23.
+        if (version is null || version.Major != HandshakeProtocol.CurrentVersion.Major ||
+            version.Minor < MinimumMinor) throw new ArgumentException("Character messages require protocol 1.23 or later.");
+    }
+    /// <summary>
+    /// True only for 1 to 64 characters of lowercase ASCII letters, digits or underscore; null or
+    /// empty fails.
+    /// </summary>
+    internal static bool IsId(string? id) => id is { Length: > 0 and <= 64 }
+        && id.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_');
+    /// <summary>Display text: 1 to max characters, not blank and without control characters.</summary>
+    internal static bool IsText(string? text, int max) => !string.IsNullOrWhiteSpace(text) && text.Length <= max
+        && !text.Any(char.IsControl);
+    /// <summary>
+    /// An authored stat name such as "damage" or "speedMilli": a letter, then up to 63 ASCII
+    /// letters, digits or underscores, so camelCase passes where an id would not.
+    /// </summary>
+    internal static bool IsName(string? name) => name is { Length: > 0 and <= 64 } && char.IsAsciiLetter(name[0])
+        && name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
+}
+
 public sealed record SetBonusMessage(string SetName, int Pieces, bool Active, string Stat, int Value, string? InactiveReason);
 public sealed record GearSummaryMessage(int DamagePermille, int EffectPowerPermille, int Defence, int HealthBonus, int GuardGainPercent, int StaminaRegenPercent, int FocusRegenPercent, int ThreatPercent, int CooldownReductionPercent, int MoveSpeedPercent);
 public sealed record EquipmentStateMessage

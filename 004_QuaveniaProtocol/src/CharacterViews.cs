@@ -23,7 +23,7 @@ public sealed class CharacterViews(ItemCatalog items, RelicCatalog relics, Disci
         var effect = Proficiency.Apply(items, settings, levels, item, instance.Rarity, rolledStats);
         // Each roll value is looked up by modifier id, so the roll must hold a value for every
         // modifier the relic defines.
-        var modifiers = instance.Roll is null || relic is null ? Array.Empty<RelicModifierMessage>() : relic.Modifiers.Select(m => new RelicModifierMessage(m.Id, instance.Roll.Values[m.Id], m.Min, m.Max)).ToArray();
+        var modifiers = instance.Roll is null || relic is null ? Array.Empty<RelicModifierMessage>() : relic.Modifiers.Select(m => new RelicModifierMessage(m.Id, Min: m.Min, Value: instance.Roll.Values[m.Id], Max: m.Max)).ToArray();
         var name = relic is null ? items.DisplayName(item, instance.Rarity) : relic.Name;
         string? setName = null;
         var setPieces = 0;

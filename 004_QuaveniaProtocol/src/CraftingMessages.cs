@@ -104,7 +104,7 @@ public sealed record CraftResultMessage
         // Accepted and RejectionCode must agree. An accepted result carries no code and a rejected
         // one must carry one, so accepted with a code, or rejected without one, throws.
         if (operationId == Guid.Empty || action is null || detail is null || detail.Length > 64 ||
-            !CraftingProtocol.Actions.Contains(action) || accepted == (rejectionCode is null) ||
+            !CraftingProtocol.Actions.Contains(action) || accepted != (rejectionCode is null) ||
             rejectionCode is not null && !CraftingProtocol.IsId(rejectionCode) ||
             readyInSeconds < 0 || experience < 0) throw new ArgumentException("Craft result fields are invalid.");
         ProtocolVersion = protocolVersion; OperationId = operationId; Action = action; Accepted = accepted;

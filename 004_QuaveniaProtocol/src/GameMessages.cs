@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Quavenia.Domain;
 
 namespace Quavenia.Protocol;
 
@@ -27,15 +28,18 @@ public enum MessageType
     ActorSnapshot
 }
 
-public sealed record Envelope(ProtocolVersion ProtocolVersion, EntityId SessionId, MessageType MessageType, string Payload);
+public sealed record Envelope(ProtocolVersion ProtocolVersion, SessionId SessionId, MessageType MessageType, string Payload);
 
+// A repeat of ClientHello; Hello.cs holds the validated copy that the handshake builds.
+#if false
 public sealed record ClientHello(
     ProtocolVersion ProtocolVersion,
     PlayerProfile Profile,
     ArtifactHash ConfigurationHash,
     ArtifactHash ArtifactSetHash);
+#endif
 
-public sealed record ServerWelcome(ProtocolVersion ProtocolVersion, EntityId SessionId, ServerCapabilities Capabilities);
+public sealed record ServerWelcome(ProtocolVersion ProtocolVersion, SessionId SessionId, ServerCapabilities Capabilities);
 
 public sealed record WorkshopRequest(ProtocolVersion ProtocolVersion, string Mode, Quavenia.Inventory.WorkshopCommand Command);
 

@@ -1,5 +1,3 @@
-using Quavenia.Domain.Progression;
-
 namespace Quavenia.Protocol;
 
 /// <summary>One displayed item effect.</summary>

@@ -54,8 +54,8 @@ public sealed record MapStateMessage
 
     public MapCellClass At(int column, int row)
     {
-        // Out-of-range coordinates read as Unknown instead of throwing.
-        if (column < 0 || column >= Columns || row < 0 || row >= Rows) return MapCellClass.Unknown;
+        // Out-of-range coordinates read as Undiscovered instead of throwing.
+        if (column < 0 || column >= Columns || row < 0 || row >= Rows) return MapCellClass.Undiscovered;
         int index = row * Columns + column;
         byte buffer = Unpack()[index >> 2];
         // Cells are packed low bits first. For example, index 6 is in byte 1 at shift 4.

@@ -85,16 +85,16 @@ public sealed record PartyCommandRequest
         }
 
         // Each kind takes exactly one field set and nothing more: Invite and Kick need only a
-        // target, Join only a party.
+        // target, Accept only a party.
         bool fits = kind switch
         {
             PartyCommandKind.Create or PartyCommandKind.Leave or PartyCommandKind.Disband =>
                 !hasParty && !hasTarget && !hasEncounter,
             PartyCommandKind.Invite or PartyCommandKind.Kick =>
                 hasTarget && !hasParty && !hasEncounter,
-            PartyCommandKind.Join =>
+            PartyCommandKind.Accept =>
                 hasParty && !hasTarget && !hasEncounter,
-            PartyCommandKind.StartEncounter =>
+            PartyCommandKind.EnterEncounter =>
                 hasEncounter && !hasParty && !hasTarget,
             _ => false,
         };

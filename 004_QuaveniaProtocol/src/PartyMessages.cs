@@ -50,12 +50,12 @@ public sealed record PartyStateMessage
     public static PartyStateMessage From(ProtocolVersion version, PartyView view, Func<Guid, string> displayName)
     {
         var party = view.Party;
-        // Seat code is 1 for an active run participant, 2 for a pending one, and 0 for anyone else
-        // or when there is no run.
+        // Seat code is 1 for a run participant inside, 2 for a disconnected one, and 0 for anyone
+        // else or when there is no run.
         PartyMemberMessage[] members = party is null ? [] : party.Members.Select(m => new PartyMemberMessage(
             m.CharacterId, Clip(displayName(m.CharacterId)), m.IsLeader, m.Connected,
-            view.Run?.Find(m.CharacterId) is { State: ParticipantState.Active } ? (byte)1
-                : view.Run?.Find(m.CharacterId) is { State: ParticipantState.Pending } ? (byte)2 : (byte)0))
+            view.Run?.Find(m.CharacterId) is { State: ParticipantState.Inside } ? (byte)1
+                : view.Run?.Find(m.CharacterId) is { State: ParticipantState.Disconnected } ? (byte)2 : (byte)0))
             .ToArray();
         var run = view.Run is null ? null : new PartyRunMessage(view.Run.RunId, view.Run.EncounterId, view.Run.Capacity,
             view.Run.ActiveCount, view.Run.Status == RunStatus.Open, view.Run.CloseReason);

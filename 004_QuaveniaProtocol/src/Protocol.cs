@@ -34,5 +34,8 @@ public sealed record BossStateMessage
     /// </summary>
     internal static bool IsToken(string? s, int max = 48) => s is not null && s.Length is > 0 && s.Length <= max && s.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_');
 }
+// A repeat of the two records in ItemDetailMessages.cs, which is the copy that is built.
+#if false
 public sealed record ItemStatMessage(string Name, int Base, int Effective);
 public sealed record RelicModifierMessage(string Id, int Value, int Min, int Max);
+#endif

@@ -27,9 +27,9 @@ public sealed record RealmCardMessage(
     string State,
     int Players,
     int Capacity,
-    RealmWeekMessage Current,
+    RealmWeekMessage? Current,
     bool ConditionActiveToday,
-    RealmWeekMessage Next);
+    RealmWeekMessage? Next);
 
 public sealed record RealmBoardMessage
 {
@@ -46,8 +46,9 @@ public sealed record RealmBoardMessage
     {
         RealmProtocol.Require(protocolVersion);
         // A null realm list or one with more than 8 entries fails the pattern and throws
-        // ArgumentException, while an empty list is accepted. Duplicate RealmIds are rejected. The
-        // reset cap 2678400 is 31 × 86400 seconds.
+        // ArgumentException, while an empty list is accepted. Duplicate RealmIds are rejected. A card
+        // without a forecast (the hub and home) carries no weeks; a week that is sent must be valid.
+        // The reset cap 2678400 is 31 × 86400 seconds.
         if (dayOfWeek is < 0 or > 30 ||
             secondsToReset is < 0 or > 2678400 ||
             realms is not { Count: <= 8 } ||
@@ -57,8 +58,8 @@ public sealed record RealmBoardMessage
                 !RealmProtocol.States.Contains(r.State) ||
                 r.Players is < 0 or > 1000 ||
                 r.Capacity is < 0 or > 1000 ||
-                !Valid(r.Current) ||
-                !Valid(r.Next)))
+                r.Current is not null && !Valid(r.Current) ||
+                r.Next is not null && !Valid(r.Next)))
             throw new ArgumentException("Realm board fields are invalid.");
         ProtocolVersion = protocolVersion;
         DayOfWeek = dayOfWeek;

@@ -2,6 +2,27 @@ using System.Text.Json.Serialization;
 
 namespace Quavenia.Protocol;
 
+public static class RewardProtocol {
+    public const int MinimumMinor = HandshakeProtocol.RewardProtocolMinor;
+    public static void Require(ProtocolVersion version) {
+        // Rejects null, any other major version, and minors below 21.
+        if (version is null || version.Major != HandshakeProtocol.CurrentVersion.Major
+            || version.Minor < MinimumMinor) {
+            throw new ArgumentException("Reward messages require protocol 1.21 or later.");
+        }
+    }
+
+    /// <summary>
+    /// True only for 1 to 64 characters of lowercase ASCII letters, digits or underscore; null or
+    /// empty fails.
+    /// </summary>
+    internal static bool IsId(string? id) => id is { Length: > 0 and <= 64 }
+        && id.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_');
+}
+
+/// <summary>One reward of a claimed run: what it was, what became of it, and why when it was held back.</summary>
+public sealed record ClaimLineMessage(string RewardId, string Status, string? Reason);
+
 public sealed record RewardClaimRequest {
     [JsonConstructor]
     public RewardClaimRequest(ProtocolVersion protocolVersion, Guid runId) {
