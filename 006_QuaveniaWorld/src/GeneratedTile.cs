@@ -1,5 +1,3 @@
-using Quavenia.Domain.Map;
-
 namespace Quavenia.World;
 
 /// <summary>

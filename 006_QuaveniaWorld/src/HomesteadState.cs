@@ -11,7 +11,8 @@ public enum ClaimAction : byte
     EditTerrain = 4,
     UseBlueprint = 5,
     CreateContainer = 6,
-    ManageAcl = 7
+    ManageAcl = 7,
+    Harvest = 8
 }
 
 /// <summary>
@@ -35,5 +36,6 @@ public enum ProtectedAreaKind : byte
     PublicCorridor = 3,
     Dungeon = 4,
     BossArena = 5,
-    Realm = 6
+    Realm = 6,
+    EntryPlatform = 7
 }

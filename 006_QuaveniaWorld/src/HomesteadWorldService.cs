@@ -245,10 +245,10 @@ public static class ClaimAccessRules
     public static bool Allows(ClaimRole role, ClaimAction action) => role switch
     {
         ClaimRole.Owner => true,
-        ClaimRole.Builder when action is ClaimAction.Build or ClaimAction.Modify or
-            ClaimAction.Dig or ClaimAction.UseContainer or ClaimAction.Harvest or ClaimAction.Open => true,
-        ClaimRole.Member when action is ClaimAction.Open or ClaimAction.Harvest or ClaimAction.UseContainer => true,
-        ClaimRole.Visitor when action is ClaimAction.Open or ClaimAction.UseContainer => true,
+        ClaimRole.Builder when action is ClaimAction.UseBlueprint or ClaimAction.EditTerrain or
+            ClaimAction.UseFacility or ClaimAction.Harvest or ClaimAction.View or ClaimAction.Enter => true,
+        ClaimRole.Member when action is ClaimAction.View or ClaimAction.Enter or ClaimAction.Harvest or ClaimAction.UseFacility => true,
+        ClaimRole.Visitor when action is ClaimAction.View or ClaimAction.Enter or ClaimAction.UseFacility => true,
         _ => false
     };
 }

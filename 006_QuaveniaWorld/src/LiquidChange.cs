@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Quavenia.Content;
 using Quavenia.Domain;
 
 namespace Quavenia.World;

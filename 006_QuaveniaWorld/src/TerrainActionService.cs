@@ -1,5 +1,3 @@
-using Quavenia.Content;
-using Quavenia.Character;
 using Quavenia.Domain;
 
 namespace Quavenia.World;

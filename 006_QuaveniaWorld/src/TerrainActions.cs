@@ -34,7 +34,14 @@ public enum TerrainTileKind : byte
     MudWall = 26,
     SlateWall = 27,
     BasaltWall = 28,
-    Obsidian = 29
+    Obsidian = 29,
+    StoneBrick = 30,
+    DeepStone = 31,
+    DeepWall = 32,
+    Magmaite = 33,
+    CinderOre = 34,
+    Ironstone = 35,
+    Saltstone = 36
 }
 
 /// <summary>

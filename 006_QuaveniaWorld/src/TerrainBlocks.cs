@@ -7,7 +7,7 @@ public static class TerrainBlocks
     public const int Unbreakable = 99;
 
     /// <summary>
-    /// Indexed by (int)TerrainTileKind, so every kind set in Build must be below 32 or type
+    /// Indexed by (int)TerrainTileKind, so every kind set in Build must be below 64 or type
     /// initialisation throws.
     /// </summary>
     private static readonly TerrainBlock?[] Table = Build();
@@ -35,7 +35,7 @@ public static class TerrainBlocks
     private static TerrainBlock?[] Build()
     {
         // Slots left unset stay null and are treated as Air by Get.
-        TerrainBlock?[] blocks = new TerrainBlock?[32];
+        TerrainBlock?[] blocks = new TerrainBlock?[64];
         void Set(
             TerrainTileKind kind,
             string name,
@@ -84,6 +84,15 @@ public static class TerrainBlocks
         Set(TerrainTileKind.BasaltWall, "Basalt Wall", 0, null, false, reward: TerrainTileKind.Air, wall: true);
 
         Set(TerrainTileKind.Obsidian, "Obsidian", 4, "obsidian", true);
+
+        // Ruin masonry, the deep-cavern fill and the ores the v2 generator seeds.
+        Set(TerrainTileKind.StoneBrick, "Stone Brick", 2, "stone_brick", true);
+        Set(TerrainTileKind.DeepStone, "Deep Stone", 3, "deep_stone", true);
+        Set(TerrainTileKind.DeepWall, "Deep Wall", 0, null, false, reward: TerrainTileKind.Air, wall: true);
+        Set(TerrainTileKind.Saltstone, "Saltstone", 2, "saltstone", false);
+        Set(TerrainTileKind.Ironstone, "Ironstone", 3, "ironstone", false);
+        Set(TerrainTileKind.CinderOre, "Cinder Ore", 4, "cinder_ore", false);
+        Set(TerrainTileKind.Magmaite, "Magmaite", 5, "magmaite", false);
 
         return blocks;
     }

@@ -180,7 +180,8 @@ public sealed class TerrainChunk
         TerrainTileKind foreground,
         TerrainTileKind background,
         Guid operationId,
-        string actorSessionId)
+        string actorSessionId,
+        bool persisted = false)
     {
         var index = Index(localX, localY);
         var previousRevision = Revision;
@@ -190,7 +191,8 @@ public sealed class TerrainChunk
         _foreground[index] = (byte)foreground;
         _background[index] = (byte)background;
         Revision = newRevision;
-        IsDirty = true;
+        // An edit that storage already holds as the chunk's whole snapshot leaves nothing unsaved.
+        IsDirty = !persisted;
         return new TerrainChunkDelta(
             Key,
             previousRevision,

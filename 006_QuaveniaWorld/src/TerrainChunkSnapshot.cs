@@ -1,5 +1,3 @@
-using Quavenia.Domain.Worlds;
-
 namespace Quavenia.World;
 
 public sealed record TerrainChunkSnapshot

@@ -3,4 +3,4 @@ namespace Quavenia.World;
 /// <summary>
 /// Stale and RevisionGap separate an old delta from one that skips revisions.
 /// </summary>
-public enum TerrainDeltaApplyResult { Applied, Stale, RevisionGap, InvalidDelta }
+public enum TerrainDeltaApplyResult { Applied, Stale, RevisionGap, InvalidDelta, AlreadyApplied, RevisionConflict }

@@ -656,8 +656,8 @@ public sealed class TerrainWorldService
             // The proposed snapshot copies the cached chunk and applies the one-tile change, so
             // storage gets the full post-edit state. The cached chunk is mutated only after
             // storage accepts it.
-            if (_persistence is not null
-                && session.CharacterId != Guid.Empty)
+            var persisted = _persistence is not null && session.CharacterId != Guid.Empty;
+            if (persisted)
             {
                 var proposedSnapshotForeground = chunk.CopyForeground();
                 // Foreground arrays are stored row-major, 64 tiles per row. Example: local (3, 2)
@@ -744,7 +744,8 @@ public sealed class TerrainWorldService
                 proposedForeground,
                 existingBackground,
                 command.OperationId,
-                sessionId);
+                sessionId,
+                persisted);
             session.DirtCount = dirtCount;
             session.StoneCount = stoneCount;
             session.IronOreCount = ironOreCount;
@@ -875,10 +876,10 @@ public sealed class TerrainWorldService
                 "Persistence returned a snapshot for a different chunk.");
         }
         var apply = generated.InstallSnapshot(durable);
-        // Any apply result other than Full or AlreadyCurrent means the durable state cannot be
+        // Any apply result other than Applied or AlreadyApplied means the durable state cannot be
         // laid on this generated chunk. Loading fails instead of serving a mix of the two.
-        if (apply is not TerrainDeltaApplyResult.Full
-            and not TerrainDeltaApplyResult.AlreadyCurrent)
+        if (apply is not TerrainDeltaApplyResult.Applied
+            and not TerrainDeltaApplyResult.AlreadyApplied)
         {
             throw new InvalidOperationException(
                 "The durable chunk snapshot does not match its generated baseline.");

@@ -1,9 +1,3 @@
 namespace Quavenia.World.Generation;
 
 public sealed record LootSite(long X, long Y, LootSiteKind Kind, LootTier Tier);
-
-public enum LootSiteKind { Chest }
-/// <summary>
-/// Values follow declaration order, so inserting members shifts any stored numeric tiers.
-/// </summary>
-public enum LootTier { Ordinary, Special, Priority, Secret }

@@ -80,7 +80,7 @@ public static class LootSites
         List<LootSite> sites = RuinCenters(layout).Select(x => new LootSite(x, layout.SurfaceY(x) - 1, LootSiteKind.Ruin, LootTier.Surface)).ToList();
         // One fixed coast chest is placed 14 columns before the end of the first segment.
         long chest = layout.Segments[0].EndExclusive - 14;
-        sites.Add(new LootSite(chest, layout.SurfaceY(chest) - 1, LootSiteKind.DoeArrival, LootTier.Coast));
+        sites.Add(new LootSite(chest, layout.SurfaceY(chest) - 1, LootSiteKind.Wreck, LootTier.Coast));
         ulong salt = 6_000;
         int slot = 0;
         // Columns are spaced 30 apart plus a seeded offset. Each draw uses the next salt, so any
@@ -100,7 +100,7 @@ public static class LootSites
                 // The scan covers at most 120 rows and stays four rows clear of bedrock.
                 for (long y = top; y < top + 120 && y < layout.Dimensions.BedrockY - 4; y++)
                 {
-                    if (IsFloor(generator, x, y)) { site = new(x, y, LootSiteKind.Chest, TierAt(generator, x, y)); break; }
+                    if (IsFloor(generator, x, y)) { site = new(x, y, LootSiteKind.Cave, TierAt(generator, x, y)); break; }
                 }
                 if (site != null) { sites.Add(site); break; }
             }
