@@ -295,7 +295,7 @@ public sealed class ItemCatalog
         {
             CheckUnique(weapon.Id, "weapon");
             // The discipline must be written in lower case even though parsing ignores case.
-            var ok = Enum.TryParse<Discipline>(weapon.Discipline, true, out _) && weapon.Discipline == weapon.Discipline.ToLowerInvariant() && Slots.Contains(weapon.Slot) && BaselineNames.Contains(weapon.Baseline) && weapon.Permille is >= 1 and <= 3_000
+            var ok = Enum.TryParse<Discipline>(weapon.Discipline, true, out var discipline) && Enum.IsDefined(discipline) && weapon.Discipline == weapon.Discipline.ToLowerInvariant() && Slots.Contains(weapon.Slot) && BaselineNames.Contains(weapon.Baseline) && weapon.Permille is >= 1 and <= 3_000
                 && weapon.Flat is not null && !weapon.Flat.Values.Any(v => v < 0 || v > 10_000) && !string.IsNullOrWhiteSpace(weapon.Name) && string.IsNullOrWhiteSpace(weapon.Stat) is false;
             if (!ok) { throw new JsonException("Weapon '" + weapon.Id + "' has an invalid field."); }
             if (weapon.TwoHanded && weapon.Slot != "main_hand") { throw new JsonException("Weapon '" + weapon.Id + "': only a main-hand weapon can be two-handed."); }
@@ -314,7 +314,7 @@ public sealed class ItemCatalog
         {
             CheckUnique(armourClass.Id, "class");
             // The part names must match the armour parts exactly, one for one.
-            var ok = Enum.TryParse<Discipline>(armourClass.Discipline, true, out _) && armourClass.DefencePermille is >= 100 and <= 3_000 && armourClass.HealthPerDefence is >= 0 and <= 20 && armourClass.Prefix is "armour" or "robe"
+            var ok = Enum.TryParse<Discipline>(armourClass.Discipline, true, out var discipline) && Enum.IsDefined(discipline) && armourClass.DefencePermille is >= 100 and <= 3_000 && armourClass.HealthPerDefence is >= 0 and <= 20 && armourClass.Prefix is "armour" or "robe"
                 && armourClass.PartNames is not null && ArmourParts.All(p => armourClass.PartNames.ContainsKey(p.Id)) && armourClass.PartNames.Count == ArmourParts.Count && armourClass.SetBonus is not null
                 && armourClass.SetBonus.Value is >= 1 and <= 100 && string.IsNullOrWhiteSpace(armourClass.SetBonus.Stat) is false;
             if (!ok) { throw new JsonException("Armour class '" + armourClass.Id + "' has an invalid field."); }
