@@ -60,20 +60,19 @@ public sealed class AuthoritativeMovementSession
     public void Teleport(FixedVector2 position)
     {
         // Velocity and other state reset to spawn values. Sequences and queued inputs are kept.
-        var s = MovementState.AtSpawn(_settings);
-        s.Position = position;
-        _state = s;
+        _state = MovementState.AtSpawn(_settings) with { Position = position };
     }
 
     // Authoritative micro-pixel nudge of the position. Velocity untouched.
     public void Nudge(long deltaXMicroPixels, long deltaYMicroPixels)
     {
-        var s = _state;
-        s.Position = new FixedVector2(
-            _state.Position.XMicroPixels + deltaXMicroPixels,
-            _state.Position.YMicroPixels + deltaYMicroPixels
-        );
-        _state = s;
+        _state = _state with
+        {
+            Position = new FixedVector2(
+                _state.Position.XMicroPixels + deltaXMicroPixels,
+                _state.Position.YMicroPixels + deltaYMicroPixels
+            )
+        };
     }
 
     public Quavenia.Protocol.ProtocolVersion NegotiatedProtocol => _negotiatedProtocol;

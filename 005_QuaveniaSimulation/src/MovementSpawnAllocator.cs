@@ -35,9 +35,7 @@ public static class MovementSpawnAllocator
             if (reservedPositions.All(position =>
                 Math.Abs((decimal)position.XMicroPixels - spawnX) >= minimumSeparation))
             {
-                var state = MovementState.AtSpawn(settings);
-                state.Position = new FixedVector2(spawnX, spawnY);
-                return state;
+                return MovementState.AtSpawn(settings) with { Position = new FixedVector2(spawnX, spawnY) };
             }
         }
 

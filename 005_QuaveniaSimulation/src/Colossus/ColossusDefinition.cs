@@ -37,6 +37,12 @@ public sealed record ColossusPhase
     public Boss.BossSummon? Summon { get; init; }
 }
 
+/// <summary>
+/// One hittable part of the colossus: an arm, the head or the heart, with its base health and a
+/// hitbox placed relative to the body centre.
+/// </summary>
+public sealed record ColossusPart(string Id, string Kind, int Health, int HitboxX, int HitboxY, int HitboxWidth, int HitboxHeight);
+
 public sealed record ColossusPlatform(string Id, int MinX, int MaxX, int Y);
 
 public sealed record ColossusObjective(

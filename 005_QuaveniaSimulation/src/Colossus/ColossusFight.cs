@@ -214,11 +214,9 @@ public sealed class ColossusFight
         var reduction = ObjectiveEffect("incoming_damage_reduction_percent");
         var hits = bossStep.Hits.Select(h =>
         {
-            var n = h with { };
             // Every boss hit is reduced by the objective percentage but still deals at least 1
             // damage.
-            if (reduction != 0) n.Damage = Math.Max(1, h.Damage * (100 - reduction) / 100);
-            return n;
+            return reduction == 0 ? h : h with { Damage = Math.Max(1, h.Damage * (100 - reduction) / 100) };
         }).ToArray();
         // Fires only on the exact tick the warning ends and the window opens, so it is true once
         // per cycle; a Step call that skips that tick gets no warning that cycle.

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Quavenia.Domain.Enemies;
 
 namespace Quavenia.Simulation.Combat;
 

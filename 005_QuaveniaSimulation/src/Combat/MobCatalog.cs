@@ -317,3 +317,55 @@ public sealed class MobCatalog
         return specs;
     }
 }
+
+/// <summary>One combat realm's mobs: its ore tier, its families and how a week's mobs are placed.</summary>
+public sealed record RealmMobs(string Realm, int Tier, IReadOnlyList<MobFamily> Families, MobSpawnRules Spawn);
+
+/// <summary>
+/// One mob family: its role (swarm, standard or elite), its drop table, and the numbers of its
+/// body, its swing and its chase, in the units the cave goblin uses.
+/// </summary>
+public sealed record MobFamily
+{
+    public required string Id { get; init; }
+    public required string Name { get; init; }
+    public required string Role { get; init; }
+    public string? Description { get; init; }
+    public required string DropTable { get; init; }
+    public int MaximumHealth { get; init; }
+    public int AttackDamage { get; init; }
+    public int FighterXp { get; init; }
+    public int HalfWidthPixels { get; init; }
+    public int HalfHeightPixels { get; init; }
+    public int TelegraphTicks { get; init; }
+    public int AttackActiveTicks { get; init; }
+    public int RecoverTicks { get; init; }
+    public int DetectTicks { get; init; }
+    public int RunSpeedPixelsPerSecond { get; init; }
+    public int DetectRadiusPixels { get; init; }
+    public int LeashRadiusPixels { get; init; }
+    public int AttackRangePixels { get; init; }
+    public int AttackReachPixels { get; init; }
+    public int AttackHalfHeightPixels { get; init; }
+    public int RespawnTicks { get; init; }
+
+    /// <summary>Derived from the role, so it stays out of the JSON.</summary>
+    [JsonIgnore]
+    public bool IsElite => Role == "elite";
+}
+
+/// <summary>
+/// A realm's placement rules: standard slots spread over MinX..MaxX at least MinSpacing apart,
+/// families drawn by weight, and how many slots the elite family takes at each elite level.
+/// </summary>
+public sealed record MobSpawnRules(
+    int StandardSlots,
+    int MinX,
+    int MaxX,
+    int MinSpacing,
+    IReadOnlyDictionary<string, int> StandardWeights,
+    string EliteFamily,
+    IReadOnlyDictionary<string, int> ElitesByLevel);
+
+/// <summary>One planned mob of a week: its slot, family, X position and whether it is the elite.</summary>
+public sealed record MobSpawn(int Slot, string FamilyId, int X, bool Elite);

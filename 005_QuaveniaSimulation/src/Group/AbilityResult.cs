@@ -1,8 +1,3 @@
-using Quavenia.Simulation.Actions;
-using Quavenia.Simulation.Agents;
-using Quavenia.Simulation.Calendar;
-using Quavenia.Simulation.Magic;
-
 namespace Quavenia.Simulation.Group;
 
 public sealed record AbilityResult(bool Accepted, string Reason, int Damage = 0, long ThreatAfter = 0, bool IsReplay = false)

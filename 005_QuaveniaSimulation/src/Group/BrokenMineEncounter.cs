@@ -642,7 +642,7 @@ public sealed class BrokenMineEncounter
             _ => (
                 "sweep",
                 new HazardShape(
-                    HazardKind.Cone,
+                    HazardKind.Box,
                     GuardianCenter,
                     0,
                     guardian.Sweep.ReachPixels,
@@ -886,7 +886,7 @@ public sealed class BrokenMineEncounter
                         14,
                         g.Health,
                         g.MaximumHealth,
-                        Skeletal: true
+                        Small: true
                     )
                 );
         }
@@ -899,7 +899,7 @@ public sealed class BrokenMineEncounter
                     40,
                     GuardianHealth,
                     _mine.Guardian.Health,
-                    Skeletal: false
+                    Small: false
                 )
             );
         return list;

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Quavenia.Domain.Protocol;
 
 namespace Quavenia.Simulation.Group;
 
@@ -94,9 +93,9 @@ public static class MineBotPlaythrough
     private static IReadOnlyList<StrikerTarget> Targets(BrokenMineEncounter mine)
     {
         var targets = mine.Goblins.Select(g => new StrikerTarget(g.Id, g.Center, 10, 14, g.Alive && mine.Room == MineRoom.EntryHall)).ToList();
-        // The guardian is only a valid target in its hall and outside the plated, weakened and
-        // defeated states, so nothing damages it while its plates are up.
-        targets.Add(new("stone_guardian", mine.GuardianCenter, 30, 40, mine.Room == MineRoom.GuardianHall && mine.Guardian is not (GuardianState.Plated or GuardianState.Weakened or GuardianState.Defeated)));
+        // The guardian is only a valid target in its hall and outside the dormant, opening and
+        // defeated states, so nothing damages it before it fights.
+        targets.Add(new("stone_guardian", mine.GuardianCenter, 30, 40, mine.Room == MineRoom.GuardianHall && mine.Guardian is not (GuardianState.Dormant or GuardianState.Opening or GuardianState.Defeated)));
         return targets;
     }
 
@@ -110,18 +109,18 @@ public static class MineBotPlaythrough
             mine.ClearRubble(id, tick);
             return;
         }
-        // Players do not act while the guardian is plated or weakened.
-        if (mine.Room == MineRoom.GuardianHall && mine.Guardian is GuardianState.Plated or GuardianState.Weakened) return;
+        // Players do not act while the guardian is dormant or still opening.
+        if (mine.Room == MineRoom.GuardianHall && mine.Guardian is GuardianState.Dormant or GuardianState.Opening) return;
         var targets = Targets(mine).Where(t => t.Alive).ToArray();
         switch (player.Role)
         {
             case CombatRole.Vanguard when targets.Length > 0:
             {
                 var target = targets[0]; var table = mine.TableOf(target.Id);
-                if (mine.ActiveTelegraph?.TargetId == id && mine.Vanguard.Brace(actor.Center, op(), tick).Accepted) mine.RecordAction(id, tick);
-                if (mine.Room == MineRoom.EntryHall && mine.Vanguard.Taunt(actor.Center, op(), table, target.Center, true, tick).Accepted) mine.RecordAction(id, tick);
+                if (mine.ActiveTelegraph?.TargetId == id && mine.Vanguard.Brace(actor, op(), tick).Accepted) mine.RecordAction(id, tick);
+                if (mine.Room == MineRoom.EntryHall && mine.Vanguard.Taunt(actor, op(), table, target.Center, true, tick).Accepted) mine.RecordAction(id, tick);
                 var bashOperation = op();
-                var bash = mine.Vanguard.ShieldBash(actor.Center, bashOperation, table, target.Center, true, tick);
+                var bash = mine.Vanguard.ShieldBash(actor, bashOperation, table, target.Center, true, tick);
                 if (bash.Accepted) mine.DamageEnemy(target.Id, id, bash.Damage, bashOperation, tick);
                 break;
             }
@@ -133,15 +132,15 @@ public static class MineBotPlaythrough
                 var injured = party.Values.Where(m => m.Alive && m.Health * 100 < m.MaximumHealth * 80).ToArray();
                 var tables = targets.Select(t => mine.TableOf(t.Id)).ToArray();
                 if (injured.Length >= 2)
-                    mine.ApplyHeals(id, mine.Warden.AreaHeal(actor.Center, op(), party, tick, tables), tick);
+                    mine.ApplyHeals(id, mine.Warden.AreaHeal(actor, op(), party, tick, tables), tick);
                 // A single heal goes to the lowest-health living member below 70%; the default
                 // value has a null Id, which skips the heal.
                 var target = party.Values.Where(m => m.Alive && m.Health * 100 < m.MaximumHealth * 70).OrderBy(m => m.Health).FirstOrDefault();
                 if (target.Id is not null)
-                    mine.ApplyHeals(id, mine.Warden.Heal(actor.Center, op(), target.Id, party, static (_, _) => true, tick, tables), tick);
+                    mine.ApplyHeals(id, mine.Warden.Heal(actor, op(), target.Id, party, static (_, _) => true, tick, tables), tick);
                 if (mine.ActiveTelegraph?.TargetId is { } shieldTarget
                     && party.ContainsKey(shieldTarget)
-                    && mine.Warden.Shield(actor.Center, op(), shieldTarget, party, static (_, _) => true, tick).Accepted)
+                    && mine.Warden.Shield(actor, op(), shieldTarget, party, static (_, _) => true, tick).Accepted)
                     mine.RecordAction(id, tick);
                 break;
             }
@@ -153,10 +152,10 @@ public static class MineBotPlaythrough
                 // When the target has the same X as the striker, the direction is set to 1 so the
                 // lunge still has a facing.
                 var request = new StrikerRequest(op(), direction == 0 ? 1 : direction, 0, null);
-                var result = mine.Striker.Lunge(actor.Center, request, target, tick);
+                var result = mine.Striker.Lunge(actor, request, target, tick);
                 if (result.Accepted) mine.DamageEnemy(target.Id, id, result.Hit.Damage, request.OperationId, tick);
                 else if (result.Reason == "out_of_range")
-                    mine.Striker.ThrowKnife(actor.Center, request with { OperationId = op() }, tick);
+                    mine.Striker.ThrowKnife(actor, request with { OperationId = op() }, tick);
                 break;
             }
         }

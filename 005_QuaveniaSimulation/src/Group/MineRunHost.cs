@@ -64,7 +64,7 @@ public sealed class MineRunHost
     public BrokenMineEncounter Encounter { get; }
     public AbilityRuntime Runtime { get; }
     public long Tick { get; private set; }
-    public bool Finished => Encounter.Outcome != MineOutcome.Pending;
+    public bool Finished => Encounter.Outcome != MineOutcome.InProgress;
 
     /// <summary>A standard loadout per role: six abilities.</summary>
     public static IReadOnlyList<string> DefaultLoadout(CombatRole role) => role switch

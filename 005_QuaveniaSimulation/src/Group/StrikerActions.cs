@@ -112,3 +112,22 @@ public sealed class StrikerActions
         long estimate=(long)Math.Sqrt(value);while(estimate*estimate>value)estimate--;while((estimate+1)*(estimate+1)<=value)estimate++;return Math.Max(1,estimate);
     }
 }
+
+/// <summary>A striker's request: the operation, the aim (for a knife) and the target (for a lunge).</summary>
+public sealed record StrikerRequest(Guid OperationId,int AimX,int AimY,string? TargetId);
+
+/// <summary>What a striker can hit: an enemy's centre, its half extents and whether it still stands.</summary>
+public readonly record struct StrikerTarget(string Id,FixedVector2 Center,int HalfWidthPixels,int HalfHeightPixels,bool Alive);
+
+/// <summary>One striker hit after the movement and weak-point bonuses; BaseDamage is before them.</summary>
+public sealed record StrikeHit(string ActorId,string TargetId,int Damage,int BaseDamage,int MovementBonusPercent,bool WeakPoint,long Tick);
+
+/// <summary>A lunge carries its hit; a knife throw carries its projectile id and hits later.</summary>
+public sealed record StrikerResult(bool Accepted,string? Reason,StrikeHit? Hit,Guid? ProjectileId,bool IsReplay)
+{
+    /// <summary>Rejections carry no hit, no projectile and no replay flag.</summary>
+    public static StrikerResult Reject(string reason)=>new(false,reason,null,null,false);
+}
+
+/// <summary>A thrown knife in flight: where it is, its step per tick and how far it has gone, in micro-pixels.</summary>
+public sealed record KnifeProjectile(Guid Id,string OwnerId,long SpawnTick,long XMicroPixels,long YMicroPixels,long StepXMicroPixels,long StepYMicroPixels,long TravelledMicroPixels);

@@ -2,6 +2,12 @@ using Quavenia.Protocol;
 
 namespace Quavenia.Simulation.Group;
 
+/// <summary>
+/// The outcome of a threat change: accepted or the reason it was not, the actor's threat after it,
+/// and whether the operation was a replay that changed nothing.
+/// </summary>
+public sealed record ThreatResult(bool Accepted, string? Reason, long ThreatAfter, bool IsReplay);
+
 public sealed class ThreatTable
 {
     public const int RememberedOperations = 256;

@@ -150,6 +150,32 @@ public sealed record HazardSettings
     }
 }
 
+/// <summary>The per-tick hazard work budget; a telegraph never runs shorter than its minimum.</summary>
+/// <param name="MaxSimultaneousPerPlayer">Hazards that may act on one player at once.</param>
+/// <param name="MinimumTelegraphTicks">The shortest warning any hazard may give.</param>
+/// <param name="TickBudgetMicroseconds">Hazard work allowed per server tick.</param>
+/// <param name="BytesPerTickBudget">Snapshot bytes allowed per tick.</param>
+/// <param name="MaxPlayers">Players one realm's hazards are sized for.</param>
+public sealed record HazardBudget(int MaxSimultaneousPerPlayer, int MinimumTelegraphTicks, int TickBudgetMicroseconds, int BytesPerTickBudget, int MaxPlayers);
+
+/// <summary>
+/// A rising plane's cycle (flood or molten surface): a calm of a drawn length, a telegraph, the rise,
+/// the peak and the drain. The pool fields are read for the molten surface only.
+/// </summary>
+public sealed record RisingHazardSettings(
+    int CalmMinTicks, int CalmMaxTicks, int TelegraphTicks, int RiseTicks, int PeakTicks, int DrainTicks,
+    int PeakHeightMilliTiles, int GraceTicks, int DamagePerSecond,
+    int Pools = 0, int PoolMinWidthTiles = 0, int PoolMaxWidthTiles = 0);
+
+/// <summary>
+/// The tornado field: spawn cadence and cap, each twister's telegraph, life, size, speed and push.
+/// MinX and MaxX bound the lane in tiles; a realm replaces them with its own span.
+/// </summary>
+public sealed record TornadoSettings(
+    int MaxActive, int SpawnMinTicks, int SpawnMaxTicks, int TelegraphTicks, int LifeTicks,
+    int RadiusMilliTiles, int HeightMilliTiles, int SpeedMilliTilesPerTick, int LiftMilliTilesPerTick,
+    int ThrowMilliTilesPerTick, int DamagePerSecond, long MinX, long MaxX);
+
 /// <summary>
 /// One observed hazard outcome for a player. This record moves
 /// nothing itself.
