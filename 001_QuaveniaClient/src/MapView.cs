@@ -22,13 +22,13 @@ public sealed partial class MapView : Control
 
     public override void _Draw()
     {
-        // Fog first, so skipped Unknown cells show it.
+        // Fog first, so skipped Undiscovered cells show it.
         DrawRect(new Rect2(Vector2.Zero, Size), Fog);
         var s = _state;
         if (s is null) return;
         var packed = s.Unpack();                      // two bits per cell
         // Cell i = t*Columns+p sits in byte i>>2 at bit shift (i&3)*2; e.g. Columns 10, p 3, t 1
-        // gives i 13, byte 3, shift 2. Cells outside the map read as Unknown.
+        // gives i 13, byte 3, shift 2. Cells outside the map read as Undiscovered.
         MapCellClass Cell(int p, int t) =>
             p < 0 || p >= s.Columns || t < 0 || t >= s.Rows
                 ? MapCellClass.Undiscovered
