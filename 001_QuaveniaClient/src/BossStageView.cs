@@ -20,7 +20,7 @@ public partial class BossStageView : Node2D
     private static readonly System.Collections.Generic.Dictionary<string, (float, float, Color)> Looks =
         BossCatalog.LoadDefault().Bosses.ToDictionary(
             b => b.Id,
-            b => (b.HalfWidthPixels, b.HalfHeightPixels, b.Id switch
+            b => ((float)b.HalfWidthPixels, (float)b.HalfHeightPixels, b.Id switch
         {
             "bell_keeper" => new Color(0.55f, 0.5f, 0.3f),
             "mother_brine" => new Color(0.3f, 0.5f, 0.45f),

@@ -439,7 +439,7 @@ public partial class CharacterScreen : CanvasLayer
             Button($"Put in slot {_loadout.SelectedSlot}", new Vector2(220f, y - 2f), 88f, _loadout.CanAssign(abilityId, tick), () => { _hooks.SendLoadout(_loadout.With(_loadout.SelectedSlot, abilityId)); _signature = ""; });
             y += 12f;
         }
-        Summary = "Loadout|" + string.Join(",", _loadout.Slots().Select(s => s.Name));
+        Summary = "Loadout|" + string.Join(",", _loadout.Slots().Select(s => s.name));
     }
 
     private void BuildCrafting(long tick)

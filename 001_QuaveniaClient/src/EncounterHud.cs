@@ -380,7 +380,7 @@ public partial class EncounterHud : CanvasLayer
                 Text(new Vector2(left + 3, 336), ControlBindings.Label($"ability_{slot.Slot}") + " " + slot.Name, 8, slot.Usable ? UiKit.Text : UiKit.TextDim);
                 Text(new Vector2(left + 3, 347), slot.State, 8, slot.Usable ? UiKit.Good : UiKit.TextDim);
             }
-            if (_model.Resources is { } r) Text(new Vector2(320, 358), $"Stamina {r.Stamina}   Guard {r.Guard}   Focus {r.Focus}   Dodge {(r.DodgeCooldown > 0 ? r.DodgeCooldown.ToString("0.0") + "s" : "ready")} [{ControlBindings.Label("dodge").Trim('[', ']')}]", 8, UiKit.TextDim, true);
+            if (_model.Resources is { } r) Text(new Vector2(320, 358), $"Stamina {r.Stamina}   Guard {r.Guard}   Focus {r.Focus}   Dodge {(r.DodgeCooldownSeconds > 0 ? r.DodgeCooldownSeconds.ToString("0.0") + "s" : "ready")} [{ControlBindings.Label("dodge").Trim('[', ']')}]", 8, UiKit.TextDim, true);
         }
 
         private void DrawBossBar(BossFrame boss)

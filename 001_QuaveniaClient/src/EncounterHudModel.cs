@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Quavenia.Protocol;
+using Quavenia.Simulation.Group;
 
 namespace Quavenia.Client;
 
@@ -54,11 +55,11 @@ public sealed class EncounterHudModel
     /// </summary>
     public void Clear() => Snapshot = null;
 
-    public static string RoleName(byte role) => role switch
+    public static string RoleName(byte role) => (CombatRole)role switch
     {
-        MineRoles.Vanguard => "Vanguard",
-        MineRoles.Striker => "Striker",
-        MineRoles.Warden => "Warden",
+        CombatRole.Vanguard => "Vanguard",
+        CombatRole.Striker => "Striker",
+        CombatRole.Warden => "Warden",
         _ => "?",
     };
 
@@ -81,23 +82,23 @@ public sealed class EncounterHudModel
                     Status: !p.Alive ? "DOWN" : !p.Connected ? "AWAY" : p.Shield > 0 ? "SHIELD" : ""))
                 .ToArray();
 
-    public string RoomName => Snapshot?.Room switch
+    public string RoomName => (MineRoom?)Snapshot?.Room switch
     {
-        MineRooms.Entry => "Entry Hall",
-        MineRooms.Gallery => "Collapsing Gallery",
-        MineRooms.Guardian => "Guardian Hall",
+        MineRoom.EntryHall => "Entry Hall",
+        MineRoom.Gallery => "Collapsing Gallery",
+        MineRoom.GuardianHall => "Guardian Hall",
         _ => "",
     };
 
     /// <summary>A plain objective line: always one thing to do.</summary>
     public string Objective =>
         Snapshot == null ? "" :
-        Snapshot.Outcome == MineOutcomes.Won ? "The Stone Guardian is defeated." :
-        Snapshot.Outcome == MineOutcomes.Lost ? "The party has fallen." :
-        Snapshot.Room switch
+        Snapshot.Outcome == (byte)MineOutcome.Completed ? "The Stone Guardian is defeated." :
+        Snapshot.Outcome == (byte)MineOutcome.Failed ? "The party has fallen." :
+        (MineRoom)Snapshot.Room switch
         {
-            MineRooms.Entry => $"Defeat the goblins ({Snapshot.Goblins.Count(g => g.Health == 0)}/{Snapshot.Goblins.Count})",
-            MineRooms.Gallery =>
+            MineRoom.EntryHall => $"Defeat the goblins ({Snapshot.Goblins.Count(g => g.Health == 0)}/{Snapshot.Goblins.Count})",
+            MineRoom.Gallery =>
                 $"Clear the rubble ({(Snapshot.RubbleRequired == 0 ? 0 : 100 * Snapshot.RubbleProgress / Snapshot.RubbleRequired)}%), hold E together",
             _ => "Defeat the Stone Guardian",
         };
@@ -105,19 +106,19 @@ public sealed class EncounterHudModel
     public BossFrame? Boss()
     {
         // The boss frame exists only in the Guardian room, and is null with no snapshot.
-        if (Snapshot is not { Room: MineRooms.Guardian })
+        if (Snapshot is not { Room: (byte)MineRoom.GuardianHall })
         {
             return null;
         }
-        string label = Snapshot.Guardian switch
+        string label = (GuardianState)Snapshot.Guardian switch
         {
-            GuardianStates.Dormant => "Dormant",
-            GuardianStates.Awakening => "Awakening",
-            GuardianStates.WindingUp => "Winding up",
-            GuardianStates.Striking => "Striking",
-            GuardianStates.Recovering => "Recovering",
-            GuardianStates.Exposed => "EXPOSED: strike now",
-            GuardianStates.Defeated => "Defeated",
+            GuardianState.Dormant => "Dormant",
+            GuardianState.Opening => "Awakening",
+            GuardianState.Telegraph => "Winding up",
+            GuardianState.Active => "Striking",
+            GuardianState.Recover => "Recovering",
+            GuardianState.Exposed => "EXPOSED: strike now",
+            GuardianState.Defeated => "Defeated",
             _ => "",
         };
         return new BossFrame(
@@ -158,15 +159,15 @@ public sealed class EncounterHudModel
             // Seconds until the hit lands, clamped at zero so an active cue reads 0. For example,
             // a start 45 ticks ahead gives 1.5s at 30 ticks per second.
             double remaining = Math.Max(0, (cue.ActiveStartTick - Snapshot.Tick) / (double)TicksPerSecond);
-            string shape = cue.Kind switch
+            string shape = (HazardKind)cue.Kind switch
             {
-                MineTelegraphKinds.Circle => "circle",
-                MineTelegraphKinds.Ring => "ring",
+                HazardKind.Circle => "circle",
+                HazardKind.Ring => "ring",
                 _ => "box",
             };
-            string response = cue.Kind == MineTelegraphKinds.Ring
+            string response = cue.Kind == (byte)HazardKind.Ring
                 ? "JUMP"
-                : cue.Kind == MineTelegraphKinds.Circle
+                : cue.Kind == (byte)HazardKind.Circle
                     ? "MOVE AWAY"
                     : "STEP BACK";
             string name = cue.Attack.ToUpperInvariant();

@@ -47,7 +47,7 @@ public partial class HutTileView : Node2D
         _atlas = GD.Load<Texture2D>(AtlasPath);
         _trees = GD.Load<Texture2D>(TreePath);
         _forge = GD.Load<Texture2D>(ForgePath);
-        _speciesSheets[TreeSpecies.Elder] = _trees;
+        _speciesSheets[TreeSpecies.Oak] = _trees;
         foreach (TreeSpecies species in new[] { TreeSpecies.Sapling, TreeSpecies.Pine, TreeSpecies.Birch, TreeSpecies.Dead, TreeSpecies.Fruit })
             _speciesSheets[species] = GD.Load<Texture2D>("res://assets/quavenia/props/prop_tree_" + species.ToString().ToLowerInvariant() + "_01.png");
         TileSet tiles = new() { TileSize = new Vector2I(16, 16) };
@@ -106,7 +106,7 @@ public partial class HutTileView : Node2D
         TerrainTileKind.FocusChamber => 4,
         _ => null,
     };
-    private static int ChestArt(LootTier? tier) => tier switch { LootTier.Uncommon => 1, LootTier.Rare => 2, LootTier.Epic => 3, _ => 0 };
+    private static int ChestArt(LootTier? tier) => tier switch { LootTier.Upper => 1, LootTier.Deep => 2, LootTier.Underdeep => 3, _ => 0 };
     /// <summary>
     /// Casting to ulong before the modulo keeps the result between 0 and 2 for negative
     /// coordinates, so a given cell always gets the same alternative.
@@ -118,8 +118,8 @@ public partial class HutTileView : Node2D
     {
         // Ground and solidity are read from world coordinates, so tiles at the edge of the drawn
         // area still join neighbours outside it.
-        TerrainTileKind GroundAt(long x, long y) => terrain != null && terrain.TryGetTile(new WorldTileCoordinate(x, y), out TerrainTileKind kind, out _) ? kind : TerrainTileKind.None;
-        bool IsSolid(long x, long y) => GroundAt(x, y) != TerrainTileKind.None || entities.Any(entity => entity.Solid && entity.Contains(x, y));
+        TerrainTileKind GroundAt(long x, long y) => terrain != null && terrain.TryGetTile(new WorldTileCoordinate(x, y), out TerrainTileKind kind, out _) ? kind : TerrainTileKind.Air;
+        bool IsSolid(long x, long y) => GroundAt(x, y) != TerrainTileKind.Air || entities.Any(entity => entity.Solid && entity.Contains(x, y));
         // The readiness check comes first so that nothing is stored before the layers exist.
         if (!IsNodeReady()) return; _entities = entities; _stations = stations; _scope = terrain?.Scope; _cameraX = position.XMicroPixels / 1_000_000.0; _cameraY = (float)WorldProjection.CameraVerticalOffset(position);
         // Layer columns are counted relative to _anchor, which keeps cell coordinates small while
@@ -142,12 +142,12 @@ public partial class HutTileView : Node2D
             int variant = Variant(x,y);
             // A wall kind goes on the back layer, and the same cell can also carry ground on the
             // front layer.
-            if (canonicalKind != TerrainTileKind.None) // wall cell on the background layer
+            if (canonicalKind != TerrainTileKind.Air) // wall cell on the background layer
             {
                 if (BiomeWall(canonicalKind) is int wallRow) _back.SetCell(at, 1, new Vector2I(wallRow * 3 + variant, 15));
                 else _back.SetCell(at, 0, new Vector2I(canonicalKind == TerrainTileKind.RunningWater ? 6 + variant : canonicalKind == TerrainTileKind.AscentPath ? variant : 3 + variant, 5));
             }
-            if (ground != TerrainTileKind.None) if (BiomeRow(ground) is int biomeRow) _front.SetCell(at, 1, Cell(NeighbourMask(x,y,IsSolid), biomeRow, x, y)); else _front.SetCell(at, 0, Cell(NeighbourMask(x,y,IsSolid), ground switch { TerrainTileKind.Slope=>1,TerrainTileKind.Chasm=>0,TerrainTileKind.MainBridge=>3,TerrainTileKind.HangingBridge=>4,_=>2 }, x, y));
+            if (ground != TerrainTileKind.Air) if (BiomeRow(ground) is int biomeRow) _front.SetCell(at, 1, Cell(NeighbourMask(x,y,IsSolid), biomeRow, x, y)); else _front.SetCell(at, 0, Cell(NeighbourMask(x,y,IsSolid), ground switch { TerrainTileKind.Slope=>1,TerrainTileKind.Chasm=>0,TerrainTileKind.MainBridge=>3,TerrainTileKind.HangingBridge=>4,_=>2 }, x, y));
         }
         // The decimal cast keeps e.X − _anchor from overflowing for extreme long values.
         foreach (HutEntity e in _entities) if (Math.Abs((decimal)e.X - _anchor) <= 24)

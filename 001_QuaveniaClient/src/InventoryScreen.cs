@@ -443,7 +443,7 @@ public partial class InventoryScreen : CanvasLayer {
         if (preview != null && _pendingCraft != null) {
             if (preview.Accepted && preview.Plan != null)
                 SendWorkshop?.Invoke("execute", _pendingCraft with {
-                    ExpectedRevision = preview.Revision, PreviewHash = preview.Plan.Hash
+                    ExpectedRevision = preview.Revision, PreviewHash = preview.Plan.Fingerprint
                 });
             else ShowStatus(Explain(preview.Rejection));
             // The pending craft is cleared whether the preview was accepted or not, so a second
@@ -713,7 +713,7 @@ public partial class InventoryScreen : CanvasLayer {
                 CustomMinimumSize = new Vector2(96, 0) };
             UiKit.Style(label, 9);
             row.AddChild(label);
-            row.AddChild(SmallButton("Builder", () => ChangeRole(target, ClaimRole.Collaborator)));
+            row.AddChild(SmallButton("Builder", () => ChangeRole(target, ClaimRole.Builder)));
             row.AddChild(SmallButton("Visitor", () => ChangeRole(target, ClaimRole.Visitor)));
             row.AddChild(SmallButton("Remove", () => ChangeRole(target, null)));
         }

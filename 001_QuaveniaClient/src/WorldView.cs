@@ -131,11 +131,11 @@ public partial class WorldView : Node2D
         var tileY = (long)Math.Floor(_localPosition.YMicroPixels / 16_000_000d);
         backdrop = generator.V2.Layout.BiomeAt(tileX) switch
         {
-            Biome.Snow => new Godot.Color("a4b9c9"),
-            Biome.Badlands => new Godot.Color("b9b28e"),
-            Biome.Valley => new Godot.Color("6f8a78"),
-            Biome.Rockies => new Godot.Color("8a98aa"),
-            Biome.Plains => new Godot.Color("7fa9c1"),
+            Biome.Tundra => new Godot.Color("a4b9c9"),
+            Biome.Dunes => new Godot.Color("b9b28e"),
+            Biome.Hearthwell => new Godot.Color("6f8a78"),
+            Biome.Ironreach => new Godot.Color("8a98aa"),
+            Biome.Verdant => new Godot.Color("7fa9c1"),
             _ => backdrop,
         };
         // Positive depth means the player is below the surface at this column.
@@ -229,7 +229,7 @@ public partial class WorldView : Node2D
             return;
         }
         var tilePixels = 16;
-        foreach (var protectedArea in _homesteadSnapshot.Protected)
+        foreach (var protectedArea in _homesteadSnapshot.ProtectedAreas)
         {
             var b = protectedArea.Bounds;
             // Bounds are in tiles; they are scaled by 16 and shifted by the camera the same way as

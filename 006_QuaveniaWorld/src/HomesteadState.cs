@@ -37,5 +37,7 @@ public enum ProtectedAreaKind : byte
     Dungeon = 4,
     BossArena = 5,
     Realm = 6,
-    EntryPlatform = 7
+    EntryPlatform = 7,
+    /// <summary>An area the region's own rules protect; the client draws it apart from the others.</summary>
+    RegionLaw = 8
 }

@@ -41,7 +41,39 @@ public enum TerrainTileKind : byte
     Magmaite = 33,
     CinderOre = 34,
     Ironstone = 35,
-    Saltstone = 36
+    Saltstone = 36,
+    // The kinds the client's biome atlas draws: ground rows, background walls, water, paths and bridges, and the cave and tree
+    // shades of its flat terrain colours.
+    PrimeValley = 37,
+    SunlitMeadow = 38,
+    ForkedRiverbed = 39,
+    WorkshopGround = 40,
+    WaterReservoir = 41,
+    MainRoute = 42,
+    OutwardRoute = 43,
+    TemporalEcho = 44,
+    CauchyScar = 45,
+    IntegralMarker = 46,
+    ResonantSpring = 47,
+    GraphPilaster = 48,
+    ConvergentBridge = 49,
+    SpectralComb = 50,
+    SiteRoad = 51,
+    EastMountain = 52,
+    WestMountain = 53,
+    SouthMountain = 54,
+    ConvergenceGate = 55,
+    FocusChamber = 56,
+    RunningWater = 57,
+    AscentPath = 58,
+    Slope = 59,
+    Chasm = 60,
+    MainBridge = 61,
+    HangingBridge = 62,
+    Cave = 63,
+    TrunkBase = 64,
+    TreeTrunk = 65,
+    Leaves = 66
 }
 
 /// <summary>

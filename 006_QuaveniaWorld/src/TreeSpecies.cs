@@ -10,5 +10,10 @@ public enum TreeSpecies
     Palm = 2,
     Cactus = 3,
     Mangrove = 4,
-    Fir = 5
+    Fir = 5,
+    // Species the client has tree sheets for.
+    Sapling = 6,
+    Birch = 7,
+    Dead = 8,
+    Fruit = 9
 }
