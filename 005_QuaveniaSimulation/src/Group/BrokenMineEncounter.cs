@@ -798,7 +798,7 @@ public sealed class BrokenMineEncounter
         if (isProtected(player.Id, tick) || Effects.IsDodging(player.Id, tick))
             return new MineHit(player.Id, sourceId, attack, raw, 0, true, tick);
         var hit = Effects.ResolveHit(player, raw, tick);
-        var (after, armored, guarded, shielded) = hit;
+        var (after, _, shielded, guarded) = hit;
         // Only guard and shield amounts count as mitigation. The armour share is not credited.
         Observe(player.Id, tick, action: false).DamageMitigated += guarded + shielded;
         if (!player.Alive)

@@ -239,15 +239,16 @@ public sealed class KitEffects
         => Math.Abs(p.Center.XMicroPixels - centerMicro) <= radiusPixels * 1_000_000L;
 
     /// <summary>Mitigates then redirects a hit; returns player hp lost, redirected damage,
-    /// mitigated damage and shield absorption.</summary>
+    /// shield absorption and the share the mitigation ledger guarded.</summary>
     public (int PlayerLost, int RedirectedLost, int Shielded, int GuardLost) ResolveHit(MinePlayer player, int raw, long tick)
     {
         int damage = _mine.Mitigation.Mitigate(player.Id, raw, tick);
+        // The guarded share is what the mitigation ledger took, before the armour's defence: raw
+        // 40 mitigated to 30 guards 10.
+        int guarded = raw <= 0 ? 0 : raw - damage;
         // A positive hit always costs at least one point after defence, and a zero or negative raw
         // hit costs nothing; for example raw 40 mitigated to 30 against defence 8 leaves 22.
         damage = raw <= 0 ? 0 : Math.Max(1, damage - _mine.Gear(player.Id).Defence);
-        // Total counts both mitigation and defence, so raw 40 leaving 22 reports 18 as shielded.
-        int total = raw - damage;
         int redirected = 0;
         if (_redirects.TryGetValue(player.Id, out List<(string Vanguard, int Percent, long Expires)>? list))
         {
@@ -274,7 +275,7 @@ public sealed class KitEffects
         // Guard grows from what the player actually lost plus what shields absorbed, not from
         // redirected damage.
         Guard.GainFromDamage(player.Id, lost + shielded, tick);
-        return (lost, redirected, total, shielded);
+        return (lost, redirected, shielded, guarded);
     }
 
     /// <summary>Applies hp damage through shields and non-kill holds; returns (lost, absorbed).</summary>
