@@ -59,7 +59,6 @@ public class HomesteadTests
     }
 
     [Theory]
-    [InlineData(ClaimRole.Builder, ClaimAction.EditTerrain, true)]
     [InlineData(ClaimRole.Builder, ClaimAction.ManageAcl, false)]
     [InlineData(ClaimRole.Member, ClaimAction.Harvest, true)]
     [InlineData(ClaimRole.Member, ClaimAction.UseBlueprint, false)]

@@ -9,14 +9,17 @@ public class PassageTests
     {
         var catalog = RegionPassageCatalog.Default;
         var hub = new WorldScope("hub", "first_landing", 7, 4);
-        var gate = Assert.Single(catalog.In("first_landing"));
+        var realms = Quavenia.Domain.RealmCatalog.LoadDefault();
+        // The hub holds one passage to each realm it gates, and each leads into that realm's region.
+        Assert.Equal(realms.HubGateways.Select(realm => realm.Region), catalog.In(realms.Hub.Region).Select(passage => passage.Destination));
+        var gate = catalog.In("first_landing").Single(passage => passage.Destination == "dev_region_2");
         var (x, y) = RegionPassageCatalog.StandPoint(hub, gate.TileX);
 
         Assert.True(catalog.InReach(hub, gate, x, y));
         Assert.False(catalog.InReach(hub, gate, x + (catalog.UseRangeTiles + 1) * 16_000_000L, y));
         Assert.False(catalog.InReach(hub with { RegionId = "dev_region_2" }, gate, x, y));
 
-        var home = new WorldScope("home", "dev_region_2", 7, 3);
+        var home = new WorldScope("drowned_reach", "dev_region_2", 7, 2);
         var partner = catalog.Find(gate.Arrival)!;
         Assert.Equal((gate.Destination, gate.Id), (partner.Region, partner.Arrival));
         Assert.Equal(RegionPassageCatalog.StandPoint(home, partner.TileX + catalog.ArrivalOffsetTiles),

@@ -4,7 +4,7 @@ namespace Quavenia.Tests.World;
 
 public class TerrainTests
 {
-    internal static readonly WorldScope Small = new("home", "dev_region_2", 7, 2);
+    internal static readonly WorldScope Small = new("drowned_reach", "dev_region_2", 7, 2);
     static readonly Guid Character = Guid.NewGuid();
 
     /// <summary>A service with one session standing on the flat Hearthwell ground at column -20, subscribed to its chunks.</summary>
