@@ -54,7 +54,7 @@ public sealed record WorldInterestResponse {
         }
         // An accepted response needs a null or blank code, and a rejected one needs a non-blank
         // code. Whitespace counts as no code.
-        if (accepted == string.IsNullOrWhiteSpace(rejectionCode)) {
+        if (accepted != string.IsNullOrWhiteSpace(rejectionCode)) {
             throw new ArgumentException(
                 "Accepted interest has no rejection code; rejected interest has one.",
                 nameof(rejectionCode));
