@@ -35,8 +35,8 @@ public static class EquipmentRules
     /// Sums the worn items into a profile. Defence and health add up; weapon damage and effect power
     /// are measured against the same items at the plainest grade, so rarity, relic rolls and proficiency
     /// show while a character with nothing that carries the stat keeps the bare half. Relic extras and
-    /// active set bonuses are percents of the relic modifier kinds: the scaling kinds scale the four
-    /// sums, the others add to the matching percent.
+    /// active set bonuses are percents named as the relic modifier kinds: the scaling kinds scale the
+    /// four sums, the others add to the matching percent.
     /// </summary>
     public static GearProfile Build(ItemCatalog items, RelicCatalog relics, DisciplineSettings settings, DisciplineSnapshot levels, IReadOnlyList<EquippedItem> equipped)
     {
@@ -60,8 +60,7 @@ public static class EquipmentRules
             foreach (var (stat, value) in items.Stats(item, plain)) designed[stat] = designed.GetValueOrDefault(stat) + value;
         }
         var sets = SetBonuses(items, levels, equipped);
-        // A set bonus names a modifier kind without its "_percent": "guard_gain" adds to guard gain.
-        foreach (var set in sets.Where(s => s.Active && s.Stat is not null)) percents[set.Stat + "_percent"] = percents.GetValueOrDefault(set.Stat + "_percent") + set.Value;
+        foreach (var set in sets.Where(s => s.Active && s.Stat is not null)) percents[set.Stat!] = percents.GetValueOrDefault(set.Stat!) + set.Value;
 
         int Sum(string stat) => effects.Sum(e => e.EffectiveStats.GetValueOrDefault(stat));
         int Multiplier(string stat, int bare) => designed.GetValueOrDefault(stat) is > 0 and var total ? (int)((long)Sum(stat) * 1000 / total) : bare;
