@@ -75,6 +75,6 @@ public partial class ClientMain : Node2D
         // item.
         DateTimeOffset? boundAt = policy != default ? now.AddMinutes(-ago) : null;
         return new OwnedInstance(instanceId, def, rarity, 80, 100, slot,
-            ItemBinding.Describe(Guid.NewGuid(), policy, boundAt, now), now, roll);
+            ItemBinding.Describe(instanceId, policy, boundAt, now), now, roll);
     }
 }

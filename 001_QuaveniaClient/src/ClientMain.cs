@@ -16,6 +16,6 @@ public partial class ClientMain : Node2D
         var message = await FetchRecipeAsync(recipe, kind);
         // ElementAtOrDefault yields null for an out-of-range or negative grade, so -1 results
         // instead of an exception.
-        return message?.Grades.ElementAtOrDefault(grade)?.Ingredients.FirstOrDefault(ingredient => ingredient.Material == material)?.Have ?? -1;
+        return message?.Grades.ElementAtOrDefault(grade)?.Ingredients.FirstOrDefault(ingredient => ingredient.MaterialId == material)?.Have ?? -1;
     }
 }

@@ -19,7 +19,7 @@ public partial class ProgressionTestClient : ClientMain
             return;
         }
 
-        Environment.SetEnvironmentVariable(
+        System.Environment.SetEnvironmentVariable(
             "QUAVENIA_PORT", System.IO.File.ReadAllText(portPath).Trim());
 
         base._Ready();
