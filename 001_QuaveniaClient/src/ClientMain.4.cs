@@ -98,7 +98,7 @@ public partial class ClientMain : Node2D
     private void CreateScreens()
     {
         _worldView = new WorldView { Name = "WorldView" };
-        _worldView.AddChild(new ActorView { Name = "ActorView" });
+        _worldView.AddChild(_actors = new ActorView { Name = "ActorView" });
         AddChild(_worldView);
         _hud = new WorldHud { Name = "WorldHud" };
         foreach (var name in new[] { "WorldSummary", "InventorySummary", "StatusText", "HelpText" })
@@ -106,15 +106,15 @@ public partial class ClientMain : Node2D
         foreach (var name in new[] { "TopBackdrop", "StatusBackdrop", "HelpBackdrop" })
             _hud.AddChild(new ColorRect { Name = name, Color = new Color(0, 0, 0, 0.5f) });
         AddChild(_hud);
-        _hud.AttachTutorial(new TutorialProgress());
+        _hud.AttachTutorial(LoadTutorial());
 
         _inventory = new InventoryScreen
         {
-            SendHut = command => Send(command, command.OperationId),
+            SendHut = command => Send(command, Watch(command.OperationId, command.Action == "make" ? TutorialStep.Craft : null)),
             SelectHotbar = slot => Send(new HutCommand(Guid.NewGuid(), "select", Slot: slot)),
             SendWorkshop = (mode, command) => Send(new WorkshopRequest(_selectedProtocol, mode, command), command.OperationId),
             Transfer = (operation, container, action, item, quantity, revision) => Send(new TransferContainerStackRequest(
-                _selectedProtocol, operation, container, action, item,
+                _selectedProtocol, Watch(operation, action == (byte)ContainerActionKind.Deposit ? TutorialStep.Store : null), container, action, item,
                 _inventory.Chest?.Contents.FirstOrDefault(s => s.DefinitionId == item)?.ContentVersion ?? 1, quantity, revision), operation),
             Claim = operation => PlayerTile() is { } tile && _homesteadSnapshot is { } home && Send(new CreateClaimRequest(_selectedProtocol,
                 operation, new TileRectangle(tile.X - home.DefaultClaimWidthTiles / 2, tile.Y - home.DefaultClaimHeightTiles + 1,
@@ -171,6 +171,7 @@ public partial class ClientMain : Node2D
         maps.AddChild(_map);
         maps.AddChild(_minimap);
         AddChild(maps);
+        AddChild(_cursor = new CursorView { Name = "Cursor" });
     }
 
     private IReadOnlyList<(Guid Id, string Name)> OnlinePlayers() =>
@@ -284,11 +285,11 @@ public partial class ClientMain : Node2D
         _router.On<TerrainDeltaMessage>(m => _terrain?.ApplyDelta(m.ToDomainDelta()));
         _router.On<HomesteadRegionSnapshotMessage>(m => { _homesteadSnapshot = m; _inventory.PresentHomestead(m); });
         _router.On<ContainerRegionSnapshotMessage>(m => { _worldView.Containers = m.Containers; _inventory.PresentContainers(m.Containers); });
-        _router.On<ContainerCommandResultMessage>(m => { Answered(m.OperationId); _inventory.PresentContainerResult(m); });
+        _router.On<ContainerCommandResultMessage>(m => { Answered(m.OperationId, m.Accepted); _inventory.PresentContainerResult(m); });
         _router.On<HomesteadCommandResultMessage>(m => { Answered(m.OperationId); _inventory.PresentClaimResult(m); });
-        _router.On<HutResponse>(m => { Answered(m.Result?.OperationId); _inventory.Present(m); });
+        _router.On<HutResponse>(m => { Answered(m.Result?.OperationId, m.Result?.Accepted == true); Present(m); });
         _router.On<WorkshopResponse>(m => { Answered(m.Result?.OperationId); _inventory.PresentWorkshop(m.State, m.Preview, m.Result, m.Error); });
-        _router.On<AttackResultMessage>(m => Answered(m.OperationId));
+        _router.On<AttackResultMessage>(m => { Answered(m.OperationId); _cursor.Feedback(m.Accepted, ServiceText.Explain(m.RejectionCode)); });
         _router.On<CombatSnapshotMessage>(Present);
         _router.On<CombatantStateMessage>(m =>
         {
@@ -297,7 +298,7 @@ public partial class ClientMain : Node2D
             _worldView.Combat.LocalHealth = (m.Health, m.MaximumHealth, m.Dead);
             _hud.SetVitals(m.Health, m.MaximumHealth, m.Dead, m.Stamina, m.MaximumStamina);
         });
-        _router.On<HazardStateMessage>(m => _worldView.HazardState = m);
+        _router.On<HazardStateMessage>(m => { _worldView.HazardState = m; _hud.SetHazardNotice(HazardNotice(m)); });
         _router.On<BossStateMessage>(m => { _boss = m; _bossReceivedAt = Now / 1000.0; });
         _router.On<WorldDropSnapshot>(m => _worldView.Drops.Present(m));
         _router.On<MapStateMessage>(m => { _map.Show(m); _minimap.Show(m); });
@@ -317,6 +318,7 @@ public partial class ClientMain : Node2D
         _router.On<MineSnapshotMessage>(Present);
         _router.On<RewardClaimResultMessage>(_rewards.Resolve);
         _router.On<RealmBoardMessage>(m => _realmBoard.Update(m, Now));
+        RouteWorld();
     }
 
     private void Accept(ServerHello hello)
@@ -343,6 +345,7 @@ public partial class ClientMain : Node2D
         var collision = _terrain is { } terrain ? MovementCollisionWorld.TerrainTiles(terrain.IsSolidTile) : MovementCollisionWorld.DevelopmentArena();
         var spawn = MovementState.AtSpawn(_movement);
         if (ready.SpawnPositionXMicroPixels is { } x) spawn = spawn with { Position = new FixedVector2(x, ready.SpawnPositionYMicroPixels!.Value) };
+        _arrivedAtX = spawn.Position.XMicroPixels;
         _movementPrediction = new ClientMovementPrediction(_movement, collision, _selectedProtocol, spawn, ready.ServerTick) { Dodge = CombatRules.Dodge };
         _steps = new FixedStepAccumulator(_movement.SimulationHz);
         _remoteActors.Clear();
@@ -361,6 +364,7 @@ public partial class ClientMain : Node2D
     {
         _worldView.Combat.Present(snapshot);
         _combatHits.AddRange(snapshot.Hits);
+        if (snapshot.Hits.Any(h => h.AttackerSessionId == _sessionId)) _hud.Tutorial?.Complete(TutorialStep.Fight);
         foreach (var hit in snapshot.EnemyHits ?? [])
         {
             _enemyHits.Add(hit);
@@ -409,15 +413,17 @@ public partial class ClientMain : Node2D
         var position = _movementPrediction.PredictedState.Position;
         UpdateInterest(position);
         var state = _movementPrediction.PredictedState;
+        var mouseTarget = UpdateWorld(position);
         _worldView.Present(_terrain!, _homesteadSnapshot!, _inventory.Chest!, position, true, _remoteActors,
-            _remoteTick - _remoteActors.InterpolationDelayTicks, _sessionId, false,
+            _remoteTick - _remoteActors.InterpolationDelayTicks, _sessionId, mouseTarget,
             new CharacterMotion(state.Velocity.XMicroPixels / 1_000_000f, state.Velocity.YMicroPixels / 1_000_000f, state.IsGrounded),
             _movement.ColliderHeightPixels / 2f);
         if (_boss is not null) _worldView.Bosses.Present(position, _boss, _worldView.Combat.Targets, _bossReceivedAt, Now / 1000.0);
         _hud.InventoryOpen = _inventory.IsOpen;
-        _hud.Present(new WorldHudSnapshot(_selectedProtocol, _terrain?.Scope!, _terrain!, position, false, _homesteadSnapshot is not null,
-            0, 0, 0, _terrain is null ? "No terrain in this region." : $"Terrain chunks {_terrain.Cache.Count}", _homesteadSnapshot is null ? "" : $"Claims {_homesteadSnapshot.Claims.Count}"));
-        if (_homesteadSnapshot is not null) _hud.SetClaimContext(ClaimContexts.At(_homesteadSnapshot, PlayerTile()));
+        var held = Holdings(_inventory.State);
+        _hud.Present(new WorldHudSnapshot(_selectedProtocol, _terrain?.Scope!, _terrain!, position, mouseTarget, _homesteadSnapshot is not null,
+            held.GetValueOrDefault("dirt"), held.GetValueOrDefault("stone"), held.GetValueOrDefault("iron_ore"), _terrain is null ? "No terrain in this region." : $"Terrain chunks {_terrain.Cache.Count}", _homesteadSnapshot is null ? "" : $"Claims {_homesteadSnapshot.Claims.Count}"));
+        if (_homesteadSnapshot is not null) SetClaimContext(ClaimContexts.At(_homesteadSnapshot, PlayerTile()));
     }
 
     private void Step()
@@ -453,7 +459,7 @@ public partial class ClientMain : Node2D
         var center = new ChunkCoordinate((long)Math.Floor(position.XMicroPixels / size), (long)Math.Floor(position.YMicroPixels / size));
         if (center == _interestCenter) return;
         _interestCenter = center;
-        _terrain.SetInterest(center);
+        _liquids.Keep(_terrain.SetInterest(center));
         Send(new WorldInterestRequest(_selectedProtocol, Guid.NewGuid(), center, 1));
     }
 

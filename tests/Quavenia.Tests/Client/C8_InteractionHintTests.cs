@@ -1,4 +1,8 @@
 using Quavenia.Client;
+using Quavenia.Protocol;
+using Quavenia.Simulation;
+using Quavenia.Tests.World;
+using Quavenia.World;
 
 namespace Quavenia.Tests.Client;
 
@@ -34,5 +38,32 @@ public sealed class C8_InteractionHintTests
         });
         Assert.Equal((false, reason), (hint.Valid, hint.Reason));
         Assert.NotEqual(reason.Replace('_', ' '), InteractionHints.Explain(reason));
+    }
+
+    [Fact]
+    public void C8_HoverFacts_AreGatheredFromTheTerrainClaimsAndHeldItem()
+    {
+        var scope = TerrainTests.Small;
+        var server = new TerrainWorldService(scope);
+        server.RegisterSession("s1");
+        var (x, y) = RegionPassageCatalog.StandPoint(scope, -20);
+        var interest = server.UpdateInterest("s1", x, y, new ChunkCoordinate(-1, 0));
+        var terrain = new TerrainClientWorld(scope);
+        terrain.SetInterest(interest.Center);
+        foreach (var snapshot in interest.Snapshots) terrain.ApplySnapshot(snapshot);
+        var tile = new WorldTileCoordinate(-20, 0);
+        Assert.True(terrain.TryGetTile(tile, out var ground, out _));
+        HoverHint Hint(string held, HomesteadRegionSnapshotMessage? home = null, long playerX = 0, ContainerSummaryMessage[]? chests = null) =>
+            InteractionHints.Resolve(HoverFacts.Gather(false, held, "ironblade", terrain, [], chests ?? [], home, tile, new FixedVector2(x + playerX, y)));
+
+        Assert.Equal(new HoverHint(CursorMode.Mine, true, true, null, $"Mine {TerrainBlocks.Get(ground).Name}"), Hint("copper_pickaxe"));
+        Assert.Equal("out_of_range", Hint("copper_pickaxe", playerX: 200_000_000).Reason);
+        Assert.Equal((false, "tile_occupied", "Place Dirt"), (Hint("dirt").Valid, Hint("dirt").Reason, Hint("dirt").Label));
+        var visitor = new HomesteadRegionSnapshotMessage(HandshakeProtocol.CurrentVersion, 1, 1, 32, 32, 40, Guid.NewGuid(),
+            [new ProtectedWorldArea("spawn", ProtectedAreaKind.Landmark, new TileRectangle(500, 0, 5, 5))],
+            [new(Guid.NewGuid(), new TileRectangle(-25, -5, 10, 10), 1, 1, ClaimRole.Visitor)], []);
+        Assert.Equal("claim_permission_denied", Hint("copper_pickaxe", visitor).Reason);
+        var chest = new ContainerSummaryMessage(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), tile, 40, 1, true, true, []);
+        Assert.Equal("{interact} Open Chest", Hint("", chests: [chest]).Label);
     }
 }
