@@ -10,7 +10,7 @@ namespace Quavenia.Client;
 /// <summary>
 /// The world's side of the start: liquid and hazards reach their views and the HUD, the hut's entities and stations the
 /// tile view, the cursor follows the mouse with the hint for the tile under it, a click there becomes a strike, a dig, a
-/// placed block or an opened chest, and the tutorial completes its steps as the client sees them done and is saved.
+/// placed block, chest or an opened chest, and the tutorial completes its steps as the client sees them done and is saved.
 /// </summary>
 public partial class ClientMain
 {
@@ -30,6 +30,7 @@ public partial class ClientMain
     {
         _router.On<LiquidChunkMessage>(m => { if (m.Key.Scope == _terrain?.Scope) _liquids.Apply(m); });
         _router.On<LiquidDeltaMessage>(_liquids.Apply);
+        _router.On<EquipmentAppearance>(m => _actors.EquipmentAppearances[m.SessionId] = m.MainHandVisual);
         _router.On<TerrainActionResultMessage>(m =>
         {
             Answered(m.OperationId);
@@ -135,7 +136,8 @@ public partial class ClientMain
 
     /// <summary>
     /// A click on the world: the weapon strikes toward the pointer (a heavy blow with interact), a pickaxe digs the
-    /// terrain tile, a held block is placed there, and interact opens the chest under the pointer. A refusal the hint
+    /// terrain tile, a held block is placed there, a held chest is set down in the claim, and interact opens the chest
+    /// under the pointer. A refusal the hint
     /// already knows is answered at once; the rest wait for the server's answer.
     /// </summary>
     private void Use(HoverFacts facts, HoverHint hint, WorldTileCoordinate tile, Vector2 mouse, FixedVector2 position)
@@ -157,12 +159,17 @@ public partial class ClientMain
             _inventory.OpenChest(chest);
             return;
         }
-        // Buildings and hut pieces have no request of their own; terrain takes a dig or a placed block.
+        if (!use || _terrain is null || _homesteadSnapshot is not { } home) return;
+        var claim = ClaimContexts.At(home, tile);
+        if (hint.Mode == CursorMode.Place && _inventory.HeldItem == "chest" && claim.ClaimId != Guid.Empty)
+        {
+            Send(new CreateContainerRequest(_selectedProtocol, operation, claim.ClaimId, tile, claim.Revision, home.DefaultContainerCapacitySlots), operation);
+            return;
+        }
+        // Buildings and the other hut pieces have no request of their own; terrain takes a dig or a placed block.
         var action = hint.Mode == CursorMode.Mine && !facts.BuildingHere ? TerrainActionKind.Mine
             : hint.Mode == CursorMode.Place && HutContent.IsTerrainBlock(_inventory.HeldItem) ? TerrainActionKind.PlaceDirt : (TerrainActionKind?)null;
-        if (!use || action is not { } kind || _terrain is null || _homesteadSnapshot is not { } home
-            || !_terrain.TryGetChunk(new ChunkKey(_terrain.Scope, tile.Chunk.X, tile.Chunk.Y), out var chunk)) return;
-        var claim = ClaimContexts.At(home, tile);
+        if (action is not { } kind || !_terrain.TryGetChunk(new ChunkKey(_terrain.Scope, tile.Chunk.X, tile.Chunk.Y), out var chunk)) return;
         _worldView.ShowToolUse(kind == TerrainActionKind.Mine);
         Send(new TerrainActionRequest(_selectedProtocol, operation, kind, tile, chunk!.Revision,
             claim.ClaimId == Guid.Empty ? null : claim.ClaimId, claim.ClaimId == Guid.Empty ? null : claim.PermissionRevision,
