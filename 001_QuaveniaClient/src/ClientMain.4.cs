@@ -71,6 +71,8 @@ public partial class ClientMain : Node2D
     private int _smokeDodgePending, _facing = 1;
     private bool _smokeDodgeSkipsLocalGate, _walkJump;
     private long? _walkTargetX;
+    private long _mineSequence;
+    private string? _mineTarget;
 
     private bool LocalPlayerDead => _combatant?.Dead == true;
     private Guid Self => _homesteadSnapshot?.LocalCharacterId ?? Guid.Empty;
@@ -447,8 +449,25 @@ public partial class ClientMain : Node2D
         if (dodge != 0 && !_smokeDodgeSkipsLocalGate && (_combatant is not { } combatant || combatant.Stamina < CombatRules.Dodge.StaminaCost
             || _movementPrediction.PredictedTick - (combatant.LastDodgeStartTick ?? long.MinValue / 2) < CombatRules.Dodge.MinimumIntervalTicks))
             dodge = 0;
+        if (_encounter.Active) { SendMineInput(typing, (int)Math.Round(axis), jump, dodge != 0); return; }
         var predicted = _movementPrediction.TryPredictInput(axis, jump, jumpHeld, drop, dodge);
         if (predicted.Accepted) Send(predicted.Command!);
+    }
+
+    /// <summary>
+    /// Inside a mine run the step goes to the run instead: movement, the held rubble key, an ability slot key and the ally
+    /// that the next-ally key last picked.
+    /// </summary>
+    private void SendMineInput(bool typing, int moveX, bool jump, bool dodge)
+    {
+        var slot = typing ? 0 : Enumerable.Range(1, 6).FirstOrDefault(n => Input.IsActionJustPressed($"ability_{n}"));
+        if (!typing && Input.IsActionJustPressed("target_next"))
+        {
+            var allies = _encounter.Frames().Where(f => !f.IsSelf && f.Alive).Select(f => f.Id).ToList();
+            _mineTarget = allies.Count == 0 ? null : allies[(allies.IndexOf(_mineTarget ?? "") + 1) % allies.Count];
+        }
+        Send(new MineInputRequest(_selectedProtocol, ++_mineSequence, moveX, jump,
+            !typing && Input.IsActionPressed("encounter_interact"), dodge, (byte)slot, _mineTarget));
     }
 
     /// <summary>Asks for the chunks around the player whenever the player enters another chunk.</summary>
