@@ -179,9 +179,12 @@ public partial class ClientMain : Node2D
     private IReadOnlyList<(Guid Id, string Name)> OnlinePlayers() =>
         _homesteadSnapshot?.OnlineActors.Select(a => (a.CharacterId, a.DisplayName)).ToArray() ?? [];
 
-    private WorldTileCoordinate? PlayerTile() => _movementPrediction is null ? null : new WorldTileCoordinate(
-        (long)Math.Floor(_movementPrediction.PredictedState.Position.XMicroPixels / 16_000_000d),
-        (long)Math.Floor(_movementPrediction.PredictedState.Position.YMicroPixels / 16_000_000d));
+    private WorldTileCoordinate? PlayerTile() => _movementPrediction is null ? null : TileAt(_movementPrediction.PredictedState.Position);
+
+    /// <summary>The tile that holds a movement position.</summary>
+    private static WorldTileCoordinate TileAt(FixedVector2 position) => new(
+        WorldGeometry.FloorDiv(position.XMicroPixels, WorldGeometry.MicroPixelsPerTile),
+        WorldGeometry.FloorDiv(position.YMicroPixels, WorldGeometry.MicroPixelsPerTile));
 
     /// <summary>Sends a request with a fresh operation id once its panel's pending key is free.</summary>
     private bool Begin<T>(PendingCommands pending, string key, Func<Guid, T> request)
@@ -474,8 +477,7 @@ public partial class ClientMain : Node2D
     private void UpdateInterest(FixedVector2 position)
     {
         if (_terrain is null) return;
-        var size = 16_000_000d * ChunkCoordinate.Size;
-        var center = new ChunkCoordinate((long)Math.Floor(position.XMicroPixels / size), (long)Math.Floor(position.YMicroPixels / size));
+        var center = TileAt(position).Chunk;
         if (center == _interestCenter) return;
         _interestCenter = center;
         _liquids.Keep(_terrain.SetInterest(center));
@@ -539,7 +541,7 @@ public partial class ClientMain : Node2D
         await HutDelay(0.3);
     }
 
-    private bool HoldingWeapon() => _inventory.HeldItem == CombatSettings.LoadDefault().Weapon.RequiredItem;
+    private bool HoldingWeapon() => _inventory.HeldItem == CombatRules.Weapon.RequiredItem;
 
     private async Task<WorkshopResponse> SmokeRequest(string mode, WorkshopCommand command)
     {

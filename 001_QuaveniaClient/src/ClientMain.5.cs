@@ -21,7 +21,6 @@ public partial class ClientMain
     private CursorView _cursor = null!;
     private readonly LiquidCells _liquids = new();
     private readonly Dictionary<Guid, TutorialStep> _tutorialSteps = new();
-    private readonly string _weapon = CombatSettings.LoadDefault().Weapon.RequiredItem;
     private ClaimContext _claimContext;
     private string? _heldVisual = "";
     private long _arrivedAtX;
@@ -122,7 +121,7 @@ public partial class ClientMain
         WorldTileCoordinate tile;
         try { tile = WorldProjection.ScreenToTile(mouse, position); }
         catch (ArgumentOutOfRangeException) { _cursor.Show(HoverHint.None); _worldView.Target.Clear(); return false; }
-        var facts = HoverFacts.Gather(overUi, _inventory.HeldItem, _weapon, _terrain, _worldView.HutEntities, _worldView.Containers,
+        var facts = HoverFacts.Gather(overUi, _inventory.HeldItem, CombatRules.Weapon.RequiredItem, _terrain, _worldView.HutEntities, _worldView.Containers,
             _homesteadSnapshot, tile, position);
         var hint = InteractionHints.Resolve(facts);
         _cursor.Show(hint);

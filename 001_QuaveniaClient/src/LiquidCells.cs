@@ -10,28 +10,33 @@ namespace Quavenia.Client;
 /// </summary>
 public sealed class LiquidCells
 {
-    private const int Size = WorldGeometry.ChunkSizeTiles;
-    private readonly Dictionary<(long X, long Y), byte[]> _chunks = new();
+    private readonly Dictionary<ChunkCoordinate, byte[]> _chunks = new();
 
-    public void Apply(LiquidChunkMessage message) => _chunks[(message.Key.ChunkX, message.Key.ChunkY)] = message.Decode();
+    public void Apply(LiquidChunkMessage message) => _chunks[message.Key.Coordinate] = message.Decode();
 
     public void Apply(LiquidDeltaMessage message)
     {
         foreach (var change in message.Changes)
-            if (_chunks.TryGetValue(Chunk(change.X, change.Y), out var cells)) cells[Index(change.X, change.Y)] = change.Cell;
+        {
+            var tile = new WorldTileCoordinate(change.X, change.Y);
+            if (_chunks.TryGetValue(tile.Chunk, out var cells)) cells[Index(tile)] = change.Cell;
+        }
     }
 
     /// <summary>Keeps the chunks of the interest set and drops the rest, as the terrain cache does.</summary>
     public void Keep(IReadOnlySet<ChunkKey> interest)
     {
-        foreach (var chunk in _chunks.Keys.Where(c => !interest.Any(k => (k.ChunkX, k.ChunkY) == c)).ToArray()) _chunks.Remove(chunk);
+        var kept = interest.Select(k => k.Coordinate).ToHashSet();
+        foreach (var chunk in _chunks.Keys.Where(c => !kept.Contains(c)).ToArray()) _chunks.Remove(chunk);
     }
 
     /// <summary>The encoded cell (<see cref="LiquidCell"/>) at a world tile; 0 where no chunk is held.</summary>
-    public byte CellAt(long x, long y) => _chunks.TryGetValue(Chunk(x, y), out var cells) ? cells[Index(x, y)] : (byte)0;
-
-    private static (long, long) Chunk(long x, long y) => (WorldGeometry.FloorDiv(x, Size), WorldGeometry.FloorDiv(y, Size));
+    public byte CellAt(long x, long y)
+    {
+        var tile = new WorldTileCoordinate(x, y);
+        return _chunks.TryGetValue(tile.Chunk, out var cells) ? cells[Index(tile)] : (byte)0;
+    }
 
     // Cells are row-major within a chunk, as the generator lays them out.
-    private static int Index(long x, long y) => (int)(WorldGeometry.FloorMod(y, Size) * Size + WorldGeometry.FloorMod(x, Size));
+    private static int Index(WorldTileCoordinate tile) => tile.LocalY * ChunkCoordinate.Size + tile.LocalX;
 }

@@ -7,6 +7,7 @@ public static class CombatRules
 
     public static StaminaSettings Stamina => Settings.Stamina;
     public static DodgeSettings Dodge => Settings.Dodge;
+    public static WeaponCombatSettings Weapon => Settings.Weapon;
     public static PlayerVitalsSettings Player => Settings.Player;
     public static CaveGoblinSettings CaveGoblin => Settings.CaveGoblin;
 }

@@ -82,8 +82,7 @@ public sealed class AbilityRuntime
     /// <summary>One tick after the casts: knives fly, then the due pulses fire. A caster who is down or gone ends its pulses.</summary>
     public void Advance(long tick)
     {
-        var targets = _mine.LiveEnemies().Select(e => new StrikerTarget(e.Id, CenterOf(e), e.HalfWidthPixels, e.HalfHeightPixels, true)).ToArray();
-        foreach (var hit in _mine.Striker.Advance(tick, targets))
+        foreach (var hit in _mine.Striker.Advance(tick, _mine.LiveEnemies().Select(TargetOf).ToArray()))
             Deal(hit.ActorId, hit.TargetId, hit.Damage, NextOperation(), tick);
         foreach (var pulse in _pulses.Where(p => p.Next <= tick).ToArray())
         {
@@ -125,8 +124,7 @@ public sealed class AbilityRuntime
             case "melee_hit":
             {
                 if (enemy is not { } target) return CastResult.Reject("no_target");
-                var struck = new StrikerTarget(target.Id, CenterOf(target), target.HalfWidthPixels, target.HalfHeightPixels, true);
-                var lunge = _mine.Striker.Lunge(actor, new StrikerRequest(operation, facing, 0, target.Id), struck, tick);
+                var lunge = _mine.Striker.Lunge(actor, new StrikerRequest(operation, facing, 0, target.Id), TargetOf(target), tick);
                 return lunge.Accepted ? Hit(id, target.Id, lunge.Hit!.Damage, operation, tick) : CastResult.Reject(lunge.Reason!);
             }
             case "taunt":
@@ -326,6 +324,9 @@ public sealed class AbilityRuntime
     private IReadOnlyCollection<ThreatTable> Engaged() => _mine.LiveEnemies().Select(e => _mine.TableOf(e.Id)).ToArray();
 
     private FixedVector2 CenterOf(EnemyView enemy) => _mine.Goblin(enemy.Id)?.Center ?? _mine.GuardianCenter;
+
+    /// <summary>A live enemy as the striker's knives and lunge take it.</summary>
+    private StrikerTarget TargetOf(EnemyView enemy) => new(enemy.Id, CenterOf(enemy), enemy.HalfWidthPixels, enemy.HalfHeightPixels, true);
 
     private int Balance(string playerId, AbilityResource resource, long tick) => resource switch
     {
