@@ -167,8 +167,8 @@ public sealed class BrokenMineEncounter
         Movement = new MovementContribution(settings.Striker.Movement);
         Vanguard = new VanguardActions(settings, Mitigation);
         Warden = new WardenActions(settings, Focus, Shields);
-        Striker = new StrikerActions(settings, Movement, WeakPoints);
         Effects = new KitEffects(this, catalog ?? AbilityCatalog.LoadDefault(), settings);
+        Striker = new StrikerActions(settings, Movement, WeakPoints, Effects);
         // Gear regeneration bonuses are applied only after the ledgers and effects they write to
         // have been created.
         foreach (var playerId in _players.Keys)

@@ -2,13 +2,13 @@ namespace Quavenia.Simulation.Group;
 
 public sealed class StrikerActions
 {
-    readonly GroupCombatSettings settings;readonly MovementContribution movement;readonly WeakPointLedger weakPoints;
+    readonly GroupCombatSettings settings;readonly MovementContribution movement;readonly WeakPointLedger weakPoints;readonly KitEffects effects;
     public const int RememberedOperations=64;
     readonly Dictionary<(string Actor,string Ability),long> _readyAt=new();
     readonly Dictionary<(string Actor,Guid Operation),StrikerResult> _accepted=new();
     readonly Dictionary<string,Queue<Guid>> _order=new(StringComparer.Ordinal);
     readonly List<KnifeProjectile> _projectiles=new();
-    public StrikerActions(GroupCombatSettings settings,MovementContribution movement,WeakPointLedger weakPoints){this.settings=settings;this.movement=movement;this.weakPoints=weakPoints;}
+    public StrikerActions(GroupCombatSettings settings,MovementContribution movement,WeakPointLedger weakPoints,KitEffects effects){this.settings=settings;this.movement=movement;this.weakPoints=weakPoints;this.effects=effects;}
     public IReadOnlyList<KnifeProjectile> Projectiles=>_projectiles;
     public long ReadyAtTick(string actorId,string ability)=>_readyAt.TryGetValue((actorId,ability),out long ready)?ready:0;
 
@@ -80,7 +80,8 @@ public sealed class StrikerActions
     static bool Inside(StrikerTarget target,long x,long y)=>Math.Abs(x-target.Center.XMicroPixels)<=target.HalfWidthPixels*1_000_000L&&Math.Abs(y-target.Center.YMicroPixels)<=target.HalfHeightPixels*1_000_000L;
     StrikeHit Hit(string actorId,string targetId,int baseDamage,long tick)
     {
-        int movementBonus=movement.BonusPercentAt(actorId,tick);int weakPoint=weakPoints.PercentAt(targetId,tick);
+        // Perfect Form raises both caps while it lasts.
+        var form=effects.PerfectForm(actorId,tick);int movementBonus=movement.BonusPercentAt(actorId,tick,form.Movement);int weakPoint=weakPoints.PercentAt(targetId,tick,form.WeakPoint);
         // With a movement bonus of 20 and a weak point of 150, total is 120*150/100 = 180 percent,
         // then capped at MaximumTotalPercent.
         long total=Math.Min((100L+movementBonus)*weakPoint/100,settings.Striker.MaximumTotalPercent);

@@ -22,9 +22,9 @@ public sealed class WeakPointLedger
     public bool IsExposed(string targetId, long tick) =>
         _exposed.TryGetValue(targetId, out var window) && tick < window.ExpiresTick;
 
-    /// <summary>The damage percent a hit on the target deals now; 100 when nothing is exposed.</summary>
-    public int PercentAt(string targetId, long tick) =>
+    /// <summary>The damage percent a hit on the target deals now; 100 when nothing is exposed. The extra cap raises the cap.</summary>
+    public int PercentAt(string targetId, long tick, int extraCapPercent = 0) =>
         IsExposed(targetId, tick)
-            ? Math.Min(_exposed[targetId].Percent, _settings.WeakPoint.MaximumDamagePercent)
+            ? Math.Min(_exposed[targetId].Percent, _settings.WeakPoint.MaximumDamagePercent + extraCapPercent)
             : 100;
 }

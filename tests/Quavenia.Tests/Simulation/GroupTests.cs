@@ -102,6 +102,31 @@ public class GroupTests
     }
 
     [Fact]
+    public void PerfectForm_RaisesTheStrikersMovementCapWhileItLasts()
+    {
+        var loadouts = new Dictionary<string, IReadOnlyList<string>> { ["s"] = ["lunge", "perfect_form"] };
+        var host = new MineRunHost(Settings, Guid.NewGuid(), [("s", CombatRole.Striker)], loadouts: loadouts);
+        long sequence = 0;
+        void Walk(int ticks, int moveX)
+        {
+            for (var i = 0; i < ticks; i++)
+            {
+                host.Submit("s", new MineIntent(++sequence, moveX, false, false, 0, null));
+                host.Advance();
+            }
+        }
+        int Lunge() => host.Runtime.Cast("s", new CastRequest(Guid.NewGuid(), "lunge"), host.Tick).Damage;
+
+        // 87 px walked toward the first goblin: 40 %, over the 30 % cap, so a lunge of 18 deals 25 in Perfect Form.
+        Walk(30, 1);
+        Assert.True(host.Runtime.Cast("s", new CastRequest(Guid.NewGuid(), "perfect_form"), host.Tick).Accepted);
+        Assert.Equal(25, Lunge());
+        // Its 240 ticks over, 90 px walked to and fro only reach the 30 % cap: 23.
+        for (var i = 0; i < 8; i++) { Walk(15, -1); Walk(15, 1); }
+        Assert.Equal(23, Lunge());
+    }
+
+    [Fact]
     public void S12_MineBotPlaythrough_CompletesTheRunWithinItsTickBudget()
     {
         var result = MineBotPlaythrough.Run(Settings, Guid.NewGuid(), new PlaythroughOptions(Disconnect: new BotDisconnect("p4_striker", 50, 120)));
