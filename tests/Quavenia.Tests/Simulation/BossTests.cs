@@ -30,6 +30,17 @@ public class BossTests
         Assert.DoesNotContain(Mobs.Plan("drowned_reach", 12, "low"), s => s.Elite);
     }
 
+    [Fact]
+    public void EveryCombatRealm_HasASpawnPlanAMiniBossAndACataclysm()
+    {
+        foreach (var realm in Realms.Combat)
+        {
+            Assert.Equal(Mobs.Find(realm.Id)!.Spawn.StandardSlots, Mobs.Plan(realm.Id, 12, "normal").Count);
+            Assert.NotEmpty(Bosses.MiniBossesOf(realm.Id));
+            Assert.NotNull(Bosses.CataclysmOf(realm.Id));
+        }
+    }
+
     [Theory]
     [InlineData("weak_elite")]
     [InlineData("hasty_telegraph")]
