@@ -2,6 +2,13 @@ using Quavenia.Inventory;
 
 namespace Quavenia.Client;
 
+// A repeat of RepairQuote in another shape; RepairQuote.cs holds the copy that RepairRules.Quotes and the inventory screen use.
+#if false
+/// <summary>What one owned item would cost to mend and whether it can be mended right now.</summary>
+/// <param name="Blocked">Why it cannot — "Stand near a Forge." on a sheet, "Needs 1 Iron Ingot." on equipment. Null when it can be mended.</param>
+public sealed record RepairQuote(string InstanceId, string DefinitionId, int Durability, int MaximumDurability, int IngotsHave, string Blocked);
+#endif
+
 /// <summary>Per-item repair, decided where the item lives (decision: Owned Item Repair).
 ///
 /// A durable item is worn down by its own use — <see cref="BuildingRules.Swing"/> on a sheet,

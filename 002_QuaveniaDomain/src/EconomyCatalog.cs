@@ -3,6 +3,12 @@ using System.Text.RegularExpressions;
 
 namespace Quavenia.Domain;
 
+// A repeat of RepairQuote in another shape; EconomyRules.cs holds the copy that is built.
+#if false
+public readonly record struct RepairQuote(
+    int Durability, long Gold, string Bar, int Bars);
+#endif
+
 /// <summary>
 /// Repair and the general shop.
 /// Repair renders existing bars back into durability; the shop sells the things a

@@ -6,8 +6,6 @@ namespace Quavenia.Domain;
 /// </summary>
 public sealed record SessionId(Guid Value)
 {
-    public static SessionId New() => new(Guid.NewGuid());
-
     /// <summary>Null, blank, malformed text and the empty id are refused.</summary>
     public static bool TryParse(string? text, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out SessionId? sessionId)
     {

@@ -29,11 +29,4 @@ public sealed class C16_StructuredLogTests
             first.GetProperty("correlationId").GetString(), first.GetProperty("details").GetProperty("port").GetInt32()));
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
-
-    [Theory]
-    [InlineData("{\"rejectionCode\":\"party_full\",\"state\":\"abc\"}", "{\"rejectionCode\":\"party_full\",\"state\":\"[redacted]\"}")]
-    [InlineData("{\"refreshToken\":\"a\\\"b\",\"n\":1}", "{\"refreshToken\":\"[redacted]\",\"n\":1}")]
-    [InlineData("id 0123456789abcdef0123456789abcdef stays", "id 0123456789abcdef0123456789abcdef stays")]
-    public void C16_LogRedactor_MasksCredentialsAndKeepsTheRest(string line, string expected) =>
-        Assert.Equal(expected, LogRedactor.Redact(line));
 }

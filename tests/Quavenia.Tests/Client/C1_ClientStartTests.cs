@@ -22,7 +22,7 @@ public sealed class C1_ClientStartTests
         client.On("server_hello", payload => hello = HandshakeProtocol.DeserializeServerHello(payload));
         var sent = JsonDocument.Parse(client.Wrap(new ClientHello(HandshakeProtocol.CurrentVersion, "client", Guid.NewGuid())));
         Assert.Equal("client_hello", sent.RootElement.GetProperty("messageType").GetString());
-        var decision = HandshakeProtocol.EvaluateClientHello(sent.RootElement.GetProperty("payload").GetString()!, "server", SessionId.New());
+        var decision = HandshakeProtocol.EvaluateClientHello(sent.RootElement.GetProperty("payload").GetString()!, "server", new SessionId(Guid.NewGuid()));
         Assert.True(client.Dispatch(server.Wrap("server_hello", HandshakeProtocol.SerializeServerHello(decision.ServerHello))));
         Assert.True(hello!.Accepted);
 

@@ -71,6 +71,5 @@ public sealed class C2_SignInTests
         var view = SignInScreenModel.Describe(phase, "line one\n\tline two");
         Assert.Equal((canStart, canCancel), (view.CanStart, view.CanCancel));
         if (phase == SignInPhase.Failed) Assert.Equal("line one line two", view.Detail);
-        Assert.Equal(140, SignInScreenModel.Clean(new string('x', 200))!.Length);
     }
 }

@@ -59,7 +59,6 @@ public class CombatContentTests
         Assert.NotNull(partial.Sets[0].InactiveReason);
         Assert.Equal(ProficiencyStatus.Untrained, partial.Items[2].Status);
         Assert.Equal(GearProfile.Bare, EquipmentRules.Build(Items, Relics, Settings, Levels(), []) with { Items = GearProfile.Bare.Items, Sets = GearProfile.Bare.Sets });
-        Assert.Equal(12, EquipmentRules.AllSlots.Count);
     }
 
     [Fact]

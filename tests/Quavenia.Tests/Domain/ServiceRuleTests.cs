@@ -10,7 +10,7 @@ public class ServiceRuleTests
     [Fact]
     public void D16_SessionIdsTokensAndProviders()
     {
-        var session = SessionId.New();
+        var session = new SessionId(Guid.NewGuid());
         Assert.True(SessionId.TryParse(session.ToString(), out var parsed) && parsed == session);
         Assert.All(new[] { null, "", "not-a-session", Guid.Empty.ToString("N"), Guid.NewGuid().ToString("D") }, text => Assert.False(SessionId.TryParse(text, out _)));
 
@@ -37,11 +37,11 @@ public class ServiceRuleTests
         Assert.True(limiter.IsLimited("k", T0.AddSeconds(59)));
         Assert.Equal((false, 0), (limiter.IsLimited("k", T0.AddMinutes(1)), limiter.TrackedKeys));
 
-        var lease = new TransientSessionLease(7, SessionId.New(), "corr", 100);
+        var lease = new TransientSessionLease(7, new SessionId(Guid.NewGuid()), "corr", 100);
         Assert.Equal([true, false, false, true], new[] { lease.TryRecordHeartbeat(1, 200), lease.TryRecordHeartbeat(1, 300), lease.TryRecordHeartbeat(2, 150), lease.TryRecordHeartbeat(2, 300) });
         Assert.Equal((false, true, false), (lease.IsExpired(799, 500), lease.IsExpired(800, 500), lease.IsExpired(100, 500)));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new TransientSessionLease(0, SessionId.New(), "corr", 0));
-        Assert.Throws<ArgumentException>(() => new TransientSessionLease(1, SessionId.New(), " ", 0));
+        Assert.Throws<ArgumentOutOfRangeException>(() => new TransientSessionLease(0, new SessionId(Guid.NewGuid()), "corr", 0));
+        Assert.Throws<ArgumentException>(() => new TransientSessionLease(1, new SessionId(Guid.NewGuid()), " ", 0));
         Assert.Throws<ArgumentNullException>(() => new TransientSessionLease(1, null!, "corr", 0));
 
         var admission = new ConnectionAdmission(2, 1000);

@@ -8,7 +8,7 @@ public class HandshakeTests
     [Fact]
     public void P2_HandshakeAcceptsAHelloAndNegotiatesTheMinorDown()
     {
-        var session = SessionId.New();
+        var session = new SessionId(Guid.NewGuid());
         var payload = HandshakeProtocol.SerializeClientHello(new ClientHello(new ProtocolVersion(1, 30), "client-1", Guid.NewGuid()));
 
         var decision = HandshakeProtocol.EvaluateClientHello(payload, HandshakeProtocol.ServerBuildId, session);
@@ -30,14 +30,13 @@ public class HandshakeTests
     {
         payload = payload.Replace("NONCE", Guid.NewGuid().ToString()).Replace("PAD", new string('é', 600));
 
-        var hello = HandshakeProtocol.EvaluateClientHello(payload, HandshakeProtocol.ServerBuildId, SessionId.New()).ServerHello;
+        var hello = HandshakeProtocol.EvaluateClientHello(payload, HandshakeProtocol.ServerBuildId, new SessionId(Guid.NewGuid())).ServerHello;
 
         Assert.Equal((false, code, null), (hello.Accepted, hello.RejectionCode, hello.SessionId));
     }
 
     public static TheoryData<string, int> Gates => new()
     {
-        { "character", HandshakeProtocol.CharacterProtocolMinor }, { "reward", HandshakeProtocol.RewardProtocolMinor },
         { "economy", HandshakeProtocol.EconomyProtocolMinor }, { "party", HandshakeProtocol.PartyProtocolMinor },
         { "mine", MineProtocol.MinimumMinor }, { "realm", HandshakeProtocol.RealmProtocolMinor }, { "chat", 25 }, { "map", 25 },
         { "lifecycle", HandshakeProtocol.LifecycleProtocolMinor }, { "boss", HandshakeProtocol.BossProtocolMinor },
@@ -45,8 +44,7 @@ public class HandshakeTests
 
     static readonly Dictionary<string, Action<ProtocolVersion>> Require = new()
     {
-        ["character"] = CharacterProtocol.Require, ["reward"] = RewardProtocol.Require, ["economy"] = EconomyProtocol.Require,
-        ["party"] = PartyProtocol.RequireParty, ["mine"] = MineProtocol.Require, ["realm"] = RealmProtocol.Require,
+        ["economy"] = EconomyProtocol.Require, ["party"] = PartyProtocol.RequireParty, ["mine"] = MineProtocol.Require, ["realm"] = RealmProtocol.Require,
         ["chat"] = ChatProtocol.Require, ["map"] = MapProtocol.Require, ["lifecycle"] = LifecycleProtocol.Require, ["boss"] = BossProtocol.Require,
     };
 

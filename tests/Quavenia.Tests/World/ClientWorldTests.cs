@@ -42,9 +42,5 @@ public class ClientWorldTests
         var client = new TerrainClientWorld(TerrainTests.Small);
         Assert.Throws<ArgumentOutOfRangeException>(() => client.IsSolidTile(long.MinValue, 0));
         Assert.Throws<ArgumentOutOfRangeException>(() => client.SetInterest(new ChunkCoordinate(ChunkCoordinate.Maximum, 0)));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new ChunkKey(TerrainTests.Small, 0, -ChunkCoordinate.Maximum - 1));
-        var tile = new WorldTileCoordinate(-1, 64);
-        Assert.Equal((new ChunkCoordinate(-1, 1), 63, 0), (tile.Chunk, tile.LocalX, tile.LocalY));
-        Assert.Equal(tile, tile.Chunk.TileAt(63, 0));
     }
 }

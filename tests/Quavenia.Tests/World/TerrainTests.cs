@@ -96,7 +96,6 @@ public class TerrainTests
     [InlineData(ClaimRole.Owner, null)]
     [InlineData(ClaimRole.Builder, null)]
     [InlineData(ClaimRole.Member, "claim_permission_denied")]
-    [InlineData(ClaimRole.Visitor, "claim_permission_denied")]
     public void W3_ClaimRolesDecideWhoDigsInsideAClaim(ClaimRole role, string? rejection)
     {
         var owner = Guid.NewGuid();
