@@ -383,8 +383,8 @@ public partial class ClientMain : Node2D
     }
 
     /// <summary>
-    /// A mine snapshot feeds the encounter HUD; the one that ends a run records its result, and a cleared run that the
-    /// player was in holds one reward to claim.
+    /// A mine snapshot feeds the encounter HUD; the one that ends a run records its result, and only a cleared run is
+    /// eligible: its rewards are the lines of the claim's result.
     /// </summary>
     private void Present(MineSnapshotMessage snapshot)
     {
@@ -392,10 +392,8 @@ public partial class ClientMain : Node2D
         var finished = _encounter.Snapshot is { Outcome: not 0 } last && last.RunId == snapshot.RunId;
         _encounter.Update(snapshot, Self, names);
         if (snapshot.Outcome == 0 || finished) return;
-        var eligible = snapshot.Players.Any(p => p.Id == Self.ToString("N"));
-        _rewards.Finish(new RewardPanelModel.RunResult(snapshot.RunId, snapshot.Outcome, eligible),
-            eligible && snapshot.Outcome == (byte)Simulation.Group.MineOutcome.Completed
-                ? [new RewardRow(snapshot.RunId, "broken_mine_clear", "Broken Mine clear", 1, RewardPanelModel.Unclaimed)] : []);
+        _rewards.Finish(new RewardPanelModel.RunResult(snapshot.RunId, snapshot.Outcome,
+            snapshot.Outcome == (byte)Simulation.Group.MineOutcome.Completed), []);
     }
 
     /// <summary>

@@ -7,8 +7,8 @@ using Quavenia.Simulation.Group;
 namespace Quavenia.Client;
 
 /// <summary>
-/// What the rewards panel holds: how the last run ended, each run's rewards (pending until claimed) and the one claim in
-/// flight per run. Pure data in, so it is testable without Godot.
+/// What the rewards panel holds: how the last run ended, the runs whose reward is still to claim, each run's rewards (the
+/// claim result's lines once claimed) and the one claim in flight per run. Pure data in, so it is testable without Godot.
 /// </summary>
 public sealed class RewardPanelModel
 {
@@ -19,6 +19,7 @@ public sealed class RewardPanelModel
     public sealed record RunResult(Guid RunId, byte Outcome, bool Eligible);
 
     private readonly Dictionary<Guid, RewardRow[]> _rows = new();
+    private readonly HashSet<Guid> _unclaimed = new();
 
     /// <summary>The claims awaiting their result, keyed per run; the run id is the operation a result answers.</summary>
     public PendingCommands Pending { get; } = new();
@@ -26,9 +27,8 @@ public sealed class RewardPanelModel
     public string Banner { get; private set; } = "";
     public bool BannerIsError { get; private set; }
 
-    public IReadOnlyList<Guid> RunsWithPending =>
-        _rows.Where(r => r.Value.Any(row => row.Status == Unclaimed)).Select(r => r.Key).ToArray();
-    public bool HasPending => RunsWithPending.Count > 0;
+    public IReadOnlyList<Guid> RunsWithPending => _unclaimed.ToArray();
+    public bool HasPending => _unclaimed.Count > 0;
 
     public IReadOnlyList<RewardRow> Rows(Guid run) => _rows.TryGetValue(run, out var rows) ? rows : [];
 
@@ -39,18 +39,19 @@ public sealed class RewardPanelModel
     public string ResultDetail => LastResult is null ? ""
         : !LastResult.Eligible ? "You did not do enough in this run to earn a reward."
         : Rows(LastResult.RunId).Count(r => r.Status == Unclaimed) is var waiting and > 0 ? $"{waiting} reward(s) ready to claim."
-        : Rows(LastResult.RunId).Count > 0 ? "Your rewards are claimed." : "Your rewards are on their way.";
+        : _unclaimed.Contains(LastResult.RunId) ? "Your rewards are on their way." : "Your rewards are claimed.";
 
     private static string Key(Guid run) => $"claim:{run:N}";
 
-    /// <summary>Whether the claim button may send: something is unclaimed and no claim for the run is in flight.</summary>
-    public bool CanClaim(Guid run, long now) => Rows(run).Any(r => r.Status == Unclaimed) && !Pending.IsPending(Key(run), now);
+    /// <summary>Whether the claim button may send: the run's reward is unclaimed and no claim for the run is in flight.</summary>
+    public bool CanClaim(Guid run, long now) => _unclaimed.Contains(run) && !Pending.IsPending(Key(run), now);
 
-    /// <summary>Records a finished run and the rewards it earned; a later result for the same run replaces them.</summary>
+    /// <summary>Records a finished run and the rewards it earned; a later result for the same run replaces them. An eligible run waits for its claim.</summary>
     public void Finish(RunResult result, IReadOnlyList<RewardRow> rewards)
     {
         LastResult = result;
         if (rewards.Count > 0) _rows[result.RunId] = rewards.ToArray();
+        if (result.Eligible) _unclaimed.Add(result.RunId);
         Banner = "";
         BannerIsError = false;
     }
@@ -58,7 +59,7 @@ public sealed class RewardPanelModel
     /// <summary>Marks the run's claim as sent. False when it may not be sent now, so the caller sends nothing.</summary>
     public bool BeginClaim(Guid run, long now) => CanClaim(run, now) && Pending.TryBegin(Key(run), run, now);
 
-    /// <summary>The server's answer to a claim: each line sets its reward's status; a refusal or a held reward is said in words.</summary>
+    /// <summary>The server's answer to a claim: an accepted one makes its lines the run's rows and ends the run's claim; a refusal or a held reward is said in words.</summary>
     public void Resolve(RewardClaimResultMessage result)
     {
         Pending.Resolve(result.RunId);
@@ -68,9 +69,8 @@ public sealed class RewardPanelModel
             BannerIsError = true;
             return;
         }
-        if (_rows.TryGetValue(result.RunId, out var rows))
-            _rows[result.RunId] = rows.Select(row => result.Lines.FirstOrDefault(l => l.RewardId == row.RewardId) is { } line
-                ? row with { Status = line.Status } : row).ToArray();
+        _unclaimed.Remove(result.RunId);
+        _rows[result.RunId] = result.Lines.Select(l => new RewardRow(result.RunId, l.RewardId, l.RewardId, 1, l.Status)).ToArray();
         var held = result.Lines.Where(l => l.Reason is not null).Select(l => ServiceText.Explain(l.Reason!)).Distinct().ToArray();
         Banner = held.Length == 0 ? "Rewards claimed." : "Some rewards were held back: " + string.Join(" ", held);
         BannerIsError = held.Length > 0;

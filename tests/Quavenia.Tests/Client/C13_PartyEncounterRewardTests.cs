@@ -68,9 +68,8 @@ public sealed class C13_PartyEncounterRewardTests
     {
         var rewards = new RewardPanelModel();
         Assert.False(rewards.HasPending);
-        rewards.Finish(new RewardPanelModel.RunResult(Run, 1, true),
-            [new(Run, "iron_ingot", "3 Iron Ingot", 3, RewardPanelModel.Unclaimed), new(Run, "relic", "A relic", 1, RewardPanelModel.Unclaimed)]);
-        Assert.Equal(("Victory: the Stone Guardian is defeated.", "2 reward(s) ready to claim."), (rewards.ResultHeadline, rewards.ResultDetail));
+        rewards.Finish(new RewardPanelModel.RunResult(Run, 1, true), []);
+        Assert.Equal(("Victory: the Stone Guardian is defeated.", "Your rewards are on their way."), (rewards.ResultHeadline, rewards.ResultDetail));
         Assert.Equal([Run], rewards.RunsWithPending);
 
         Assert.True(rewards.BeginClaim(Run, 0));
@@ -80,11 +79,13 @@ public sealed class C13_PartyEncounterRewardTests
 
         rewards.Resolve(new RewardClaimResultMessage(Version, Run, true, null,
             [new("iron_ingot", "granted", null), new("relic", "held", "inventory_full")]));
-        Assert.Equal(["granted", "held"], rewards.Rows(Run).Select(r => r.Status));
-        Assert.Equal("Some rewards were held back: Your inventory is full.", rewards.Banner);
-        Assert.False(rewards.HasPending || rewards.CanClaim(Run, 20));
+        Assert.Equal([("iron_ingot", "granted"), ("relic", "held")], rewards.Rows(Run).Select(r => (r.RewardId, r.Status)));
+        Assert.Equal(("Some rewards were held back: Your inventory is full.", "Your rewards are claimed."), (rewards.Banner, rewards.ResultDetail));
+        Assert.False(rewards.HasPending || rewards.BeginClaim(Run, 20));
 
-        rewards.Finish(new RewardPanelModel.RunResult(Guid.NewGuid(), 2, false), []);
+        var lost = Guid.NewGuid();
+        rewards.Finish(new RewardPanelModel.RunResult(lost, 2, false), []);
         Assert.Equal(("Defeat: the party has fallen.", "You did not do enough in this run to earn a reward."), (rewards.ResultHeadline, rewards.ResultDetail));
+        Assert.False(rewards.HasPending || rewards.CanClaim(lost, 30));
     }
 }
