@@ -12,7 +12,7 @@ public class CraftingEconomyTests
     public void D8_CraftPlanSpendsTierBarsAndGradeExtrasAndDismantlesForHalf()
     {
         var plan = Crafting.Plan(Items, "ironblade", "epic");
-        Assert.Equal("iron_blade|epic|copper_bar=3,deep_crystal=3,obsidian=2,palm_wood=2", plan.Fingerprint);
+        Assert.Equal("iron_blade|epic|deep_crystal=3,iron_ingot=3,obsidian=2,palm_wood=2", plan.Fingerprint);
         Assert.Equal((1, 3, 30, 900, "ancient_forge", 75L, 4), (plan.Tier, plan.Size, plan.RequiredLevel, plan.TimerSeconds, plan.Station, plan.GoldFee, plan.XpFactor));
         Assert.All(Crafting.DismantleReturns(plan).Values, count => Assert.Equal(1, count));
         var common = Crafting.Plan(Items, "steel_plate_body", "common");
@@ -36,7 +36,7 @@ public class CraftingEconomyTests
         Assert.Equal(["potion:health_tonic"], RecipeBookBuilder.Discover(new Dictionary<string, int> { ["herb"] = 1 }, Items, Crafting, Alchemy));
         Assert.Equal(42, RecipeBookBuilder.Discover(new Dictionary<string, int> { ["obsidian"] = 1 }, Items, Crafting, Alchemy).Count);
 
-        var stacks = new Dictionary<string, int> { ["herb"] = 2, ["copper_bar"] = 3 };
+        var stacks = new Dictionary<string, int> { ["herb"] = 2, ["iron_ingot"] = 3 };
         var known = new HashSet<string> { "potion:health_tonic", "gear:iron_blade", "attachment:tempering_anvil" };
         NearbyStation[] stations = [new(Guid.NewGuid(), "forge", true, []), new(Guid.NewGuid(), "workbench", true, [])];
         var book = RecipeBookBuilder.Build(Items, Crafting, Alchemy, stacks, known, Novice, stations, 0);
@@ -58,7 +58,7 @@ public class CraftingEconomyTests
     [InlineData(50, true, true, 100, "-,-,-,-")]
     public void D8_GradeBlockers(int blacksmith, bool anvil, bool ancient, long gold, string expected)
     {
-        var stacks = new Dictionary<string, int> { ["copper_bar"] = 3, ["deep_crystal"] = 3, ["obsidian"] = 2, ["palm_wood"] = 2 };
+        var stacks = new Dictionary<string, int> { ["iron_ingot"] = 3, ["deep_crystal"] = 3, ["obsidian"] = 2, ["palm_wood"] = 2 };
         List<NearbyStation> stations = [new(Guid.NewGuid(), "forge", true, anvil ? ["tempering_anvil"] : [])];
         if (ancient) stations.Add(new(Guid.NewGuid(), "ancient_forge", true, []));
         var book = RecipeBookBuilder.Build(Items, Crafting, Alchemy, stacks, new HashSet<string> { "gear:iron_blade" },
@@ -70,7 +70,7 @@ public class CraftingEconomyTests
     }
 
     [Theory]
-    [InlineData("iron_blade", "rare", 93, 18L, "copper_bar", 1)]
+    [InlineData("iron_blade", "rare", 93, 18L, "iron_ingot", 1)]
     [InlineData("steel_plate_head", "common", 59, 123L, "iron_ingot", 3)]
     [InlineData("silver_blade", "mythic", 99, 10L, "silver_bar", 1)]
     [InlineData("iron_blade", "rare", 100, 0L, "", 0)]

@@ -11,7 +11,7 @@ public class CraftingTests
         var items = ItemCatalog.LoadDefault();
         var crafting = GearCraftingCatalog.LoadDefault(items);
         var alchemy = AlchemyCatalog.LoadDefault(items);
-        var stacks = new Dictionary<string, int> { ["herb"] = 5, ["copper_bar"] = 1 };
+        var stacks = new Dictionary<string, int> { ["herb"] = 5, ["iron_ingot"] = 1 };
         var bench = new NearbyStation(Guid.NewGuid(), "workbench", true, []);
         var view = RecipeBookBuilder.Build(items, crafting, alchemy, stacks, RecipeBookBuilder.Discover(stacks, items, crafting, alchemy).ToHashSet(),
             [new("alchemist", 0, 1)], [bench], 10);
