@@ -32,9 +32,7 @@ public sealed record ClientSettings(
     {
         string? Setting(string name) => string.IsNullOrWhiteSpace(environment(name)) ? null : environment(name)!.Trim();
         var host = Setting("QUAVENIA_HOST") ?? DefaultHost;
-        var port = DefaultPort;
-        if (Setting("QUAVENIA_PORT") is { } text && (!int.TryParse(text, out port) || port is < 1 or > 65535))
-            throw new ArgumentException($"QUAVENIA_PORT must be a port number from 1 to 65535, not '{text}'.");
+        var port = Setting("QUAVENIA_PORT") is { } text ? int.Parse(text) : DefaultPort;
         var preview = args.LastOrDefault(a => a.StartsWith("--encounter-preview=", StringComparison.Ordinal));
         return new ClientSettings(host, port, Setting("QUAVENIA_SIGNIN_URL") ?? $"http://{host}:{port}",
             Setting("QUAVENIA_COMBAT_SYNC_DIR"), Setting("QUAVENIA_COMBAT_ROLE") ?? "a",

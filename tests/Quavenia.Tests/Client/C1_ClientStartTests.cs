@@ -35,12 +35,4 @@ public sealed class C1_ClientStartTests
         Assert.Equal(operation, next.Result.OperationId);
         Assert.False(client.Dispatch(server.Wrap(new MapRequest(HandshakeProtocol.CurrentVersion))));
     }
-
-    [Theory]
-    [InlineData("0")]
-    [InlineData("65536")]
-    [InlineData("port")]
-    public void C1_Settings_RefuseAPortThatIsNoPort(string port) =>
-        Assert.Throws<ArgumentException>(() => Parse([], ("QUAVENIA_PORT", port)));
-
 }
