@@ -38,8 +38,8 @@ public partial class ClientMain : Node2D
         long tick, byte room, byte guardian, MineTelegraphMessage telegraph, IReadOnlyList<MineGoblinMessage>? goblins = null,
         int rubble = 0, byte outcome = 0, int guardianHealth = 900, IReadOnlyList<MineHitMessage>? hits = null)
     {
-        // Each player's position is offset inside the room's block of 1000, so room 3 puts the
-        // local player at 3250, the ally at 3200 and the downed third player at 3330.
+        // Each player's position is offset inside the room's block of 1000, so room 2 puts the
+        // local player at 2250, the ally at 2200 and the downed third player at 2330.
         IReadOnlyList<MinePlayerMessage> players =
         [
             new MinePlayerMessage(me.ToString("N"), 1, room * 1000 + 250, 72, 100, true, true, false, 0),

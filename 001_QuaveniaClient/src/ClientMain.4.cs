@@ -73,6 +73,9 @@ public partial class ClientMain : Node2D
     private long? _walkTargetX;
     private long _mineSequence;
     private string? _mineTarget;
+    /// <summary>The keys a step reads once: caught on every frame, taken by the next step that reads them; the rest go after the frame's steps.</summary>
+    private static readonly string[] SteppedActions = ["jump", "dodge", "target_next", "ability_1", "ability_2", "ability_3", "ability_4", "ability_5", "ability_6"];
+    private readonly HashSet<string> _pressed = new();
 
     private bool LocalPlayerDead => _combatant?.Dead == true;
     private Guid Self => _homesteadSnapshot?.LocalCharacterId ?? Guid.Empty;
@@ -143,7 +146,7 @@ public partial class ClientMain : Node2D
                 var missing = _details.Missing(wanted);
                 var operation = Guid.NewGuid();
                 if (missing.Count > 0 && _detailRequests.TryBegin("details", operation, Now))
-                    Send(new ItemDetailsRequest(_selectedProtocol, missing.Take(32).ToArray()));
+                    Send(new ItemDetailsRequest(_selectedProtocol, missing));
             },
             SendLoadout: slots => Begin(_loadout.Pending, "loadout", operation => new LoadoutSetRequest(_selectedProtocol, operation, slots)),
             SendEquip: (item, slot) => Begin(_equipment.Pending, "equip", operation => new EquipRequest(_selectedProtocol, operation, item, slot)),
@@ -153,8 +156,9 @@ public partial class ClientMain : Node2D
             SendCraft: action => Begin(_crafting.Pending, "craft", operation =>
                 new CraftRequestMessage(_selectedProtocol, operation, action.Action, action.Id, action.Rarity, action.StationId)))));
 
-        _chat = new ChatBox(new ChatBox.Hooks(input =>
-            Send(new ChatSendRequest(_selectedProtocol, input.Channel, input.Text, input.Emote, input.Target))));
+        _chat = new ChatBox(new ChatBox.Hooks(input => _ = input.Kind == ChatInputKind.Social
+            ? Send(new SocialCommandRequest(_selectedProtocol, input.Command!, input.Target!))
+            : Send(new ChatSendRequest(_selectedProtocol, input.Channel, input.Text, input.Emote, input.Target))));
         AddChild(_chat);
         AddChild(new EncounterHud(_party, _encounter, _rewards, new EncounterHud.Hooks(
             Self: () => Self,
@@ -182,9 +186,8 @@ public partial class ClientMain : Node2D
     private WorldTileCoordinate? PlayerTile() => _movementPrediction is null ? null : TileAt(_movementPrediction.PredictedState.Position);
 
     /// <summary>The tile that holds a movement position.</summary>
-    private static WorldTileCoordinate TileAt(FixedVector2 position) => new(
-        WorldGeometry.FloorDiv(position.XMicroPixels, WorldGeometry.MicroPixelsPerTile),
-        WorldGeometry.FloorDiv(position.YMicroPixels, WorldGeometry.MicroPixelsPerTile));
+    private static WorldTileCoordinate TileAt(FixedVector2 position) =>
+        WorldTileCoordinate.FromMovementPosition(position.XMicroPixels, position.YMicroPixels);
 
     /// <summary>Sends a request with a fresh operation id once its panel's pending key is free.</summary>
     private bool Begin<T>(PendingCommands pending, string key, Func<Guid, T> request)
@@ -210,6 +213,7 @@ public partial class ClientMain : Node2D
             if (!outcome.Ok) { _signIn.Show(outcome.Cancelled ? SignInPhase.Cancelled : SignInPhase.Failed, outcome.Failure); return; }
             _signIn.Show(outcome.NewAccount ? SignInPhase.AccountCreated : SignInPhase.WelcomeBack);
             _authToken = outcome.Token;
+            _closing = false;
             Connect();
         };
         _signIn.CancelRequested += () => cancel?.Cancel();
@@ -376,7 +380,7 @@ public partial class ClientMain : Node2D
             if (hit.PlayerSessionId == _sessionId) _worldView.Combat.LocalPlayerHit(hit.Damage, hit.Dodged);
         }
         foreach (var action in snapshot.Actions.Where(a => a.AttackerSessionId != _sessionId))
-            _worldView.PlayRemoteAction(action.AttackerSessionId, action.Kind == "heavy" ? "attack_heavy" : "attack_light", Math.Sign(action.AimX));
+            _worldView.PlayRemoteAction(action.AttackerSessionId, StrikeClip(action.Kind), Math.Sign(action.AimX));
         if (snapshot.Targets.FirstOrDefault(t => t.TargetId == GoblinId) is { AiState.Length: > 0 } goblin
             && (_goblinStates.Count == 0 || _goblinStates[^1].State != goblin.AiState))
             _goblinStates.Add((goblin.AiState, goblin.StateTick));
@@ -406,14 +410,17 @@ public partial class ClientMain : Node2D
     {
         if (_closing && _disconnectAtMilliseconds > 0 && Now >= _disconnectAtMilliseconds) { _peer?.Close(); GetTree().Quit(); return; }
         if (_reconnect.Due(Now)) Connect();
+        else if (_reconnect.Phase == ReconnectPhase.GaveUp) _hud.SetConnection(ConnectionCue.Offline);
         if (_settings is null || _worldView is null || _movementPrediction is null) return;
         if (Input.IsActionJustPressed("toggle_map") && !_chat.Typing)
         {
             _map.Visible = !_map.Visible;
             if (_map.Visible) Send(new MapRequest(_selectedProtocol));
         }
+        _pressed.UnionWith(SteppedActions.Where(action => Input.IsActionJustPressed(action)));
         var ticks = _steps.ConsumeElapsedMicroseconds((long)(delta * 1_000_000), 5);
         for (var i = 0; i < ticks && _sessionId != ""; i++) Step();
+        if (ticks > 0) _pressed.Clear();
         _remoteTick += delta * _movement.SimulationHz;
         var position = _movementPrediction.PredictedState.Position;
         UpdateInterest(position);
@@ -435,7 +442,7 @@ public partial class ClientMain : Node2D
     {
         var typing = _chat.Typing;
         var axis = typing ? 0 : Input.GetAxis("move_left", "move_right");
-        var jump = !typing && Input.IsActionJustPressed("jump");
+        var jump = Pressed("jump");
         var jumpHeld = !typing && Input.IsActionPressed("jump");
         var drop = !typing && Input.IsActionPressed("move_down") && jump;
         if (_walkTargetX is { } goal)
@@ -446,7 +453,7 @@ public partial class ClientMain : Node2D
             jump = jumpHeld = _walkJump && _walkTargetX is not null && _movementPrediction.PredictedState.IsGrounded;
         }
         if (axis != 0) _facing = Math.Sign(axis);
-        var dodge = _smokeDodgePending != 0 ? _smokeDodgePending : !typing && Input.IsActionJustPressed("dodge") ? _facing : 0;
+        var dodge = _smokeDodgePending != 0 ? _smokeDodgePending : Pressed("dodge") ? _facing : 0;
         _smokeDodgePending = 0;
         // The local gate: a dodge is sent only with the stamina for it and once the last one is past its interval.
         if (dodge != 0 && !_smokeDodgeSkipsLocalGate && (_combatant is not { } combatant || combatant.Stamina < CombatRules.Dodge.StaminaCost
@@ -457,14 +464,17 @@ public partial class ClientMain : Node2D
         if (predicted.Accepted) Send(predicted.Command!);
     }
 
+    /// <summary>A key press caught since the last step, taken once; never while the chat line is typed in.</summary>
+    private bool Pressed(string action) => _pressed.Remove(action) && !_chat.Typing;
+
     /// <summary>
     /// Inside a mine run the step goes to the run instead: movement, the held rubble key, an ability slot key and the ally
     /// that the next-ally key last picked.
     /// </summary>
     private void SendMineInput(bool typing, int moveX, bool jump, bool dodge)
     {
-        var slot = typing ? 0 : Enumerable.Range(1, 6).FirstOrDefault(n => Input.IsActionJustPressed($"ability_{n}"));
-        if (!typing && Input.IsActionJustPressed("target_next"))
+        var slot = Enumerable.Range(1, 6).FirstOrDefault(n => Pressed($"ability_{n}"));
+        if (Pressed("target_next"))
         {
             var allies = _encounter.Frames().Where(f => !f.IsSelf && f.Alive).Select(f => f.Id).ToList();
             _mineTarget = allies.Count == 0 ? null : allies[(allies.IndexOf(_mineTarget ?? "") + 1) % allies.Count];
@@ -473,7 +483,7 @@ public partial class ClientMain : Node2D
             !typing && Input.IsActionPressed("encounter_interact"), dodge, (byte)slot, _mineTarget));
     }
 
-    /// <summary>Asks for the chunks around the player whenever the player enters another chunk.</summary>
+    /// <summary>Asks for the chunks around the player, and the map again, whenever the player enters another chunk.</summary>
     private void UpdateInterest(FixedVector2 position)
     {
         if (_terrain is null) return;
@@ -482,6 +492,7 @@ public partial class ClientMain : Node2D
         _interestCenter = center;
         _liquids.Keep(_terrain.SetInterest(center));
         Send(new WorldInterestRequest(_selectedProtocol, Guid.NewGuid(), center, 1));
+        Send(new MapRequest(_selectedProtocol));
     }
 
     /// <summary>
@@ -495,15 +506,15 @@ public partial class ClientMain : Node2D
         var version = HandshakeProtocol.CurrentVersion;
         Guid run = Guid.NewGuid(), me = Guid.NewGuid(), ally = Guid.NewGuid(), third = Guid.NewGuid();
         var names = new Dictionary<string, string> { [me.ToString("N")] = "You", [ally.ToString("N")] = "Brann", [third.ToString("N")] = "Ysolde" };
-        MineTelegraphMessage Slam(long tick) => new("stone_guardian", "slam", 0, 3250, 0, 48, 0, 24, -1, tick, tick + 20, tick + 26, me.ToString("N"));
-        _encounter.Update(PreviewMineSnapshot(version, run, me, ally, third, 100, 2, 0, Slam(100),
+        MineTelegraphMessage Slam(long tick) => new("stone_guardian", "slam", 0, 2250, 0, 48, 0, 24, -1, tick, tick + 20, tick + 26, me.ToString("N"));
+        _encounter.Update(PreviewMineSnapshot(version, run, me, ally, third, 100, 1, 0, Slam(100),
             [new MineGoblinMessage("cave_goblin_1", 2300, 30, 40)]), me, names);
         await RunEncounterPreviewShotAsync(directory, hud, "gallery");
-        _encounter.Update(PreviewMineSnapshot(version, run, me, ally, third, 400, 3, 2, Slam(395), rubble: 2, guardianHealth: 450), me, names);
+        _encounter.Update(PreviewMineSnapshot(version, run, me, ally, third, 400, 2, 2, Slam(395), rubble: 2, guardianHealth: 450), me, names);
         await RunEncounterPreviewShotAsync(directory, hud, "guardian");
         var items = ItemCatalog.LoadDefault();
         var loot = PreviewOwnedInstance(DateTimeOffset.UtcNow, "iron_blade", "rare", policy: BindPolicy.Unique, ago: 30);
-        _encounter.Update(PreviewMineSnapshot(version, run, me, ally, third, 900, 3, 6, Slam(880), outcome: 1, guardianHealth: 0), me, names);
+        _encounter.Update(PreviewMineSnapshot(version, run, me, ally, third, 900, 2, 6, Slam(880), outcome: 1, guardianHealth: 0), me, names);
         _rewards.Finish(new RewardPanelModel.RunResult(run, 1, true), [new RewardRow(run, loot.DefinitionId,
             items.DisplayName(items.Find(loot.DefinitionId)!, loot.Rarity) + (loot.Binding.State == BindState.Bound ? " (bound)" : ""), 1, RewardPanelModel.Unclaimed)]);
         await RunEncounterPreviewShotAsync(directory, hud, "rewards");

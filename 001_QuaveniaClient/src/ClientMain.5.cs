@@ -77,6 +77,9 @@ public partial class ClientMain
             if (quantity > before.GetValueOrDefault(item)) _worldView.Drops.PickedUp(item, quantity - before.GetValueOrDefault(item));
     }
 
+    /// <summary>The rig's clip for a strike of the kind, "light" or "heavy".</summary>
+    private static string StrikeClip(string kind) => kind == "heavy" ? "sword_heavy_01" : "sword_light_01";
+
     private static Dictionary<string, int> Holdings(HutState? state) =>
         state?.Slots.Where(c => c is not null).GroupBy(c => c.Item).ToDictionary(g => g.Key, g => g.Sum(c => c.Quantity)) ?? new();
 
@@ -148,9 +151,11 @@ public partial class ClientMain
         var operation = Guid.NewGuid();
         if (hint.Mode == CursorMode.Attack)
         {
-            var aimX = (int)(mouse.X - 320);
-            var aimY = (int)(mouse.Y - 300 - position.YMicroPixels / 1_000_000f + WorldProjection.CameraVerticalOffset(position));
-            Send(new AttackRequest(_selectedProtocol, operation, interact ? "heavy" : "light", aimX == 0 && aimY == 0 ? _facing : aimX, aimY), operation);
+            var aimX = (int)(mouse.X - WorldProjection.LogicalWidth / 2);
+            var aimY = (int)(mouse.Y - WorldProjection.GroundScreenY - position.YMicroPixels / 1_000_000f + WorldProjection.CameraVerticalOffset(position));
+            var (strike, aim) = (interact ? "heavy" : "light", aimX == 0 && aimY == 0 ? _facing : aimX);
+            _actors.LocalCharacter.PlayAction(StrikeClip(strike), CharacterWeapon.Sword, Math.Sign(aim));
+            Send(new AttackRequest(_selectedProtocol, operation, strike, aim, aimY), operation);
             return;
         }
         if (hint.Mode == CursorMode.Interact && interact && _worldView.Containers.FirstOrDefault(c => c.Position == tile) is { } chest)

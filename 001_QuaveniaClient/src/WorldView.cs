@@ -13,7 +13,7 @@ namespace Quavenia.Client;
 public partial class WorldView : Node2D
 {
     /// <summary>The view's size in pixels; the player stands at x 320.</summary>
-    public const int VirtualWidth = 640, VirtualHeight = 360;
+    public const int VirtualWidth = (int)WorldProjection.LogicalWidth, VirtualHeight = (int)WorldProjection.LogicalHeight;
     /// <summary>
     /// Draws players and remote actors; its node comes from the scene, the other children are built
     /// in code.
