@@ -157,7 +157,8 @@ public partial class CharacterScreen : CanvasLayer
             + $"{_abilityPage}|{_disciplines.State?.CurveVersion}{string.Join(",", _disciplines.Rows().Select(r => r.Level))}|"
             + $"{_loadout.State?.Revision}{string.Join(",", _loadout.State?.Slots ?? Array.Empty<string>())}{_loadout.SelectedSlot}{_loadout.Banner}|"
             + $"{_equipment.State?.Worn.Count}{string.Join(",", _equipment.State?.Worn.Select(w => w.Item.InstanceId.ToString("N")[..4]) ?? Array.Empty<string>())}{_equipment.Banner}|"
-            + $"{_details.Count}|{bag.Count}|{_inspect.Latest?.CharacterId}{_inspect.Latest?.Found}|{_loadout.Pending.Count}{_equipment.Pending.Count}";
+            + $"{_details.Count}|{bag.Count}|{_inspect.Latest?.CharacterId}{_inspect.Latest?.Found}|{_loadout.Pending.Count}{_equipment.Pending.Count}|"
+            + $"{(Current == Tab.Inspect ? string.Join(",", _hooks.OnlinePlayers().Take(6).Select(p => p.Id + ":" + p.Name)) : "")}";
         // Unchanged state skips the rebuild entirely, which keeps per-frame cost to building one
         // string.
         if (signature == _signature)
