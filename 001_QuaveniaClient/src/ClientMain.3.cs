@@ -99,7 +99,7 @@ public partial class ClientMain : Node2D
 					// limited. It must never execute again, which the hit count check below
 					// confirms.
 					var replay = await Attack("light", -1, 0, firstId);
-					Check(replay.Accepted == first.Accepted && (replay.Replay || replay.RejectionCode == "rate_limited"), $"replay_{i}", replay);
+					Check((replay.Replay && replay.Accepted == first.Accepted) || replay.RejectionCode == "rate_limited", $"replay_{i}", replay);
 				}
 				// Waits long enough for any hit a replay wrongly caused to arrive before counting.
 				await HutDelay(0.6);
