@@ -189,9 +189,9 @@ public sealed class ControlMap
     /// <summary>
     /// Applies previously saved overrides, in ordinal order of their action names.
     ///
-    /// <para>Each is applied as a rebind without swapping, so an unknown action, an invalid
-    /// binding or a key already held by another action is skipped rather than applied, and
-    /// reported in the returned list.</para>
+    /// <para>Each is applied as a rebind, swapping only with a holder whose own valid saved
+    /// override is still to come, so an unknown action, an invalid binding or a key otherwise held
+    /// by another action is skipped rather than applied, and reported in the returned list.</para>
     /// </summary>
     public IReadOnlyList<string> Load(IReadOnlyDictionary<string, string> overrides)
     {
@@ -201,10 +201,16 @@ public sealed class ControlMap
         // is reported.
         foreach (var (action, binding) in overrides.OrderBy(o => o.Key, StringComparer.Ordinal))
         {
-            // No swap, so a saved key already held is reported instead of moving another action
-            // off its key.
+            // A saved key already held is reported instead of moving another action off its key,
+            // unless that action has its own valid saved override still to be applied.
             var result = Rebind(action, binding);
-            if (!result.Accepted)
+            if (result.Outcome == RebindOutcome.Conflict && result.OtherAction is { } other &&
+                overrides.TryGetValue(other, out var saved) && string.CompareOrdinal(other, action) > 0 &&
+                Normalise(saved) is { Length: > 0 } savedKey && _isValidBinding(savedKey))
+            {
+                result = Rebind(action, binding, swap: true);
+            }
+            if (!result.Accepted && result.Outcome != RebindOutcome.Unchanged)
             {
                 problems.Add($"{action}: {result.Outcome}" +
                              (result.OtherAction is null ? "" : $" with {result.OtherAction}"));

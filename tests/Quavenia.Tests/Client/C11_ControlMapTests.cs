@@ -48,6 +48,9 @@ public sealed class C11_ControlMapTests
 
         var problems = Map().Load(new Dictionary<string, string> { ["dodge"] = "q", ["jump"] = "e", ["throw_item"] = "f13" });
         Assert.Equal(["dodge: Conflict with throw_item", "throw_item: Invalid"], problems);
+        var swapped = Map();
+        Assert.Empty(swapped.Load(new Dictionary<string, string> { ["jump"] = "shift", ["dodge"] = "space" }));
+        Assert.Equal(("shift", "space"), (swapped.Binding("jump"), swapped.Binding("dodge")));
         Assert.Throws<ArgumentException>(() => new ControlMap([new("a", "A"), new("b", "B")],
             new Dictionary<string, string> { ["a"] = "k", ["b"] = "K" }, _ => true));
     }
