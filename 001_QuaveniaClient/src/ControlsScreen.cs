@@ -83,6 +83,13 @@ public partial class ControlsScreen : CanvasLayer
             return;
         }
 
+        // A left click on one of the screen's own buttons is left for the GUI, so Cancel, another
+        // Rebind or Close still work while a key is awaited.
+        if (@event is InputEventMouseButton { ButtonIndex: MouseButton.Left } click && OverButton(click.Position))
+        {
+            return;
+        }
+
         // Marked handled first, so the captured press does not also trigger whatever it is
         // currently bound to.
         GetViewport().SetInputAsHandled();
@@ -117,6 +124,11 @@ public partial class ControlsScreen : CanvasLayer
     }
 
     private string _signature = "";
+
+    private bool OverButton(Vector2 position) =>
+        _panel.FindChildren("*", "BaseButton", true, false)
+              .OfType<Control>()
+              .Any(b => b.IsVisibleInTree() && b.GetGlobalRect().HasPoint(position));
 
     /// <inheritdoc />
     public override void _Process(double delta)
