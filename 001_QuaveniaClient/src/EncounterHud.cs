@@ -33,6 +33,7 @@ public partial class EncounterHud : CanvasLayer
     // Dismissal is remembered by run so the next run's start shows its own snapshot immediately.
     private Guid _dismissedRun;
     private bool _partyOpen, _rewardOpen;
+    private int _seenInvites;
     private Guid _rewardRun;
 
     public EncounterHud(PartyPanelModel party, EncounterHudModel encounter, RewardPanelModel rewards, Hooks hooks)
@@ -68,7 +69,8 @@ public partial class EncounterHud : CanvasLayer
             else _partyOpen = !_partyOpen;
         }
         // An invite opens the panel once; the player can close it again.
-        if (_party.Invitations(now).Count > 0 && !_partyOpen && !_encounter.Active) _partyOpen = true;
+        int inviteCount = _party.Invitations(now).Count;
+        if (!_encounter.Active) { if (inviteCount > _seenInvites) _partyOpen = true; _seenInvites = inviteCount; }
         // A freshly-finished run's result opens itself, once per run (not while closed-after-dismissal).
         if (_encounter.Finished && _encounter.Snapshot.RunId != _dismissedRun && _rewards.LastResult?.RunId == _encounter.Snapshot.RunId)
         { _rewardOpen = true; _rewardRun = _rewards.LastResult.RunId; }
@@ -96,9 +98,9 @@ public partial class EncounterHud : CanvasLayer
         var online = _hooks.OnlinePlayers().Where(p => p.Id != _hooks.Self() && rows.All(r => r.CharacterId != p.Id)).Take(4).ToArray();
         // Invite seconds are divided by 5 so a countdown of 17 s and 15 s share bucket 3 and the
         // panel rebuilds roughly every five seconds instead of every second.
-        string signature = string.Join("|", rows.Select(r => $"{r.CharacterId:N}{r.IsLeader}{r.Connected}"))
-            + $"#{string.Join("|", invites.Select(i => $"{i.PartyId:N}{i.SecondsLeft / 5}"))}#{string.Join("|", online.Select(o => o.Id.ToString("N")))}#"
-            + $"{_party.Banner}{_party.RunOpen}{_party.SelfInside()}{_party.CanCreate(now64)}{_party.CanInvite(now64)}{_party.CanEnter(now64)}{_party.CanExit(now64)}{_party.Pending.Count}{_party.State?.Run?.ActiveCount}";
+        string signature = string.Join("|", rows.Select(r => $"{r.CharacterId:N}{r.IsLeader}{r.Connected}{r.Marker}"))
+            + $"#{string.Join("|", invites.Select(i => $"{i.PartyId:N}{i.SecondsLeft / 5}{_party.CanAccept(i.PartyId, now64)}"))}#{string.Join("|", online.Select(o => o.Id.ToString("N")))}#"
+            + $"{_party.Banner}{_party.RunOpen}{_party.SelfInside()}{_party.CanCreate(now64)}{_party.CanInvite(now64)}{_party.CanEnter(now64)}{_party.CanLeave(now64)}{_party.Pending.Count}{_party.State?.Run?.ActiveCount}";
         // The signature folds in every value the panel renders (row identity, leader and
         // connection flags, invite timers bucketed to 5 s, invitable players, button enablement,
         // banner, pending count, run occupancy); when none of these change the existing buttons
