@@ -663,7 +663,7 @@ public partial class InventoryScreen : CanvasLayer {
                 .Take(40).FirstOrDefault(c => c != null && c.InstanceId == Guid.Empty);
             if (cell == null || !Chest.CanDeposit) { _chestBatch = ""; return; }
             SendTransfer(ContainerActionKind.Deposit, cell.Item,
-                State.Slots.Take(50).Where(c => c?.Item == cell.Item && c.InstanceId == Guid.Empty).Sum(c => c!.Quantity));
+                State.Slots.Skip(10).Take(40).Where(c => c?.Item == cell.Item && c.InstanceId == Guid.Empty).Sum(c => c!.Quantity));
         }
     }
 
@@ -789,6 +789,8 @@ public partial class InventoryScreen : CanvasLayer {
     public bool Repair(RepairQuote quote) {
         if (Workshop == null) return false;
         if (quote.Blocker != null) { ShowStatus(quote.Blocker); return false; }
+        WorkshopStation? forge = NearStation("forge");
+        if (forge == null) { ShowStatus($"Needs a {ItemIcons.Name("forge")} nearby"); return false; }
         Guid operation = Guid.NewGuid();
         if (!_repairPending.TryBegin("repair:" + quote.ItemId, operation, (long)Godot.Time.GetTicksMsec()))
         { DuplicateSubmitsBlocked++; return false; }
@@ -796,7 +798,7 @@ public partial class InventoryScreen : CanvasLayer {
         // result.
         _repairSent[operation] = (quote.ItemId, quote.Durability);
         SendWorkshop?.Invoke("execute", new WorkshopCommand(operation, "repair",
-            Workshop.Revision, "", "", "", "", quote.ItemId, NearStation("forge")!.StationId));
+            Workshop.Revision, "", "", "", "", quote.ItemId, forge.StationId));
         _repairOutcome!.Text = "Repairing…";
         _repairOutcome.AddThemeColorOverride("font_color", UiKit.TextDim);
         RebuildRepair();
