@@ -80,9 +80,9 @@ public partial class RealmBoardScreen : CanvasLayer
         var cards = _model.Cards();
         if (cards.Count == 0) { _detail.Text = "Asking the gateways..."; return; }
         // A missing or vanished selection falls back to the first card whose state is not "here";
-        // First throws if every card is "here".
+        // if every card is "here", it falls back to the first card.
         if (_selected == "" || cards.All(c => c.RealmId != _selected))
-            _selected = cards.First(c => c.State != "here").RealmId;
+            _selected = (cards.FirstOrDefault(c => c.State != "here") ?? cards[0]).RealmId;
         float y = 2;
         foreach (GateCard card in cards)
         {
