@@ -63,7 +63,9 @@ public sealed class ItemCatalog
     public string Serialize() => JsonSerializer.Serialize(Validate(), JsonOptions);
 
     /// <summary>The derived marketable items, one per tier and archetype, plus the consumables.</summary>
+    [JsonIgnore]
     public IReadOnlyCollection<ItemDefinitionV1> Definitions => Snapshot().Map.Values;
+    [JsonIgnore]
     public IReadOnlyList<ItemSet> Sets => Snapshot().Sets;
 
     /// <summary>A derived item by id; an alias finds its current line.</summary>
@@ -100,15 +102,16 @@ public sealed class ItemCatalog
 
             foreach (var weapon in Weapons)
             {
-                // The same slug from different tiers, or a weapon and tool sharing a prefix and
-                // id, would overwrite earlier entries. Validation does not catch such collisions
-                // here.
+                // The same slug from different tiers would overwrite earlier entries. Validation
+                // does not catch such collisions here; a tool whose derived id matches a weapon's
+                // is rejected below.
                 var id = Slug(tier.WeaponPrefix) + "_" + weapon.Id;
                 map[id] = new ItemDefinitionV1(id, tier.WeaponPrefix + " " + weapon.Name, "weapon", weapon.Family, weapon.Id, tierNumber, weapon.Slot, weapon.Discipline, weapon.TwoHanded, null, null, null, weapon.Stackable);
             }
             foreach (var tool in Tools)
             {
                 var id = Slug(tier.ToolPrefix) + "_" + tool.Id;
+                if (map.TryGetValue(id, out var existing) && existing.Kind == "weapon") { throw new JsonException("Tool '" + tool.Id + "' derives the same id as a weapon: '" + id + "'."); }
                 map[id] = new ItemDefinitionV1(id, tier.ToolPrefix + " " + tool.Name, "tool", "tools", tool.Id, tierNumber, "tool", null, false, null, null, null, false);
             }
             foreach (var armourClass in ArmourClasses)
@@ -358,7 +361,7 @@ public sealed class ItemCatalog
                 // A weapon's damage stays within one of its baseline times its share times the multiplier band.
                 if (item.Kind == "weapon" && Weapons.Single(w => w.Id == item.Archetype).Stat == "damage")
                 {
-                    var baseline = tier.Baseline.WeaponDamage;
+                    var baseline = BaselineOf(tier, Weapons.Single(w => w.Id == item.Archetype).Baseline);
                     var share = Weapons.Single(w => w.Id == item.Archetype).Permille;
                     var multiplier = rarity.IsRelic ? rarity.BandMaxPermille : rarity.MultiplierPermille;
                     var floor = rarity.IsRelic ? rarity.BandMinPermille : rarity.MultiplierPermille;
