@@ -27,6 +27,7 @@ public sealed record DisciplineSettings
     };
 
     private long[]? _table;
+    private (int Level, double Hours, double Exponent, long PerHour) _tableKey;
 
     /// <summary>The schema version, which must be exactly 1 for now.</summary>
     public int SchemaVersion { get; init; }
@@ -146,7 +147,22 @@ public sealed record DisciplineSettings
     /// <summary>
     /// Built on first use. Validate builds its own separate table and does not fill this one.
     /// </summary>
-    private long[] Table => _table ??= BuildTable();
+    private long[] Table
+    {
+        get
+        {
+            // A with-expression copies the cached table, so it is rebuilt when the curve differs.
+            var key = (MaximumLevel, HoursAtMaximum, Exponent, ExperiencePerHour);
+            var table = _table;
+            if (table is null || _tableKey != key)
+            {
+                table = BuildTable();
+                _table = table;
+                _tableKey = key;
+            }
+            return table;
+        }
+    }
 
     /// <summary>
     /// The smallest amount of experience needed to become <paramref name="level"/>.

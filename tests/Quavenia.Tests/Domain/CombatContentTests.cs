@@ -90,6 +90,7 @@ public class CombatContentTests
         Assert.Equal((60L, 300L), Settings.Progress(300));
         Assert.Equal((100, 0L), (Settings.LevelFor(Settings.ExperienceAtMaximum + 5), Settings.Progress(Settings.ExperienceAtMaximum + 5).ForNextLevel));
         Assert.Throws<ArgumentOutOfRangeException>(() => Settings.LevelFor(-1));
+        Assert.Equal(2 * Settings.ExperienceAtMaximum, (Settings with { HoursAtMaximum = 2 * Settings.HoursAtMaximum }).ExperienceAtMaximum);
         Assert.Equal((350L, 1000L), DisciplineRules.ApplySoftCap(500, 800, new SoftCapSettings(1000, 50)));
         Assert.Equal(100, DisciplineRules.Spillover(1000, 10));
         Assert.Equal(910, DisciplineRules.ForContribution(new(Guid.NewGuid(), 1000, 0, 400, 5, 0, 0), Discipline.Vanguard, Settings.Event));
