@@ -80,7 +80,7 @@ public sealed record ActionTimeline(int WindupTicks, int ActiveTicks, int Recove
         int total = Math.Max(recovery + 1, ScaleBoundary(TotalTicks));
         // A non-cancellable timeline keeps cancel equal to total so it stays non-cancellable.
         // Otherwise the clamp holds the cancel point inside the scaled recovery.
-        int cancel = IsCancellable ? Math.Clamp(ScaleBoundary(CancelFromTick), recovery, total) : total;
+        int cancel = IsCancellable ? Math.Clamp(ScaleBoundary(CancelFromTick), recovery, total - 1) : total;
         return new ActionTimeline(active, recovery - active, total - recovery, cancel);
     }
 }

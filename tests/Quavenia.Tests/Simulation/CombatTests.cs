@@ -79,6 +79,8 @@ public class CombatTests
         Assert.Equal(11, CombatTicks.DivideRoundHalfUp(21, 2));
         Assert.Equal(-10, CombatTicks.DivideRoundHalfUp(-21, 2));
         Assert.Equal(600, CombatTicks.ToMilliseconds(Settings.LightAttack.TotalTicks, Settings.SimulationHz));
+        // A cancel point one tick before the end rounds up to the end at double speed, and is kept inside.
+        Assert.True(new ActionTimeline(6, 3, 9, 17).ScaleForSpeed(2000, 1000).IsCancellable);
     }
 
     [Fact]
