@@ -25,8 +25,9 @@ public sealed class GuardLedger {
         _state[actor]=(amount,tick);
         return amount; }
     public bool TrySpend(string actor,int cost,long tick){ var current=At(actor,tick); if(cost>current)return false;
-        // Spending keeps the earlier LastTick, so it never delays decay. An actor without an entry
+        // Spending keeps the earlier LastTick, moved forward only as far as needed so decay already
+        // applied is not counted again; it never delays decay. An actor without an entry
         // falls back to this tick.
-        _state[actor]=(current-cost,_state.TryGetValue(actor,out var existing)?existing.LastTick:tick); return true; }
+        _state[actor]=(current-cost,_state.TryGetValue(actor,out var existing)?Math.Max(existing.LastTick,tick-DecayDelayTicks):tick); return true; }
     public void Remove(string actor)=>_state.Remove(actor);
 }

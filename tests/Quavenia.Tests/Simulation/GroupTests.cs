@@ -62,6 +62,12 @@ public class GroupTests
         Assert.True(Cast("w", "stream", operation).IsReplay);
         Assert.Equal(100 - 5, host.Encounter.Focus.At("w", 1));
         Assert.Equal(1 + 15, runtime.ReadyAtTick("w", "stream"));
+
+        // Guard 50 decays from tick 10 at one a tick: 40 at tick 20, 30 once 10 is spent, and 25 at tick 25.
+        var guard = new GuardLedger(100, 50, 30, 10);
+        guard.GainFromDamage("v", 100, 0);
+        Assert.True(guard.TrySpend("v", 10, 20));
+        Assert.Equal(25, guard.At("v", 25));
     }
 
     [Fact]
