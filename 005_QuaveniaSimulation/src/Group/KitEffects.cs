@@ -316,7 +316,9 @@ public sealed class KitEffects
 
     private bool TryLifebloom(MinePlayer player, long tick)
     {
-        long range = _catalog.Find("lifebloom").RangePixels * 1_000_000L;
+        AbilityDefinition lifebloom = _catalog.Find("lifebloom");
+        if (lifebloom is null) return false;
+        long range = lifebloom.RangePixels * 1_000_000L;
         // Casters are tried in ordinal order so the same lifebloom fires on every replay when
         // several are in range.
         foreach ((string caster, (_, int hold, int heal)) in _lifebloomArmed.OrderBy(a => a.Key, StringComparer.Ordinal).ToArray())
