@@ -32,7 +32,7 @@ public sealed class StrikerActions
         var definition=settings.Striker.Knife;
         // A zero aim vector is rejected because its length divides the step below. The ±10000
         // bound keeps the squared sum well within long range.
-        if(Math.Abs(request.AimX)>10000||Math.Abs(request.AimY)>10000||(request.AimX==0&&request.AimY==0))return StrikerResult.Reject("aim_invalid");
+        if(Math.Abs((long)request.AimX)>10000||Math.Abs((long)request.AimY)>10000||(request.AimX==0&&request.AimY==0))return StrikerResult.Reject("aim_invalid");
         if(_projectiles.Count(p=>p.OwnerId==actor.Id)>=definition.MaximumActive)return StrikerResult.Reject("too_many_projectiles");
         long length=Isqrt((long)request.AimX*request.AimX+(long)request.AimY*request.AimY);
         long stepScale=definition.SpeedPixelsPerTick*1_000_000;
