@@ -25,9 +25,9 @@ public static class MovementSpawnAllocator
         var minimumSeparation = checked(settings.ColliderWidthPixels * 1_000_000L);
         var spawnStepPixels = checked(settings.ColliderWidthPixels + SpawnSpacingPaddingPixels);
 
-        // Each position can block at most one slot, so with n positions one of the n + 1
-        // candidates is always free.
-        for (var candidateIndex = 0; candidateIndex <= reservedPositions.Length; candidateIndex++)
+        // Slots are farther apart than the collider width, so each position can block at most
+        // two slots; with n positions one of the 2n + 1 candidates is always free.
+        for (var candidateIndex = 0; candidateIndex <= 2 * reservedPositions.Length; candidateIndex++)
         {
             var spawnXPixels = checked(settings.SpawnXPixels + candidateIndex * spawnStepPixels);
             var spawnX = checked(spawnXPixels * 1_000_000L);

@@ -37,6 +37,10 @@ public class MovementTests
 
         var second = MovementSpawnAllocator.FindNonOverlappingSpawn(Settings, [MovementState.AtSpawn(Settings)]);
         Assert.True(Math.Abs(second.Position.XMicroPixels - MovementState.AtSpawn(Settings).Position.XMicroPixels) >= Settings.ColliderWidthPixels * 1_000_000L);
+        // A player half a slot right of the spawn blocks the first two slots at once.
+        var between = MovementState.AtSpawn(Settings) with { Position = FixedVector2.FromPixels(Settings.SpawnXPixels + 10, Settings.SpawnYPixels) };
+        var third = MovementSpawnAllocator.FindNonOverlappingSpawn(Settings, [between]);
+        Assert.True(Math.Abs(third.Position.XMicroPixels - between.Position.XMicroPixels) >= Settings.ColliderWidthPixels * 1_000_000L);
     }
 
     [Fact]
