@@ -177,7 +177,7 @@ public sealed class WorldLayoutV2
 
     private long IronreachHeight(long x, BiomeSegment wall)
     {
-        var progress = (x - wall.Start) * 65536 / wall.Width;
+        var progress = Math.Max(0L, (x - wall.Start) * 65536 / wall.Width);
         // Rise grows as progress^1.5 scaled to 250, so the mountain steepens toward the east.
         var rise = progress * (long)Math.Sqrt(progress * 65536d) / 65536 * 250 / 65536;
         var crag = 32768 - Math.Abs(FixedNoise.Centered(FixedNoise.Fractal1(_seed, 39, x, 110, 2)));
