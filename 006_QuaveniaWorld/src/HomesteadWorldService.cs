@@ -27,10 +27,11 @@ public sealed class HomesteadWorldService
     {
         lock (_gate)
         {
-            _claims = _persistence?.ReadRegionClaims(Scope).ToArray() ?? Array.Empty<HomesteadClaim>();
+            var claims = _persistence?.ReadRegionClaims(Scope).ToArray() ?? Array.Empty<HomesteadClaim>();
             // Runs under the same lock as the read, so no caller ever sees claims that failed
-            // these checks. If a check throws, _claims still holds the array that was just read.
-            ValidateLoadedClaims(_claims);
+            // these checks. If a check throws, _claims still holds its previous array.
+            ValidateLoadedClaims(claims);
+            _claims = claims;
         }
     }
 
@@ -172,8 +173,9 @@ public sealed class HomesteadWorldService
 
     private void LoadUnderLock()
     {
-        _claims = _persistence?.ReadRegionClaims(Scope).ToArray() ?? Array.Empty<HomesteadClaim>();
-        ValidateLoadedClaims(_claims);
+        var claims = _persistence?.ReadRegionClaims(Scope).ToArray() ?? Array.Empty<HomesteadClaim>();
+        ValidateLoadedClaims(claims);
+        _claims = claims;
     }
 
     /// <summary>
