@@ -75,13 +75,17 @@ public sealed class RealmCatalog
     /// <summary>
     /// Single throws unless exactly one hub exists; Validate enforces that count.
     /// </summary>
+    [JsonIgnore]
     public RealmDefinition Hub => Realms.Single(r => r.Role == "hub");
+    [JsonIgnore]
     public RealmDefinition Home => Realms.Single(r => r.Role == "home");
+    [JsonIgnore]
     public IReadOnlyList<RealmDefinition> Combat =>
         Realms.Where(r => r.IsCombat).OrderBy(r => r.Tier).ToArray();
     /// <summary>
     /// Home comes first, then combat realms in ascending tier; the hub and arenas are left out.
     /// </summary>
+    [JsonIgnore]
     public IReadOnlyList<RealmDefinition> HubGateways =>
         Realms.Where(r => r.Role is "home" or "combat")
               .OrderBy(r => r.Role == "home" ? 0 : 1).ThenBy(r => r.Tier).ToArray();

@@ -175,6 +175,7 @@ public sealed record DisciplineSettings
     }
 
     /// <summary>Total experience needed to reach the top level, from the formula and settings.</summary>
+    [JsonIgnore]
     public long ExperienceAtMaximum => Table[MaximumLevel];
 
     /// <summary>The highest level that <paramref name="experience"/> can buy (no L0).</summary>
