@@ -467,6 +467,7 @@ public partial class InventoryScreen : CanvasLayer {
     public void PresentHomestead(HomesteadRegionSnapshotMessage snapshot) {
         _homestead = snapshot;
         RebuildClaim();
+        Refresh();
     }
     public void PresentContainers(IReadOnlyList<ContainerSummaryMessage> containers) {
         PanelNotice notice = Storage.Apply(containers);
