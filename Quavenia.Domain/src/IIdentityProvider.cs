@@ -1,6 +1,6 @@
 namespace Quavenia.Domain;
 
-// A repeat of ProviderOutcome; GuildStorageRules.cs holds the copy that is built.
+// A repeat of ProviderOutcome; ProviderResult.cs holds the copy that is built.
 #if false
 /// <summary>
 /// This enum starts at 1, so a zero value matches no outcome.

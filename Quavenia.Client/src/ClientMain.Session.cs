@@ -519,7 +519,7 @@ public partial class ClientMain : Node2D
         GetTree().Quit();
     }
 
-    // ----- the combat smoke run's steps (ClientMain.3.cs) -----------------------------------------------------------
+    // ----- the combat smoke run's steps (ClientMain.CombatSmokeRun.cs) -----------------------------------------------------------
 
     /// <summary>Records a check of the smoke run; a failed one ends the run.</summary>
     private void Check(bool ok, string name, object? detail = null)
