@@ -133,8 +133,8 @@ public sealed class MovementCollisionWorld
         // Horizontal movement is resolved first, and the vertical sweep then uses the new x. A
         // diagonal move can therefore slide along a wall and still land.
         var (x, blockedX) = SweepHorizontal(position.XMicroPixels, position.YMicroPixels, deltaX, halfWidth, halfHeight);
-        var (y, blockedY, landed, droppedThroughPlatform) = SweepVertical(x, position.YMicroPixels, deltaY, halfWidth, halfHeight, ignoredOneWayPlatform);
-        return new CollisionMoveResult(new FixedVector2(x, y), blockedX, blockedY, landed, droppedThroughPlatform);
+        var (y, blockedY, landed, hitCeiling) = SweepVertical(x, position.YMicroPixels, deltaY, halfWidth, halfHeight, ignoredOneWayPlatform);
+        return new CollisionMoveResult(new FixedVector2(x, y), blockedX, blockedY, landed, hitCeiling);
     }
 
     private (long X, bool Blocked) SweepHorizontal(
@@ -208,7 +208,7 @@ public sealed class MovementCollisionWorld
         return (nextX, blocked);
     }
 
-    private (long Y, bool Blocked, bool Landed, bool DroppedThroughPlatform) SweepVertical(
+    private (long Y, bool Blocked, bool Landed, bool HitCeiling) SweepVertical(
         long x,
         long y,
         long delta,
@@ -226,7 +226,7 @@ public sealed class MovementCollisionWorld
         var edgeRight = x + halfWidth;
         var blocked = false;
         var landed = false;
-        var droppedThroughPlatform = false;
+        var hitCeiling = false;
 
         if (delta > 0)
         {
@@ -277,12 +277,12 @@ public sealed class MovementCollisionWorld
                 {
                     nextY = Math.Max(nextY, box.Bottom + halfHeight);
                     blocked = true;
-                    droppedThroughPlatform = true;
+                    hitCeiling = true;
                 }
             }
         }
 
-        return (nextY, blocked, landed, droppedThroughPlatform);
+        return (nextY, blocked, landed, hitCeiling);
     }
 
     /// <summary>
