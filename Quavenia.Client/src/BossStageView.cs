@@ -249,9 +249,9 @@ public partial class BossStageView : Node2D
     {
         // Band and surge are cleared by jumping, sweep by backing off, and every other shape by
         // moving.
-        string shape = Pretty(boss.Attack) + (boss.Shape is "band" or "surge" ? " - jump"
+        string text = Pretty(boss.Attack) + (boss.Shape is "band" or "surge" ? " - jump"
             : boss.Shape is "sweep" ? " - move away" : " - move");
-        DrawString(ThemeDB.FallbackFont, new Vector2(x - 40, y), "! " + shape,
+        DrawString(ThemeDB.FallbackFont, new Vector2(x - 40, y), "! " + text,
             fontSize: 10, modulate: new Color(1f, 0.9f, 0.6f));
     }
 

@@ -202,9 +202,9 @@ public partial class ClientMain : Node2D
 				var states = _goblinStates.Select(s => s.State).ToList();
 				// The latest Telegraph state recorded at or before the hit tick. The hit must come
 				// at least a full telegraph duration after it.
-				var lastHit = _goblinStates.LastOrDefault(s => s.State == nameof(GoblinState.Telegraph) && s.Tick <= struck!.ServerTick);
+				var lastTelegraph = _goblinStates.LastOrDefault(s => s.State == nameof(GoblinState.Telegraph) && s.Tick <= struck!.ServerTick);
 				Check(states.IndexOf("Detect") >= 0 && states.IndexOf("Detect") < states.IndexOf("Approach") && states.IndexOf("Approach") < states.IndexOf("Telegraph") && states.IndexOf("Telegraph") < states.IndexOf("Attack"), "goblin_follows_detect_approach_telegraph_attack", states);
-				Check(lastHit.State == "Telegraph" && struck!.ServerTick >= lastHit.Tick + goblin.TelegraphTicks, "every_hit_follows_a_full_telegraph", new { lastHit, struck });
+				Check(lastTelegraph.State == "Telegraph" && struck!.ServerTick >= lastTelegraph.Tick + goblin.TelegraphTicks, "every_hit_follows_a_full_telegraph", new { lastHit = lastTelegraph, struck });
 				// Every consecutive pair of observed AI states must be a transition CaveGoblin
 				// allows.
 				foreach (var (from, to) in states.Zip(states.Skip(1)))

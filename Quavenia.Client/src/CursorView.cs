@@ -199,18 +199,18 @@ public partial class TargetView : Node2D
         var rect = new Rect2(origin - new Vector2(1 + pulse, 1 + pulse),
             new Vector2(_size.X * 16 + 2 + pulse * 2, _size.Y * 16 + 2 + pulse * 2));
         var shade = new Color(0.09f, 0.14f, 0.16f, 0.9f);
-        var valid = _valid ? UiKit.Gold : UiKit.Bad;
+        var colour = _valid ? UiKit.Gold : UiKit.Bad;
         // The darker outline is drawn first, 1 px larger and 1 px longer, so it frames the
         // coloured brackets underneath.
         Corners(rect.Grow(1), shade, 5);
-        Corners(rect, valid, 4);
+        Corners(rect, colour, 4);
         if (!_valid) // blocked: a red cross at the centre, so colour is never the only cue
         {
             var c = rect.GetCenter().Round();
             for (int i = -2; i <= 2; i++)
             {
-                DrawRect(new Rect2(c + new Vector2(i, i), Vector2.One), valid, true);
-                DrawRect(new Rect2(c + new Vector2(i, -i), Vector2.One), valid, true);
+                DrawRect(new Rect2(c + new Vector2(i, i), Vector2.One), colour, true);
+                DrawRect(new Rect2(c + new Vector2(i, -i), Vector2.One), colour, true);
             }
         }
     }

@@ -116,8 +116,8 @@ public partial class EncounterHud : CanvasLayer
         y += 14;
         foreach (var row in rows)
         {
-            string suffix = (row.IsSelf ? "> " : "  ") + row.Name + (row.Marker.Length > 0 ? "  [" + row.Marker + "]" : "");
-            Add(_partyBody, UiKit.Label(_partyBody, new Vector2(4, y), 9, row.Connected ? UiKit.Text : UiKit.TextDim), suffix);
+            string line = (row.IsSelf ? "> " : "  ") + row.Name + (row.Marker.Length > 0 ? "  [" + row.Marker + "]" : "");
+            Add(_partyBody, UiKit.Label(_partyBody, new Vector2(4, y), 9, row.Connected ? UiKit.Text : UiKit.TextDim), line);
             y += 11;
         }
         var run = _party.State?.Run;
@@ -141,10 +141,10 @@ public partial class EncounterHud : CanvasLayer
             AddButton(_partyBody, "Leave", new Vector2(x + 96, y), 44, _party.CanLeave(now64), () => Send("leave", Domain.PartyCommandKind.Leave, null, null, null));
             // Advances by ArenaLeft (20 px), the height of one button row plus spacing.
             y += ArenaLeft;
-            if (_party.IsLeader) foreach (var online_ in online)
+            if (_party.IsLeader) foreach (var player in online)
             {
-                var target = online_.Id;
-                AddButton(_partyBody, "Invite " + online_.Name, new Vector2(4, y), 130, _party.CanInvite(now64), () => Send("invite", Domain.PartyCommandKind.Invite, null, target, null));
+                var target = player.Id;
+                AddButton(_partyBody, "Invite " + player.Name, new Vector2(4, y), 130, _party.CanInvite(now64), () => Send("invite", Domain.PartyCommandKind.Invite, null, target, null));
                 y += 19;
             }
         }

@@ -34,15 +34,15 @@ public sealed partial class MapView : Control
                 ? MapCellClass.Undiscovered
                 : (MapCellClass)(packed[(t * s.Columns + p) >> 2] >> ((t * s.Columns + p & 3) * 2) & 3);
         float cell;
-        int originC, originT, between, down;
+        int originC, originT, across, down;
         if (Minimap)
         {
             cell = 5f;
-            between = (int)(Size.X / cell);
+            across = (int)(Size.X / cell);
             down = (int)(Size.Y / cell);
             // Centres the window on the player; a 100-pixel width gives 20 columns, starting 10
             // left of the player.
-            originC = s.PlayerColumn - between / 2;
+            originC = s.PlayerColumn - across / 2;
             originT = s.PlayerRow - down / 2;
         }
         else
@@ -50,11 +50,11 @@ public sealed partial class MapView : Control
             // Fits the whole map on the tighter axis, never below 1 pixel; e.g. 800×400 with
             // 100×50 cells gives 8.
             cell = Mathf.Max(1f, Mathf.Min(Size.X / s.Columns, Size.Y / s.Rows));
-            (between, down) = (s.Columns, s.Rows);
+            (across, down) = (s.Columns, s.Rows);
             (originC, originT) = (0, 0);
         }
         for (var row = 0; row < down; row++)
-            for (var col = 0; col < between; col++)
+            for (var col = 0; col < across; col++)
             {
                 var cellClass = Cell(originC + col, originT + row);
                 if (cellClass == MapCellClass.Undiscovered) continue;

@@ -281,8 +281,8 @@ public partial class WorldView : Node2D
         try { tile = WorldProjection.ScreenToTile(mouse, _localPosition); }
         catch (ArgumentOutOfRangeException) { return; }
         var resolved = _terrainWorld.TryGetTile(tile, out _, out _);
-        var current = TerrainWorldService.IsWithinInteractionRange(tile, _localPosition.XMicroPixels, _localPosition.YMicroPixels);
-        var color = !resolved ? new Godot.Color(0.64f, 0.67f, 0.69f) : current ? new Godot.Color(1f, 0.84f, 0.3f) : new Godot.Color(1f, 0.42f, 0.37f);
+        var inReach = TerrainWorldService.IsWithinInteractionRange(tile, _localPosition.XMicroPixels, _localPosition.YMicroPixels);
+        var color = !resolved ? new Godot.Color(0.64f, 0.67f, 0.69f) : inReach ? new Godot.Color(1f, 0.84f, 0.3f) : new Godot.Color(1f, 0.42f, 0.37f);
         var pos = new Rect2(320f + (float)(tile.X * 16.0 - cameraX), 300f - cameraY + (float)(tile.Y * 16.0), 16f, 16f);
         DrawRect(pos, color, false, 1f);
         DrawLine(pos.Position + new Vector2(4, 8), pos.Position + new Vector2(12, 8), color, 1f);
