@@ -256,8 +256,7 @@ public partial class CharacterScreen : CanvasLayer
         foreach (var row in _disciplines.Rows())
         {
             Text(new Vector2(8f, y), $"{row.Discipline}  Level {row.Level}", null, 10);
-            var bar = new ColorRect { Position = new Vector2(8f, y + 13f), Size = new Vector2(300f, 5f), Color = new Color("2a2f33"), MouseFilter = Control.MouseFilterEnum.Ignore };
-            _body.AddChild(bar);
+            _body.AddChild(new ColorRect { Position = new Vector2(8f, y + 13f), Size = new Vector2(300f, 5f), Color = new Color("2a2f33"), MouseFilter = Control.MouseFilterEnum.Ignore });
             // The fill width is 300 times the fraction, so 0.25 gives a 75 px bar over the 300 px
             // track.
             _body.AddChild(new ColorRect { Position = new Vector2(8f, y + 13f), Size = new Vector2((float)(300f * row.Fraction), 5f), Color = new Color("c9a24a"), MouseFilter = Control.MouseFilterEnum.Ignore });

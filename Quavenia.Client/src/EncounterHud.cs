@@ -285,8 +285,7 @@ public partial class EncounterHud : CanvasLayer
             // Rubble progress when this room needs it.
             DrawRubble(s);
 
-            string turn = _model.RoomName.ToUpperInvariant() + ": " + _model.Objective;
-            Text(new Vector2(320, 292), turn, 9, s.Outcome == 2 ? UiKit.Bad : UiKit.Text, true);
+            Text(new Vector2(320, 292), _model.RoomName.ToUpperInvariant() + ": " + _model.Objective, 9, s.Outcome == 2 ? UiKit.Bad : UiKit.Text, true);
             Text(new Vector2(320, 304), AbilityHint(s), 8, UiKit.TextDim, true);
             var hit = _model.HitsOnSelf().LastOrDefault();
             if (hit is not null)

@@ -34,8 +34,7 @@ public partial class GateRow : Control
         // DrawPolyline leaves the outline open, so the first point is appended again to join the
         // last edge back to the start.
         DrawPolyline(shape.Append(shape[0]).ToArray(), new Color("c5c9ba"), width: 1.5f);
-        Color name = new Color("f3e6c8");
-        DrawString(font, new Vector2(44, 12), _card.Name, HorizontalAlignment.Left, -1, 9, name);
+        DrawString(font, new Vector2(44, 12), _card.Name, HorizontalAlignment.Left, -1, 9, new Color("f3e6c8"));
         // "here" counts as reachable and shares the open green; every other state shows red.
         Color stateColour = (_card.State == "open" || _card.State == "here") ? new Color("a8dc7a") : new Color("f08a6a");
         DrawString(font, new Vector2(44, 24), _card.StateText, HorizontalAlignment.Left, 198, 8, stateColour);

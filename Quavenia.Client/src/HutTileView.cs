@@ -121,7 +121,7 @@ public partial class HutTileView : Node2D
         TerrainTileKind GroundAt(long x, long y) => terrain != null && terrain.TryGetTile(new WorldTileCoordinate(x, y), out TerrainTileKind kind, out _) ? kind : TerrainTileKind.Air;
         bool IsSolid(long x, long y) => GroundAt(x, y) != TerrainTileKind.Air || entities.Any(entity => entity.Solid && entity.Contains(x, y));
         // The readiness check comes first so that nothing is stored before the layers exist.
-        if (!IsNodeReady()) return; _entities = entities; _stations = stations; _scope = terrain?.Scope; _cameraX = position.XMicroPixels / 1_000_000.0; _cameraY = (float)WorldProjection.CameraVerticalOffset(position);
+        if (!IsNodeReady()) return; _entities = entities; _stations = stations; _scope = terrain?.Scope; _cameraX = position.XMicroPixels / 1_000_000.0; _cameraY = WorldProjection.CameraVerticalOffset(position);
         // Layer columns are counted relative to _anchor, which keeps cell coordinates small while
         // world x is long.
         _anchor = (long)Math.Floor(_cameraX / 16);
