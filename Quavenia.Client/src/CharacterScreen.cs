@@ -481,7 +481,7 @@ public partial class CharacterScreen : CanvasLayer
         if (_crafting.Book is { } pager)
         {
             // Pages hold 12 recipes: page 2 with 5 rows shows "25-29 of N".
-            Text(new Vector2(340f, y + 1f), $"{_crafting.Page * 12 + 1}-{_crafting.Page * 12 + pager.Recipes.Count} of {pager.TotalDiscovered}", UiKit.TextDim, 9);
+            Text(new Vector2(340f, y + 1f), $"{_crafting.Page * CraftingPanelModel.PageSize + 1}-{_crafting.Page * CraftingPanelModel.PageSize + pager.Recipes.Count} of {pager.TotalDiscovered}", UiKit.TextDim, 9);
         }
         y += 18f;
         if (_crafting.Selected is { } selectedRecipe)

@@ -37,7 +37,7 @@ public partial class EncounterHud : CanvasLayer
     private Guid _rewardRun;
 
     public EncounterHud(PartyPanelModel party, EncounterHudModel encounter, RewardPanelModel rewards, Hooks hooks)
-    { _party = party; _encounter = encounter; _rewards = rewards; _hooks = hooks; Layer = ArenaLeft; }
+    { _party = party; _encounter = encounter; _rewards = rewards; _hooks = hooks; Layer = 20; }
 
     public override void _Ready()
     {
@@ -112,7 +112,7 @@ public partial class EncounterHud : CanvasLayer
         foreach (Node child in _partyBody.GetChildren()) child.QueueFree();
 
         int y = 2;
-        Add(_partyBody, UiKit.Label(_partyBody, new Vector2(4, y), 10, UiKit.Gold), _party.InParty ? $"PARTY ({rows.Count}/{5})" : "NO PARTY");
+        Add(_partyBody, UiKit.Label(_partyBody, new Vector2(4, y), 10, UiKit.Gold), _party.InParty ? $"PARTY ({rows.Count}/{PartyPanelModel.Capacity})" : "NO PARTY");
         y += 14;
         foreach (var row in rows)
         {
@@ -139,8 +139,8 @@ public partial class EncounterHud : CanvasLayer
         {
             AddButton(_partyBody, _party.EnterLabel, new Vector2(x, y), 92, _party.CanEnter(now64), () => Send("enter", Domain.PartyCommandKind.EnterEncounter, null, null, "broken_mine"));
             AddButton(_partyBody, "Leave", new Vector2(x + 96, y), 44, _party.CanLeave(now64), () => Send("leave", Domain.PartyCommandKind.Leave, null, null, null));
-            // Advances by ArenaLeft (20 px), the height of one button row plus spacing.
-            y += ArenaLeft;
+            // Advances by 20 px, the height of one button row plus spacing.
+            y += 20;
             if (_party.IsLeader) foreach (var player in online)
             {
                 var target = player.Id;
@@ -194,7 +194,7 @@ public partial class EncounterHud : CanvasLayer
         }
         foreach (var row in rows)
         {
-            bool claimed = row.Status != "pending";
+            bool claimed = row.Status != RewardPanelModel.Unclaimed;
             Add(_rewardBody, UiKit.Label(_rewardBody, new Vector2(4, y), 9, claimed ? UiKit.Good : UiKit.Text), (claimed ? "[claimed] " : "[ready] ") + row.Description);
             y += 11;
         }

@@ -234,7 +234,7 @@ public partial class WorldHud : CanvasLayer
         _guideTab = UiKit.Button("Guide", () => Tutorial?.Reopen());
         // The tab lines up with the guide's right edge: 572 + 64 = 636 = GuideX + GuideWidth, at
         // GuideY.
-        _guideTab.Position = new Vector2(572, 30);
+        _guideTab.Position = new Vector2(572, GuideY);
         _guideTab.Size = new Vector2(64, 16);
         AddChild(_guideTab);
     }
