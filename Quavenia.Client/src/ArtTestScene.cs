@@ -6,7 +6,7 @@ using Godot;
 
 namespace Quavenia.Client;
 
-// ART-001 manual import-and-render verification. This scene is isolated from simulation,
+// Manual import-and-render verification. This scene is isolated from simulation,
 // save, networking, item, and recipe data.
 public partial class ArtTestScene : Node2D
 {

@@ -3,7 +3,7 @@ using Quavenia.Protocol;
 
 namespace Quavenia.Client;
 
-/// <summary>What the crafting surface holds (42): the recipe book the server sent, and a page.</summary>
+/// <summary>What the crafting surface holds: the recipe book the server sent, and a page.</summary>
 public sealed class CraftingPanelModel
 {
     private ItemCatalog _items;
@@ -245,7 +245,7 @@ public sealed class CraftingPanelModel
         return $"Repair: {q.Gold} gold and {q.Bars} {MaterialName(q.Material)}";
     }
 
-    /// <summary>Take it apart for most of what it cost (43), keeping the item's rarity.</summary>
+    /// <summary>Take it apart for most of what it cost, keeping the item's rarity.</summary>
     public CraftAction? Dismantle(ItemDetailMessage d)
     {
         // Relics, consumables and any rarity outside common to epic are never offered for
