@@ -41,8 +41,8 @@ public sealed class CharacterViews(ItemCatalog items, RelicCatalog relics, Disci
             setPieces = equipped.Select(e => e.DefinitionId).Distinct().Count(id => set.Pieces.Contains(id));
             setActive = bonus?.Active ?? false;
         }
-        var owner = instance.Binding;
-        var bind = owner.State switch
+        var binding = instance.Binding;
+        var bind = binding.State switch
         {
             BindState.TradeWindow => "trade_window",
             BindState.Bound => "bound",
@@ -50,7 +50,7 @@ public sealed class CharacterViews(ItemCatalog items, RelicCatalog relics, Disci
         };
         // Seconds left to trade, clamped to 0..86400; an expired window reports 0, e.g. 90 seconds
         // left gives 90, a past time gives 0.
-        var seconds = owner.State == BindState.TradeWindow && owner.TradeableUntil is { } until ? (int)Math.Clamp((until - instance.Now).TotalSeconds, 0, 86_400) : 0;
+        var seconds = binding.State == BindState.TradeWindow && binding.TradeableUntil is { } until ? (int)Math.Clamp((until - instance.Now).TotalSeconds, 0, 86_400) : 0;
         return new(
             instance.InstanceId, item.Id, name, item.Kind, item.Slot, instance.Rarity,
             rarity.IsRelic ? rarity.Name : string.IsNullOrEmpty(rarity.GradeName) ? rarity.Name : $"{rarity.Name} ({rarity.GradeName})",
