@@ -19,8 +19,7 @@ public static class MineProtocol
         if (version is null || version.Major != HandshakeProtocol.CurrentVersion.Major || version.Minor < MinimumMinor) throw new ArgumentException("Mine messages require protocol 1.22 or later.");
     }
     /// <summary>
-    /// Accepts 1 to 64 characters of a-z, 0-9 or underscore; the length cap reuses the hit limit,
-    /// and null or empty returns false.
+    /// Accepts 1 to 64 characters of a-z, 0-9 or underscore; null or empty returns false.
     /// </summary>
-    internal static bool IsId(string id) => id is not null && id.Length is > 0 and <= MaximumHits && id.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_');
+    internal static bool IsId(string id) => id is not null && id.Length is > 0 and <= 64 && id.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_');
 }
