@@ -11,7 +11,7 @@ public static class BossProtocol
         // with minor 27 or higher; a different major is rejected even when newer.
         if (version is not null
             && version.Major == HandshakeProtocol.CurrentVersion.Major
-            && version.Minor >= 27)
+            && version.Minor >= HandshakeProtocol.BossProtocolMinor)
         {
             return;
         }

@@ -2,7 +2,7 @@ namespace Quavenia.Protocol;
 
 public static class EconomyProtocol
 {
-    public const int MinimumMinor = 24;
+    public const int MinimumMinor = HandshakeProtocol.EconomyProtocolMinor;
     public const int MaximumBytes = 16 * 1024;
     public static void Require(ProtocolVersion version)
     {

@@ -117,7 +117,7 @@ public sealed record WorldMovementSnapshot
 
         // The major version must equal the current major exactly, even when the sender's is
         // higher. The minor version must be at least 4, so x.3 fails and x.4 or x.9 passes.
-        if (protocolVersion.Major != HandshakeProtocol.CurrentVersion.Major || protocolVersion.Minor < 4)
+        if (protocolVersion.Major != HandshakeProtocol.CurrentVersion.Major || protocolVersion.Minor < HandshakeProtocol.RemoteMovementSnapshotProtocolMinor)
         {
             throw new ArgumentException("World movement snapshots require protocol 1.4 or newer.", nameof(protocolVersion));
         }

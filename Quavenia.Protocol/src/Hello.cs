@@ -56,7 +56,7 @@ public sealed record SessionResumeMessage
         // Null is checked first so reading Minor below cannot throw; any version whose minor is
         // below 16 is rejected, whatever its major.
         ArgumentNullException.ThrowIfNull(protocolVersion);
-        if (protocolVersion.Minor < 16 || !ResumeToken.IsWellFormed(token) || expiresAtUnixSeconds <= 0)
+        if (protocolVersion.Minor < HandshakeProtocol.ResumeProtocolMinor || !ResumeToken.IsWellFormed(token) || expiresAtUnixSeconds <= 0)
         {
             throw new ArgumentException("Session resume fields are invalid.");
         }

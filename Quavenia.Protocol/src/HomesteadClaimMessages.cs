@@ -80,7 +80,7 @@ public sealed record HomesteadRegionSnapshotMessage
         // The null test must stay first for the || chain to short-circuit. A matching major with
         // minor 5 fails, while minor 6 or later passes. Any other major fails whatever its minor.
         if (protocolVersion is null || protocolVersion.Major != HandshakeProtocol.CurrentVersion.Major ||
-            protocolVersion.Minor < 6)
+            protocolVersion.Minor < HandshakeProtocol.HomesteadProtocolMinor)
         {
             throw new ArgumentException("Homestead messages require protocol 1.6 or newer.", nameof(protocolVersion));
         }

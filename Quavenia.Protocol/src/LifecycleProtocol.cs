@@ -11,6 +11,6 @@ public static class LifecycleProtocol
     {
         // Throws on null, on a major other than the current handshake major, or on a minor below
         // 26. Any later minor of that major passes.
-        if (version is null || version.Major != HandshakeProtocol.CurrentVersion.Major || version.Minor < 26) throw new ArgumentException("Lifecycle messages require protocol 1.26 or later.");
+        if (version is null || version.Major != HandshakeProtocol.CurrentVersion.Major || version.Minor < HandshakeProtocol.LifecycleProtocolMinor) throw new ArgumentException("Lifecycle messages require protocol 1.26 or later.");
     }
 }

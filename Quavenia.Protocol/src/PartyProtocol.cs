@@ -2,7 +2,7 @@ namespace Quavenia.Protocol;
 
 public static class PartyProtocol
 {
-    public const int MinimumMinor = 19;
+    public const int MinimumMinor = HandshakeProtocol.PartyProtocolMinor;
 
     /// <summary>
     /// Throws for null, a different major version, or a minor below 19, so callers must handle

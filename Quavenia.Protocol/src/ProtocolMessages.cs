@@ -110,7 +110,7 @@ public sealed record RegionHandoffMessage
         // && binds tighter than ||, so an empty transfer ID is rejected only when redirect is
         // false. A redirect may carry Guid.Empty, while a destination epoch of 0, the default,
         // still passes.
-        if (protocolVersion.Minor < 17 ||
+        if (protocolVersion.Minor < HandshakeProtocol.RegionTransferProtocolMinor ||
             transferId == Guid.Empty && !redirect || destinationEpoch < 0 ||
             !RegionIds.IsValidRegion(destinationRegion) || !IsLoopbackEndpoint(endpoint) ||
             !ResumeToken.IsWellFormed(token))
@@ -165,7 +165,7 @@ public sealed record PassageRequestMessage
         ArgumentNullException.ThrowIfNull(protocolVersion);
         // Passage IDs must pass the same check as region IDs, and an empty request ID is always
         // rejected.
-        if (protocolVersion.Minor < 18 ||
+        if (protocolVersion.Minor < HandshakeProtocol.RegionPassageProtocolMinor ||
             !RegionIds.IsValidRegion(passageId) || requestId == Guid.Empty)
             throw new ArgumentException("Passage request fields are invalid.");
 

@@ -8,7 +8,7 @@ namespace Quavenia.Protocol
     // Realm messages require a negotiated protocol of 1.25 or later.
     public static class RealmProtocol
     {
-        public const int MinimumMinor = 25;
+        public const int MinimumMinor = HandshakeProtocol.RealmProtocolMinor;
 
         public const int MaximumBytes = 8 * 1024;
 

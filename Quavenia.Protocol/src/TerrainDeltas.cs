@@ -106,7 +106,7 @@ public sealed record TerrainActionRequest
             observedClaimId == Guid.Empty || observedPermissionRevision < 0 ||
             observedClaimId.HasValue != observedPermissionRevision.HasValue ||
             observedProtectionRevision < 1 ||
-            (protocolVersion.Minor >= 6 && observedProtectionRevision is null))
+            (protocolVersion.Minor >= HandshakeProtocol.HomesteadProtocolMinor && observedProtectionRevision is null))
         {
             throw new ArgumentException("Terrain action request fields are invalid.");
         }

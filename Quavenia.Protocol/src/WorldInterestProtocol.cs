@@ -34,7 +34,7 @@ public sealed record WorldInterestRequest {
     internal static void RequireTerrainProtocol(ProtocolVersion? protocolVersion) {
         if (protocolVersion is null
             || protocolVersion.Major != HandshakeProtocol.CurrentVersion.Major
-            || protocolVersion.Minor < 5) {
+            || protocolVersion.Minor < HandshakeProtocol.ChunkedWorldProtocolMinor) {
             throw new ArgumentException("Terrain messages require protocol 1.5 or newer.",
                 nameof(protocolVersion));
         }
