@@ -42,7 +42,7 @@ public static class HandshakeProtocol
             return new(null, ServerHello.Reject(serverBuildId, "malformed_payload"));
         // Counts UTF-8 bytes, not chars. For example, 600 two-byte chars make 1200 bytes and are
         // rejected as too large before parsing.
-        if (Encoding.UTF8.GetByteCount(payload) > 1024)
+        if (Encoding.UTF8.GetByteCount(payload) > ProtocolCodec.MaximumHandshakeBytes)
             return new(null, ServerHello.Reject(serverBuildId, "payload_too_large"));
 
         ClientHello hello;
@@ -50,7 +50,7 @@ public static class HandshakeProtocol
         // malformed_payload. Any other exception propagates.
         try
         {
-            hello = ProtocolCodec.Deserialize<ClientHello>(payload, 1024);
+            hello = ProtocolCodec.Deserialize<ClientHello>(payload, ProtocolCodec.MaximumHandshakeBytes);
         }
         catch (JsonException)
         {
@@ -76,12 +76,12 @@ public static class HandshakeProtocol
     public static string SerializeClientHello(ClientHello hello) => ProtocolCodec.Serialize(hello);
     public static string SerializeServerHello(ServerHello hello) => ProtocolCodec.Serialize(hello);
     public static ServerHello DeserializeServerHello(string json) =>
-        ProtocolCodec.Deserialize<ServerHello>(json, 1024);
+        ProtocolCodec.Deserialize<ServerHello>(json, ProtocolCodec.MaximumHandshakeBytes);
     public static string SerializeSessionReady(SessionReady ready) => ProtocolCodec.Serialize(ready);
 
     /// <summary>
     /// SessionReady allows 4096 bytes, while hellos are capped at 1024.
     /// </summary>
     public static SessionReady DeserializeSessionReady(string json) =>
-        ProtocolCodec.Deserialize<SessionReady>(json, 4096);
+        ProtocolCodec.Deserialize<SessionReady>(json, ProtocolCodec.MaximumSessionReadyBytes);
 }

@@ -79,7 +79,7 @@ public sealed record MessageEnvelope
         if (sessionSequence < 0) throw new ArgumentOutOfRangeException(nameof(sessionSequence));
         if (observedServerTick is < 0) throw new ArgumentOutOfRangeException(nameof(observedServerTick));
         // The limit counts UTF-8 bytes, not characters.
-        if (payload is null || System.Text.Encoding.UTF8.GetByteCount(payload) > 65_536)
+        if (payload is null || System.Text.Encoding.UTF8.GetByteCount(payload) > ProtocolCodec.MaximumPayloadBytes)
         {
             throw new ArgumentException("Message payload is missing or exceeds the size limit.", nameof(payload));
         }
