@@ -35,7 +35,7 @@ public sealed record RecipeBookMessage
         // passes, while 12 shown with 5 total throws. A grade's CanCraft must be true exactly when
         // Blocker is null, and an empty Attachment is accepted without the IsId check.
         if (professions is null || professions.Count > 4 || stations is null || stations.Count > 8 ||
-            recipes is null || recipes.Count > 12 || jobs is null || jobs.Count > 8 ||
+            recipes is null || recipes.Count > CraftingProtocol.MaximumRecipes || jobs is null || jobs.Count > 8 ||
             totalDiscovered < recipes.Count || totalDiscovered > 1000 || gold < 0 || page is < 0 or > 200 ||
             kind is null || kind != "" && !RecipeBookBuilder.Kinds.Contains(kind) ||
             professions.Any(p => !CraftingProtocol.IsId(p.Profession) || p.Level is < 1 or > 200 || p.Experience < 0) ||

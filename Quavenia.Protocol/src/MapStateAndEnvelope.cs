@@ -17,7 +17,7 @@ public sealed record MapStateMessage
         // Each dimension is capped at 1000 before the product is taken, so columns * rows cannot
         // overflow int. Player column and row may also be -1.
         if (regionId is null || regionId.Length is 0 or > 64 || cellTiles != 32 || columns is < 1 or > 1000 ||
-            rows is < 1 or > 1000 || columns * rows > 40_000 || Math.Abs(minTileX) > 100_000 || Math.Abs(minTileY) > 100_000 ||
+            rows is < 1 or > 1000 || columns * rows > MapProtocol.MaximumCells || Math.Abs(minTileX) > 100_000 || Math.Abs(minTileY) > 100_000 ||
             playerColumn < -1 || playerColumn >= columns || playerRow < -1 || playerRow >= rows || cells is null)
         {
             throw new ArgumentException("Map fields are invalid.");

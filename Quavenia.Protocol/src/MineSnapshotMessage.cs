@@ -56,8 +56,8 @@ public sealed record MineSnapshotMessage
         if (runId == Guid.Empty || !MineProtocol.IsId(youId) || tick < 0 || room > 2 ||
             outcome > 2 || guardian > 6 || guardianHealth < 0 ||
             guardianMaximumHealth < guardianHealth || rubbleProgress < 0 || rubbleRequired < 0 || players is null || goblins is null ||
-            hits is null || players.Count is < 1 or > 5 || goblins.Count > 4 ||
-            hits.Count > 64 ||
+            hits is null || players.Count is < 1 or > MineProtocol.MaximumPlayers || goblins.Count > MineProtocol.MaximumGoblins ||
+            hits.Count > MineProtocol.MaximumHits ||
             players.Select(p => p.Id).Distinct().Count() != players.Count ||
             players.Any(p => !MineProtocol.IsId(p.Id) || p.Role is < 1 or > 3 || p.Health < 0 || p.MaximumHealth < p.Health || p.Shield < 0) ||
             goblins.Any(g => !MineProtocol.IsId(g.Id) || g.Health < 0 || g.MaximumHealth < g.Health) ||

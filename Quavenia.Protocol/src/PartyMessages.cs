@@ -27,14 +27,14 @@ public sealed record PartyStateMessage
         // Rules: a party id exists exactly when there are members, a run needs a party, a
         // non-empty party has exactly one leader, character ids are unique, and seat codes stay 0
         // to 2.
-        if (members is null || invitations is null || revision < 0 || members.Count > 5 || invitations.Count > 8
+        if (members is null || invitations is null || revision < 0 || members.Count > PartyProtocol.MaximumMembers || invitations.Count > PartyProtocol.MaximumInvitations
             || partyId.HasValue == (members.Count == 0) || (!partyId.HasValue && run is not null)
             || members.Count(m => m.IsLeader) != (members.Count == 0 ? 0 : 1)
             || members.Select(m => m.CharacterId).Distinct().Count() != members.Count
             || members.Any(m => m.CharacterId == Guid.Empty || string.IsNullOrWhiteSpace(m.DisplayName)
-                || m.DisplayName.Length > 64 || m.Seat > 2)
+                || m.DisplayName.Length > PartyProtocol.MaximumNameLength || m.Seat > 2)
             || invitations.Any(i => i.PartyId == Guid.Empty || string.IsNullOrWhiteSpace(i.InvitedByName)
-                || i.InvitedByName.Length > 64)
+                || i.InvitedByName.Length > PartyProtocol.MaximumNameLength)
             || run is not null && (run.RunId == Guid.Empty || run.Capacity is < 1 or > 5
                 || run.ActiveCount < 0 || run.ActiveCount > run.Capacity))
             throw new ArgumentException("Party state fields are invalid.");
@@ -59,8 +59,8 @@ public sealed record PartyStateMessage
             .ToArray();
         var run = view.Run is null ? null : new PartyRunMessage(view.Run.RunId, view.Run.EncounterId, view.Run.Capacity,
             view.Run.ActiveCount, view.Run.Status == RunStatus.Open, view.Run.CloseReason);
-        // Take(8) keeps the list within the constructor's cap of eight invitations.
-        var invitations = view.Invitations.Take(8).Select(i => new PartyInvitationMessage(i.PartyId,
+        // Taking MaximumInvitations keeps the list within the constructor's cap of eight invitations.
+        var invitations = view.Invitations.Take(PartyProtocol.MaximumInvitations).Select(i => new PartyInvitationMessage(i.PartyId,
             i.InvitedByCharacterId, Clip(displayName(i.InvitedByCharacterId)), i.ExpiresAt)).ToArray();
         return new PartyStateMessage(version, party?.PartyId, party?.Revision ?? 0, members, run, invitations);
     }
@@ -70,5 +70,5 @@ public sealed record PartyStateMessage
     /// null or blank name becomes "Player".
     /// </summary>
     private static string Clip(string? name) => string.IsNullOrWhiteSpace(name) ? "Player"
-        : name.Length > 64 ? name[..64] : name;
+        : name.Length > PartyProtocol.MaximumNameLength ? name[..PartyProtocol.MaximumNameLength] : name;
 }
