@@ -24,7 +24,7 @@ public sealed record DoomsdayStateMessage
             || !Enum.TryParse<DoomsdayState>(state, out _)
             || epoch < 1 || secondsToReset is < -86400 or > 2678400
             || strain is < 0 or > 10000
-            || shiftHours is < 0 or > 24)
+            || shiftHours is < 0 or > ResetRules.MaximumShiftHours)
         {
             throw new ArgumentException("Doomsday state fields are invalid.");
         }

@@ -46,7 +46,7 @@ public sealed record LiquidChunkMessage(ProtocolVersion ProtocolVersion, ChunkKe
             throw new ArgumentException("Liquid runs are malformed.");
         }
 
-        var cells = new byte[4096];
+        var cells = new byte[WorldGeometry.CellsPerChunk];
         var position = 0;
         for (var index = 0; index < Runs.Length; index += 2)
         {

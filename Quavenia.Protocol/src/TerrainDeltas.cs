@@ -29,8 +29,8 @@ public sealed record TerrainDeltaMessage
         // both axes.
         if (previousRevision < 0 || previousRevision == long.MaxValue ||
             newRevision != previousRevision + 1 ||
-            localX is < 0 or >= 64 ||
-            localY is < 0 or >= 64 ||
+            localX is < 0 or >= WorldGeometry.ChunkSizeTiles ||
+            localY is < 0 or >= WorldGeometry.ChunkSizeTiles ||
             !Enum.IsDefined(foreground) ||
             !Enum.IsDefined(background) ||
             operationId == Guid.Empty ||
@@ -154,9 +154,9 @@ public sealed record TerrainActionResultMessage
         if (operationId == Guid.Empty || !Enum.IsDefined(action) || revision < 0 ||
             accepted != string.IsNullOrWhiteSpace(rejectionCode) ||
             reward is not null && !Enum.IsDefined(reward.Value) ||
-            dirtCount is < 0 or > 9999 ||
-            stoneCount is < 0 or > 9999 ||
-            ironOreCount is < 0 or > 9999)
+            dirtCount is < 0 or > TerrainWorldService.MaximumInventoryPerMaterial ||
+            stoneCount is < 0 or > TerrainWorldService.MaximumInventoryPerMaterial ||
+            ironOreCount is < 0 or > TerrainWorldService.MaximumInventoryPerMaterial)
         {
             throw new ArgumentException("Terrain action result fields are invalid.");
         }

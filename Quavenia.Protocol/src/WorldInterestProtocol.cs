@@ -49,7 +49,7 @@ public sealed record WorldInterestResponse {
         WorldInterestRequest.RequireTerrainProtocol(protocolVersion);
         // Radius 1 spans 3 by 3 chunks, so a response reports at most 9.
         if (requestId == Guid.Empty || radiusChunks is < 0 or > 1
-            || chunkCount is < 0 or > 9) {
+            || chunkCount is < 0 or > TerrainWorldService.MaximumInterestChunks) {
             throw new ArgumentException("World interest response fields are invalid.");
         }
         // An accepted response needs a null or blank code, and a rejected one needs a non-blank
