@@ -6,7 +6,7 @@ namespace Quavenia.Domain;
 public sealed class UnconfiguredProvider : IIdentityProvider
 {
     public string Name => "unconfigured";
-    public ProviderResult Verify(string credential) => ProviderResult.Unavailable_;
+    public ProviderResult Verify(string credential) => ProviderResult.Unavailable;
 }
 
 // The subject is whatever follows the prefix, so distinct
@@ -19,8 +19,8 @@ public sealed class DevelopmentTestProvider : IIdentityProvider
     /// </summary>
     public ProviderResult Verify(string credential) =>
         credential.StartsWith("test:", StringComparison.Ordinal) && credential.Length is > 5 and <= 64
-            ? ProviderResult.Verified_(credential[5..])
-            : ProviderResult.Rejected_;
+            ? ProviderResult.Verified(credential[5..])
+            : ProviderResult.Rejected;
 }
 
 public static class SessionTokens

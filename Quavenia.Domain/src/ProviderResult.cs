@@ -6,7 +6,7 @@ namespace Quavenia.Domain;
 public enum ProviderOutcome : byte { Verified = 1, Rejected, Unavailable }
 public sealed record ProviderResult(ProviderOutcome Outcome, string? Subject = null)
 {
-    public static ProviderResult Verified_(string subject) => new(ProviderOutcome.Verified, subject);
-    public static readonly ProviderResult Rejected_ = new(ProviderOutcome.Rejected);
-    public static readonly ProviderResult Unavailable_ = new(ProviderOutcome.Unavailable);
+    public static ProviderResult Verified(string subject) => new(ProviderOutcome.Verified, subject);
+    public static readonly ProviderResult Rejected = new(ProviderOutcome.Rejected);
+    public static readonly ProviderResult Unavailable = new(ProviderOutcome.Unavailable);
 }

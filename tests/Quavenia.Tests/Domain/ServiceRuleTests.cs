@@ -23,7 +23,7 @@ public class ServiceRuleTests
         Assert.Equal(32, ResumeToken.Hash(resume).Length);
         Assert.Throws<ArgumentException>(() => ResumeToken.Hash(resume + "x"));
 
-        Assert.Equal(ProviderResult.Verified_("alice"), new DevelopmentTestProvider().Verify("test:alice"));
+        Assert.Equal(ProviderResult.Verified("alice"), new DevelopmentTestProvider().Verify("test:alice"));
         Assert.Equal(ProviderOutcome.Rejected, new DevelopmentTestProvider().Verify("test:").Outcome);
         Assert.Equal(ProviderOutcome.Unavailable, new UnconfiguredProvider().Verify("test:alice").Outcome);
         Assert.Equal((AuthCode.Banned, false), (SignInResult.Suspended().Code, SignInResult.Suspended().Ok));
