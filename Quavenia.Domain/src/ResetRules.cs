@@ -54,19 +54,19 @@ public static class ResetRules
         var u = after.ToUniversalTime();
         // Midnight UTC of the Monday starting the week of u. DayOfWeek has Sunday as 0, so (0+6)%7
         // steps back six days and Monday steps back none.
-        var wednesday = new System.DateTimeOffset(u.Year, u.Month, u.Day, 0, 0, 0, System.TimeSpan.Zero)
+        var monday = new System.DateTimeOffset(u.Year, u.Month, u.Day, 0, 0, 0, System.TimeSpan.Zero)
             .AddDays(-(((int)u.DayOfWeek + 6) % 7));
         // Tries last week, this week, then next week, and returns the first slot strictly after u.
         // An instant exactly on a slot yields the following week. Realm 2 lands on Wednesday, four
         // days after Monday.
         for (var weeks = -1; weeks <= 1; weeks++)
         {
-            var candidate = wednesday.AddDays(weeks * 7 + 2 * realmIndex);
+            var candidate = monday.AddDays(weeks * 7 + 2 * realmIndex);
             if (candidate > u)
                 return candidate;
         }
         // Fallback two weeks out if no earlier candidate is later than u.
-        return wednesday.AddDays(14 + 2 * realmIndex);
+        return monday.AddDays(14 + 2 * realmIndex);
     }
 
     /// <summary>RQ-157 (2026-07-23): the next slot this cycle may land on, freshly computed.
