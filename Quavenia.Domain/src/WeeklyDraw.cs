@@ -55,13 +55,13 @@ public static class WeeklyDraw
             catalog.CalmDays.Maximum - catalog.CalmDays.Minimum + 1);
         // Calm days are drawn without replacement from days before DoomsdayDay. More calm days
         // than that pool holds would call Next(0).
-        var pool2 = Enumerable.Range(0, realms.Cycle.DoomsdayDay).ToList();
+        var dayPool = Enumerable.Range(0, realms.Cycle.DoomsdayDay).ToList();
         var picks = new List<int>();
         for (int pick = 0; pick < calmDays; pick++)
         {
-            int index = stream.Next(pool2.Count);
-            picks.Add(pool2[index]);
-            pool2.RemoveAt(index);
+            int index = stream.Next(dayPool.Count);
+            picks.Add(dayPool[index]);
+            dayPool.RemoveAt(index);
         }
         // Picks are sorted for output only, after all draws have been taken from the stream.
         picks.Sort();
