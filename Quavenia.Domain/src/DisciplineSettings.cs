@@ -127,7 +127,6 @@ public sealed record DisciplineSettings
 
     private long[] BuildTable()
     {
-        var oneHour = ExperiencePerHour;
         var table = new long[MaximumLevel + 1];
         for (var level = 2; level <= MaximumLevel; level++)
         {
@@ -138,7 +137,7 @@ public sealed record DisciplineSettings
             // The ratio is at most 1, so the largest value is 100 000 hours × 1 000 000 = 1e11,
             // well within long.
             table[level] = (long)Math.Round(
-                HoursAtMaximum * Math.Pow(ratio, Exponent) * oneHour,
+                HoursAtMaximum * Math.Pow(ratio, Exponent) * ExperiencePerHour,
                 MidpointRounding.AwayFromZero);
         }
         return table;

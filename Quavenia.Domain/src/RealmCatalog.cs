@@ -49,8 +49,7 @@ public sealed class RealmCatalog
 
     public static RealmCatalog LoadDefault()
     {
-        const string resourceName = "Quavenia.Domain.realms.v1.json";
-        using var stream = typeof(RealmCatalog).Assembly.GetManifestResourceStream(resourceName)
+        using var stream = typeof(RealmCatalog).Assembly.GetManifestResourceStream("Quavenia.Domain.realms.v1.json")
                            ?? throw new InvalidOperationException("Embedded realms.v1.json is missing.");
         using var reader = new StreamReader(stream);
         return Deserialize(reader.ReadToEnd());

@@ -143,8 +143,7 @@ public static class RecipeBookBuilder
         // 25 known recipes give last = (25 - 1) / 12 = 2, so a requested page 5 shows page 2 with
         // its single row. With nothing known, last is 0.
         page = Math.Min(page, last);
-        RecipeBookView view = new(professions, stations, [.. ordered.Skip(page * PageSize).Take(PageSize)], known, page, kindFilter);
-        return view;
+        return new RecipeBookView(professions, stations, [.. ordered.Skip(page * PageSize).Take(PageSize)], known, page, kindFilter);
     }
 
     /// <summary>One craft, graded against what the traveller has, with the reason it cannot be made
