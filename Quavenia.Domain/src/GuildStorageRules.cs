@@ -26,16 +26,16 @@ public static class GuildStorageRules
         if (kind is null || !KindPattern.IsMatch(kind)) return "project_kind_invalid";
         // The kind is checked first, so a bad kind is reported even when lines are also missing.
         lines ??= Array.Empty<ProjectLineRequest>();
-        if (goldRequired is < 0 or > 1_000_000_000_000L) return "project_bill_invalid";
+        if (goldRequired is < 0 or > GuildStorageLimits.MaximumGold) return "project_bill_invalid";
         // A bill with gold alone, or with lines alone, is accepted; only one with neither is
         // rejected.
         if (lines.Count == 0 && goldRequired == 0) return "project_bill_empty";
-        if (lines.Count > 8) return "project_bill_invalid";
+        if (lines.Count > GuildStorageLimits.MaximumProjectLines) return "project_bill_invalid";
         var lineBillKeys = new HashSet<(string DefinitionId, int ContentVersion)>();
         foreach (var line in lines)
         {
             if (!ValidDefinition(line.DefinitionId, line.ContentVersion)) return "project_bill_invalid";
-            if (line.Required is < 1 or > 9999 || line.MaximumStack is < 1 or > 9999) return "project_bill_invalid";
+            if (line.Required is < 1 or > GuildStorageLimits.MaximumLineQuantity || line.MaximumStack is < 1 or > 9999) return "project_bill_invalid";
             // Lines are keyed on definition and version together, so one definition may appear
             // under two content versions.
             if (!lineBillKeys.Add((line.DefinitionId, line.ContentVersion))) return "project_bill_duplicate_line";

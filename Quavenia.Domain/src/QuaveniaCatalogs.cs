@@ -182,7 +182,7 @@ public static class DropRules
         // scaled entry never becomes certain. For example, 400,000 ppm at 2000 permille clamps to
         // 1500 and gives 600,000.
         return (int)Math.Min(DropCatalog.OneMillion - 1L,
-            (long)entry.ChancePpm * Math.Clamp(multiplierPermille, 750, 1500) / 1000);
+            (long)entry.ChancePpm * Math.Clamp(multiplierPermille, ContributionScoring.MinimumMultiplierPermille, ContributionScoring.MaximumMultiplierPermille) / 1000);
     }
 
     /// <summary>Two independent deterministic V1 uniforms; never a live RNG.</summary>
