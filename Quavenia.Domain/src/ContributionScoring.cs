@@ -17,7 +17,7 @@ public static class ContributionScoring
     /// Maps 0..1000 linearly onto 750..1500. For example, a score of 400 gives 750 + 300 = 1050.
     /// </summary>
     public static int MultiplierFor(int scorePermille) =>
-        MinimumMultiplierPermille + (MinimumMultiplierPermille * Math.Clamp(scorePermille, 0, 1000) / 1000);
+        MinimumMultiplierPermille + (750 * Math.Clamp(scorePermille, 0, 1000) / 1000);
 
     public static IReadOnlyDictionary<Guid, ContributionScore> Score(
         IReadOnlyList<ContributionFacts> facts)
