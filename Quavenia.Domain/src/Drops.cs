@@ -1,6 +1,6 @@
 namespace Quavenia.Domain;
 
-// domain-and-balance.md §3.6 floor-clear cadence and §3.7 item effectiveness.
+// Floor-clear cadence and item effectiveness.
 // Pure decisions only; the host owns timers, persistence and notification.
 
 public sealed record PickupResult(Guid DropId, bool Accepted, string? RejectionCode, string Status, string? Reason);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Quavenia.Domain;
 
 /// <summary>
-/// The vocabulary of measurements (WB-042): what each process writes to its
+/// The vocabulary of measurements: what each process writes to its
 /// local stats log. Naming convention is `process.what`, and units are part
 /// of the contract -- a number with ambiguous units is worse than none.
 ///

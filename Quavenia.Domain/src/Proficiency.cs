@@ -4,24 +4,24 @@ using System.Linq;
 
 
 /// <summary>
-/// Disciplines grow only from genuine use (24.7 GD, 6.22 §61). 24.2 / RQ-177: the
+/// Disciplines grow only from genuine use. The
 /// equip requirement alone is the proficiency law; this computes the effect the
-/// player actually gets — below it the item is under-used (never unusable, 1.5),
-/// above it a small mastery bonus. Numbers come from config (§77, never guessed).
-/// The server snapshots the level atomically around the fight (RQ-163).
+/// player actually gets — below it the item is under-used (never unusable),
+/// above it a small mastery bonus. Numbers come from config (never guessed).
+/// The server snapshots the level atomically around the fight.
 /// </summary>
 public static class Proficiency
 {
     /// <summary>
     /// What an item's requirement means about what you can make it do. Returns the
-    /// effect in permille: 1000 = exactly as designed; below = under-used (untrained,
-    /// §24.7); above = a little better for mastering it (§61). Three designed items
-    /// may not be scaled at all and always work at 100% (RQ-177; decided 2026-07-19):
+    /// effect in permille: 1000 = exactly as designed; below = under-used (untrained);
+    /// above = a little better for mastering it. Three designed items
+    /// may not be scaled at all and always work at 100%:
     /// defence, health (so a Fighter 1 still posts a defender — otherwise nobody could
-    /// raid them), and the activity powers (axe, pickaxe, build, §24.9) — the game's
-    /// one true use-it-or-grow-it discipline that degrades by work quality (§40),
+    /// raid them), and the activity powers (axe, pickaxe, build) — the game's
+    /// one true use-it-or-grow-it discipline that degrades by work quality,
     /// which the tick does not model. Without this every raw player would read
-    /// untrained and the economy would stall before any reset (OPS-001, found in a
+    /// untrained and the economy would stall before any reset (found in a
     /// live playtest). Folk worked with pluck guard, not a degree (the stake is the
     /// whole point).
     /// </summary>
@@ -64,7 +64,7 @@ public static class Proficiency
     /// <summary>
     /// Scales every stat the item gives, including the relic multiplier already in the
     /// stats — the logbook owns the meter. Positive stats never round below 1 while
-    /// un-trained (§1.5: under-use, never unusable).
+    /// un-trained (under-use, never unusable).
     /// </summary>
     /// <summary>Effect from already-computed raw stats (for separately tiered gear).</summary>
     public static ItemEffect Apply(ItemCatalog items, DisciplineSettings settings, DisciplineSnapshot levels,
@@ -92,7 +92,7 @@ public static class Proficiency
         DisciplineSnapshot levels, ItemDefinitionV1 item, string rarityId, int? relicMultiplierPermille = null)
         => Apply(items, settings, levels, item, rarityId, items.Stats(item, rarityId, relicMultiplierPermille));
 
-    /// <summary>The remedy shown on a masteries-screen chip (6.22 §1.5: company above hoard).</summary>
+    /// <summary>The remedy shown on a masteries-screen chip.</summary>
     public static string Describe(ItemEffect effect) => effect.Status switch
     {
         ProficiencyStatus.Unrestricted => "",
@@ -100,9 +100,8 @@ public static class Proficiency
             $"Untrained: needs {effect.Discipline} {effect.RequirementLevel} (you have {effect.WielderLevel}). " +
             $"Works at {effect.EffectPermille / 10}% of its effect.",
         // No remedy on met chips — the masteries card already shows progress, and the chip
-        // row kept blowing past the game edge in the live v8 client check (2026-07-20:
-        // "Requires X 1 met / Requires X 1 met / ..." stacked off the right wall; the story
-        // pages that earned 38xx on this screen are exactly the player this hits).
+        // row kept blowing past the game edge: "Requires X 1 met / Requires X 1 met / ..."
+        // stacked off the right wall.
         ProficiencyStatus.Trained => $"Requires {effect.Discipline} {effect.RequirementLevel}: met.",
         _ => $"Requires {effect.Discipline} {effect.RequirementLevel}: met. " +
              $"Mastery bonus +{(effect.EffectPermille - 1000) / 10.0:0.#}%.",

@@ -2,7 +2,7 @@ namespace Quavenia.Domain;
 
 /// <summary>
 /// What a traveller knows about making things. Nobody starts knowing how to craft anything; they read a
-/// pamphlet, watch someone at a forge, or simply work with something long enough (ADR 0102). Once a
+/// pamphlet, watch someone at a forge, or simply work with something long enough. Once a
 /// recipe is known it stays known, except when the realm is wiped, because that wipe is the designer's
 /// remedy and everything else is meant to outlast a single traveller.
 /// </summary>

@@ -5,7 +5,7 @@ using System.Text;
 namespace Quavenia.Domain;
 
 /// <summary>
-/// The regional doomsday (24.33, operator 2026-08-18; 6.26 §The eight-day week). One
+/// The regional doomsday. One
 /// authored week, not infinite retries: seven daily rolls (six faces a cycle) and one
 /// paid boss wave to chance the eighth face, rotating by realm with a visible next
 /// slot. Live Lore is immutable per seeded epoch — the same doomsday rules as a wipe.
@@ -16,7 +16,7 @@ namespace Quavenia.Domain;
 public static class ResetRules
 {
 
-    /// <summary>24.51 strain steps: more work accrued this epoch since the first mini-boss
+    /// <summary>Strain steps: more work accrued this epoch since the first mini-boss
     /// earlies the scheduled instant. A reset may come early only by traceable player action;
     /// no admin can edit the time. Both for the same single cause.</summary>
     public static readonly System.TimeSpan Warning = System.TimeSpan.FromHours(24);
@@ -69,14 +69,14 @@ public static class ResetRules
         return monday.AddDays(14 + 2 * realmIndex);
     }
 
-    /// <summary>RQ-157 (2026-07-23): the next slot this cycle may land on, freshly computed.
+    /// <summary>The next slot this cycle may land on, freshly computed.
     /// The server persists the instant it chose and re-checks any persisted slot against THIS
     /// at startup; without such a function the only way left to "raise" a persisted slot was
     /// to edit it (the mainline incident: [3d,4d) stored a Wednesday on a Tuesday-Saturday
     /// cohort, then [4d,5d) stored the next Wednesday, both unreachable, with two admin-driven
     /// repair attempts in between). Scheduled is only this: each attempt moves by one coarse
     /// slot, so it can NEVER inch off the coarse grid on a repeated nudge. A reset may come
-    /// early only by traceable player action (24.51).</summary>
+    /// early only by traceable player action.</summary>
     public static System.DateTimeOffset NextSlotForCycle(int realmIndex, System.DateTimeOffset cycleStart)
     {
         // The tick back lets a slot exactly at cycleStart + MinimumCycleAge qualify. NextSlot only
@@ -94,7 +94,7 @@ public static class ResetRules
     public static System.DateTimeOffset EffectiveReset(
         System.DateTimeOffset cycleStart, System.DateTimeOffset scheduled, int miniBossDefeats)
     {
-        // 24.51 layer rule: whole cycle first, THEN subtract strain, THEN clamp to >=3d.
+        // Layer rule: whole cycle first, THEN subtract strain, THEN clamp to >=3d.
         var shifted = scheduled - System.TimeSpan.FromHours(ShiftHoursFor(miniBossDefeats));
         var eligible = cycleStart + MinimumCycleAge;
         var effective = shifted < eligible ? eligible : shifted;
@@ -102,32 +102,32 @@ public static class ResetRules
         return effective > scheduled ? scheduled : effective;
     }
 
-    /// <summary>24.52 / RQ-128: leaving the Unravelling for the Wiped row ~20s later is an
-    /// animation, not a player read. The Unravelling holds long enough that the 24.9 trust
+    /// <summary>Leaving the Unravelling for the Wiped row ~20s later is an
+    /// animation, not a player read. The Unravelling holds long enough that the trust
     /// eight-second safety birth walk has somewhere to stand before anything vanishes — the
     /// cost that relic frailty would later collect on is percentage-shaped, so sizing by it
     /// would have left a birth hold that clamped to zero exactly where the stake is real.
-    /// One dread curve, not three (halls below held it at Evacuation). Balance number
-    /// (RQ-061): not penned by a tested contract — raise, never lower; no external wiring
-    /// decided, so the fallback is the widest flight the source holds (REG-025).</summary>
+    /// One dread curve, not three (halls below held it at Evacuation). Balance number:
+    /// not penned by a tested contract — raise, never lower; no external wiring
+    /// decided, so the fallback is the widest flight the source holds.</summary>
     public static readonly System.TimeSpan Unravelling = System.TimeSpan.FromMinutes(10);
 
-    /// <summary>24.51 / 6.28 RQ-158: no effective reset before day 3, full stop — after the
+    /// <summary>No effective reset before day 3, full stop — after the
     /// whole-cycle shift, so the doomsday player's shift clamps here rather than genuinely
     /// living 1.5 days, and so an admin-computed cluster clock can never produce a slot the
-    /// refusal demolished. Balance number (RQ-061): raise, never lower.</summary>
+    /// refusal demolished. Balance number: raise, never lower.</summary>
     public static readonly System.TimeSpan MinimumCycleAge = System.TimeSpan.FromDays(3);
 
-    /// <summary>Finished-cycle archive retention. Balance (RQ-061) — 7d.</summary>
+    /// <summary>Finished-cycle archive retention. Balance — 7d.</summary>
     public static readonly System.TimeSpan ArchiveRetention = System.TimeSpan.FromDays(7);
 
-    /// <summary>24.51: once the effective reset passes and no one has logged in this cohort for
+    /// <summary>Once the effective reset passes and no one has logged in this cohort for
     /// passive reset, the next login after passive reset is a transparent New Era redirect to the
     /// newspaper; Enter lands at this relocation.</summary>
     public static readonly WipeRelocation HubSpawn =
         new("first_landing", 0L, -14_000_000L, 0L, -1);
 
-    /// <summary>Balance constants (RQ-061): 3:12, 6:24. See 6.26 §The Doomsday Clock.</summary>
+    /// <summary>Balance constants: 3:12, 6:24.</summary>
     public static readonly System.Collections.Generic.IReadOnlyList<(int After, int Hours)> StrainSteps =
     [
         (3, 12),
@@ -135,13 +135,13 @@ public static class ResetRules
     ];
 
     /// <summary>
-    /// The allowed graph, no diamonds (6.20 / 6.22 §39). A failure state stays readable for
+    /// The allowed graph, no diamonds. A failure state stays readable for
     /// the rest of the run; recovery happens only by cancelling back to Scheduled, and
     /// cancellation is allowed only before the Evacuation begins — the crowd has already
     /// mobilised then. Spare survivors arrive only through the Verisse, after the supercell,
     /// after the last Still Standing epoch, or by abandoning a wiped run — never because the
-    /// world was unlucky (6.26: an early life pays half, and pays for paying, but it is
-    /// never worth nothing). The shelter (24.50) ends with the reset regardless: a survivor
+    /// world was unlucky (an early life pays half, and pays for paying, but it is
+    /// never worth nothing). The shelter ends with the reset regardless: a survivor
     /// who would sit it out leaves in time to sweep the ground afterwards.
     /// </summary>
     public static readonly System.Collections.Generic.IReadOnlyDictionary<DoomsdayState, DoomsdayState[]> Transitions =
@@ -206,7 +206,7 @@ public static class ResetRules
         return DoomsdayState.Scheduled;
     }
 
-    /// <summary>The cluster clock's entropy schedule (6.16): seed_i = H(base | i) so the
+    /// <summary>The cluster clock's entropy schedule: seed_i = H(base | i) so the
     /// whole future is replayable, yet i = 1 IS the world the cohort has touched.</summary>
     public static ulong SeedFor(ulong baseSeed, int epoch)
     {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Quavenia.Domain;
 
 /// <summary>
-/// One side's offer in a trade (§3.3.11). Gold is a non-negative amount; stacks and instances are
+/// One side's offer in a trade. Gold is a non-negative amount; stacks and instances are
 /// the party's own canonical ids in a stable sorted order (the caller normalizes). Empty side = Gold 0
 /// + no stacks + no instances.
 /// </summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Quavenia.Domain;
 
 /// <summary>
-/// Authoritative committed trade state (§3.3.11).
+/// Authoritative committed trade state.
 /// Status: Proposed | CounterProposed | Confirmed | Settling | Settled | Declined | Cancelled |
 /// Expired | Failed{commit_error}. CloseReason: safety | combat | presence_separated | death |
 /// loss_of_control | duplicate | overlap | capability_lost | orphaned | after_settled.
@@ -22,7 +22,7 @@ public sealed record TradeSnapshot(
     TradeTerms Terms,
     IReadOnlyList<Guid> ConfirmedBy);
 
-/// <summary>Outcome of a trade mutation (§3.3.11) — accepted, replayed, or rejected with reason.</summary>
+/// <summary>Outcome of a trade mutation — accepted, replayed, or rejected with reason.</summary>
 public sealed record TradeResult(
     Guid TradeId,
     bool Accepted,

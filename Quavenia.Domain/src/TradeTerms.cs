@@ -3,7 +3,7 @@ using System;
 namespace Quavenia.Domain;
 
 /// <summary>
-/// One version of a trade's terms (§3.3.11): both parties' offers plus provenance.
+/// One version of a trade's terms: both parties' offers plus provenance.
 /// </summary>
 public sealed record TradeTerms(
     int Version,
