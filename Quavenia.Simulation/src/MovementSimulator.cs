@@ -52,7 +52,7 @@ public static class MovementSimulator
         var swimming = collisionWorld.LiquidAmountAt(current.Position) >= 4;
         // Holding or pressing jump in liquid swims upward, unless drop is pressed.
         var swimMode = swimming && (input.JumpHeld || input.JumpPressed) && !input.DropPressed;
-        var cannotJump = current.IsGrounded && !droppingThroughPlatform && !swimMode;
+        var startedGrounded = current.IsGrounded && !droppingThroughPlatform && !swimMode;
 
         var evaluatedCoyoteTicks = current.CoyoteTicksRemaining;
         var canHoldJump = !input.DropPressed && input.JumpHeld;
@@ -102,7 +102,7 @@ public static class MovementSimulator
 
         // A jump starts when buffered and either standing on ground or still inside coyote time
         // after leaving it.
-        if (evaluatedJumpBufferTicks > 0 && (cannotJump || evaluatedCoyoteTicks > 0))
+        if (evaluatedJumpBufferTicks > 0 && (startedGrounded || evaluatedCoyoteTicks > 0))
         {
             nextVelocity = nextVelocity.WithY(settings.JumpVelocityPixelsPerSecond * 1000000L);
             previousVerticalAccelerationRemainder = 0L;
@@ -150,7 +150,7 @@ public static class MovementSimulator
             ? settings.GroundAccelerationPixelsPerSecondSquared
             : settings.GroundDecelerationPixelsPerSecondSquared;
         // Reduced air control applies whenever not grounded, and also on the tick a jump starts.
-        var controlPercent = !cannotJump || jumpStarted ? settings.AirControlPercent : 100;
+        var controlPercent = !startedGrounded || jumpStarted ? settings.AirControlPercent : 100;
         var velocityDelta = targetVelocity - startVelocity;
         long microPixels;
 
@@ -211,9 +211,9 @@ public static class MovementSimulator
 
             // Trapezoid step: the mean of the start and end velocities over one tick, that is (v0
             // + v1) / (2 × Hz), carrying the remainder.
-            var previousMicroRemainder = checked(startVelocity + nextVelocity.XMicroPixels + previousPositionRemainder);
-            microPixels = previousMicroRemainder / (2L * settings.SimulationHz);
-            previousPositionRemainder = previousMicroRemainder % (2L * settings.SimulationHz);
+            var positionNumerator = checked(startVelocity + nextVelocity.XMicroPixels + previousPositionRemainder);
+            microPixels = positionNumerator / (2L * settings.SimulationHz);
+            previousPositionRemainder = positionNumerator % (2L * settings.SimulationHz);
         }
 
         var movement = collisionWorld.MoveAndCollide(current.Position, microPixels, 0L,
@@ -232,7 +232,7 @@ public static class MovementSimulator
         // go through gravity below.
         var hadHorizontalSupport =
             !jumpStarted
-            && cannotJump
+            && startedGrounded
             && collisionWorld.HasSupport(
                 position.XMicroPixels,
                 position.YMicroPixels,
@@ -330,7 +330,7 @@ public static class MovementSimulator
         {
             evaluatedCoyoteTicks = settings.CoyoteTimeTicks;
         }
-        else if (cannotJump)
+        else if (startedGrounded)
         {
             evaluatedCoyoteTicks = settings.CoyoteTimeTicks;
         }
