@@ -75,8 +75,8 @@ public sealed class RemoteActorInterpolationBuffer
 
             // Applied after the age trim. With 40 entries left and a cap of 32, the oldest 8 are
             // dropped, leaving the newest 32.
-            var maximumRetainedSnapshots = actorHistory.Count - _settings.MaximumSnapshotsPerActor;
-            if (maximumRetainedSnapshots > 0) actorHistory.RemoveRange(0, maximumRetainedSnapshots);
+            var excessSnapshots = actorHistory.Count - _settings.MaximumSnapshotsPerActor;
+            if (excessSnapshots > 0) actorHistory.RemoveRange(0, excessSnapshots);
         }
 
         _latestServerTick = snapshot.ServerTick;
