@@ -131,23 +131,23 @@ public sealed record GroupCombatSettings
             < warden.Heal.FocusCost,
             "warden.heal focus cost must exceed regeneration over its cooldown");
 
-        StrikerSettings wrench = Striker;
-        Require(wrench.Lunge.Damage is >= 1 and <= 1000 && wrench.Lunge.RangePixels is >= 1 and <= 400
-            && wrench.Lunge.CooldownTicks is >= 1 and <= 3600, "striker.lunge");
-        Require(wrench.Knife.Damage is >= 1 and <= 1000 && wrench.Knife.CooldownTicks is >= 1 and <= 3600
-            && wrench.Knife.SpeedPixelsPerTick is >= 1 and <= 50
-            && wrench.Knife.MaximumRangePixels is >= 1 and <= 400
-            && wrench.Knife.LifetimeTicks is >= 1 and <= 120 && wrench.Knife.MaximumActive is >= 1 and <= 8,
+        StrikerSettings striker = Striker;
+        Require(striker.Lunge.Damage is >= 1 and <= 1000 && striker.Lunge.RangePixels is >= 1 and <= 400
+            && striker.Lunge.CooldownTicks is >= 1 and <= 3600, "striker.lunge");
+        Require(striker.Knife.Damage is >= 1 and <= 1000 && striker.Knife.CooldownTicks is >= 1 and <= 3600
+            && striker.Knife.SpeedPixelsPerTick is >= 1 and <= 50
+            && striker.Knife.MaximumRangePixels is >= 1 and <= 400
+            && striker.Knife.LifetimeTicks is >= 1 and <= 120 && striker.Knife.MaximumActive is >= 1 and <= 8,
             "striker.knife");
-        Require(wrench.Movement.WindowTicks is >= 1 and <= 90
-            && wrench.Movement.BonusPercentPer10Pixels is >= 0 and <= 100
-            && wrench.Movement.MaximumBonusPercent is >= 0 and <= 100, "striker.movement");
-        Require(wrench.WeakPoint.DamagePercent is >= 100 and <= 500
-            && wrench.WeakPoint.MaximumDamagePercent >= wrench.WeakPoint.DamagePercent
-            && wrench.WeakPoint.MaximumDamagePercent <= 500, "striker.weakPoint");
-        Require(wrench.MaximumTotalPercent is >= 100 and <= 1000,
+        Require(striker.Movement.WindowTicks is >= 1 and <= 90
+            && striker.Movement.BonusPercentPer10Pixels is >= 0 and <= 100
+            && striker.Movement.MaximumBonusPercent is >= 0 and <= 100, "striker.movement");
+        Require(striker.WeakPoint.DamagePercent is >= 100 and <= 500
+            && striker.WeakPoint.MaximumDamagePercent >= striker.WeakPoint.DamagePercent
+            && striker.WeakPoint.MaximumDamagePercent <= 500, "striker.weakPoint");
+        Require(striker.MaximumTotalPercent is >= 100 and <= 1000,
             "striker.maximumTotalPercent");
-        Require(wrench.MaximumTotalPercent >= wrench.WeakPoint.DamagePercent,
+        Require(striker.MaximumTotalPercent >= striker.WeakPoint.DamagePercent,
             "striker.maximumTotalPercent must allow the weak point bonus");
 
         MineSettings mine = Mine;
@@ -172,7 +172,7 @@ public sealed record GroupCombatSettings
         // This reads the striker weak-point cap checked above, so the striker block must stay
         // before this one.
         Require(guardian.ExposeDamagePercent >= 100
-            && guardian.ExposeDamagePercent <= wrench.WeakPoint.MaximumDamagePercent,
+            && guardian.ExposeDamagePercent <= striker.WeakPoint.MaximumDamagePercent,
             "mine.guardian.exposeDamagePercent must fit the weak-point cap");
         // 15 ticks is half a second at the fixed 30 Hz rate. This also tightens the collapse
         // telegraph's lower bound of 1 from the gallery check.
