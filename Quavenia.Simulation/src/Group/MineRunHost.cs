@@ -257,7 +257,7 @@ public sealed class MineRunHost
                 slots.Add(new SlotView(slot, null, null, 0, false, false));
                 continue;
             }
-            var communityLevel = _levelOf(playerId, definition.DisciplineValue);
+            var level = _levelOf(playerId, definition.DisciplineValue);
             var balance = definition.ResourceValue switch
             {
                 AbilityResource.Stamina => Encounter.Effects.Stamina.At(playerId, Tick),
@@ -271,7 +271,7 @@ public sealed class MineRunHost
                 definition.Name,
                 (int)Math.Max(0, Runtime.ReadyAtTick(playerId, definition.Id) - Tick),
                 balance >= definition.Cost,
-                communityLevel >= definition.UnlockLevel));
+                level >= definition.UnlockLevel));
         }
         return new SelfView(
             slots,
