@@ -45,7 +45,7 @@ public sealed class CombatArena
         if (!Enum.IsDefined(kind)) result = Reject("attack_kind_invalid");
         else if (Math.Abs((long)aimX) > MaximumAimComponent || Math.Abs((long)aimY) > MaximumAimComponent || (aimX == 0 && aimY == 0)) result = Reject("aim_invalid");
         else if (weapon is null) result = Reject("weapon_required");
-        else if (weapon.Damage is < 1 or > MaximumAimComponent || weapon.SpeedMilli is < 250 or > MaximumAimComponent) result = Reject("weapon_invalid");
+        else if (weapon.Damage is < 1 or > 10000 || weapon.SpeedMilli is < 250 or > 10000) result = Reject("weapon_invalid");
         else if (!attacker.IsAliveAt(startTick)) result = Reject("dead");
         else if (attacker.IsDodging(startTick, _settings.Dodge)) result = Reject("dodging");
         else
