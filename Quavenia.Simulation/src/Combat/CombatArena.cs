@@ -98,7 +98,7 @@ public sealed class CombatArena
             if (active.Timeline.PhaseAt((int)elapsed) != ActionPhase.Active) continue;
             // If the attacker has no known position, its attack is dropped rather than left to
             // resolve later.
-            FixedVector2? centerValue = attackerCenter(attackerId); if (centerValue is not { } center) { attacker.Current = null; continue; }
+            if (attackerCenter(attackerId) is not { } center) { attacker.Current = null; continue; }
             foreach (var target in _targets)
             {
                 if (active.HitTargets.Count >= _settings.Weapon.MaximumTargetsPerAction) break;

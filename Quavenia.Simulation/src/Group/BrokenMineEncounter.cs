@@ -338,8 +338,7 @@ public sealed class BrokenMineEncounter
             target.Health += restored;
             healed += restored;
         }
-        var contribution = Observe(actorId, tick);
-        contribution.HealingDone += healed;
+        Observe(actorId, tick).HealingDone += healed;
         return healed;
     }
 
@@ -365,8 +364,7 @@ public sealed class BrokenMineEncounter
         if (!_rubbleThisTick.Add((actorId, tick)))
             return false;
         _rubbleProgress++;
-        var contribution = Observe(actorId, tick);
-        contribution.RubbleTicks++;
+        Observe(actorId, tick).RubbleTicks++;
         if (_rubbleProgress >= _mine.Gallery.RubbleTicksRequired)
             CompleteObjective(RubbleObjective, tick);
         return true;
@@ -797,8 +795,7 @@ public sealed class BrokenMineEncounter
         // is counted as mitigated.
         if (isProtected(player.Id, tick) || Effects.IsDodging(player.Id, tick))
             return new MineHit(player.Id, sourceId, attack, raw, 0, true, tick);
-        var hit = Effects.ResolveHit(player, raw, tick);
-        var (after, _, shielded, guarded) = hit;
+        var (after, _, shielded, guarded) = Effects.ResolveHit(player, raw, tick);
         // Only guard and shield amounts count as mitigation. The armour share is not credited.
         Observe(player.Id, tick, action: false).DamageMitigated += guarded + shielded;
         if (!player.Alive)

@@ -138,8 +138,7 @@ public sealed class WardenActions
             // The operation id goes with the threat, letting each table tie it to this action.
             foreach (var table in engaged) table.RecordThreat(actor.Id, each, operationId);
         }
-        var result = Remember(actor.Id, operationId, new SupportResult(true, null, heals, _focus.At(actor.Id, tick), false));
-        return result;
+        return Remember(actor.Id, operationId, new SupportResult(true, null, heals, _focus.At(actor.Id, tick), false));
     }
 
     private SupportResult? Replay(string actorId, Guid operationId) =>
