@@ -1,5 +1,5 @@
 namespace Quavenia.Simulation.Combat;
-// Combat MVP step 4/5: the server-only Cave Goblin brain (ADR 0010).
+// The server-only Cave Goblin brain (ADR 0010).
 //
 // A pure, bounded, server-owned six-state machine — Idle -> Detect ->
 // Approach -> Telegraph -> Attack -> Recover, with a Dead state for respawn —
@@ -18,7 +18,7 @@ using System.Linq;
 
 public sealed class CaveGoblin
 {
-    // The allowed transition graph (ADR 0010 §5b / step 4). Any other move is a
+    // The allowed transition graph (ADR 0010 §5b). Any other move is a
     // bug and Enter() rejects it; Dead is reachable from anywhere (cave-in) and
     // only leads back to Idle on respawn.
     public static readonly IReadOnlyDictionary<GoblinState, GoblinState[]> AllowedTransitions =

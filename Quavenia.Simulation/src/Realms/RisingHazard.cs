@@ -2,7 +2,7 @@ using Quavenia.Domain;
 
 namespace Quavenia.Simulation.Realms;
 
-/// <summary>A generic Calm→Telegraph→Rise→Peak→Drain cycle, in whole milli-tiles — Q4.
+/// <summary>A generic Calm→Telegraph→Rise→Peak→Drain cycle, in whole milli-tiles.
 /// The Flash Flood is one instance; a Lava Flow or Tide is just different numbers.</summary>
 public sealed class RisingHazard
 {
@@ -53,8 +53,8 @@ public sealed class RisingHazard
 }
 
 /// <summary>The Flash Flood in particular: the water line is a rising plane floating over
-/// the whole canyon, and any player whose feet are below it (in water, Q24) is handed a
-/// periodic drowning tick until they climb above it. Telegraphed Q29 — a warning, no
+/// the whole canyon, and any player whose feet are below it (in water) is handed a
+/// periodic drowning tick until they climb above it. Telegraphed — a warning, no
 /// damage — before it rises.</summary>
 public sealed class FlashFlood
 {
@@ -78,7 +78,7 @@ public sealed class FlashFlood
 
     public HazardEffect? EffectOn(PlayerProbe player)
     {
-        // "Telegraph (10s on-screen warning, no penalty yet)" — Q29.
+        // Telegraph: a 10s on-screen warning, no penalty yet.
         if (Plane.Phase == HazardPhase.Telegraph) return new HazardEffect(player.Id, "flash_flood", 0, 0, 0, true);
         // Y grows downward, so a larger Y is deeper and "below the surface" means YMilli greater
         // than SurfaceYMilli. Outside Rise, Peak and Drain, or once the rise is zero, nobody
