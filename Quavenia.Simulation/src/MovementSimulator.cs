@@ -36,8 +36,8 @@ public static class MovementSimulator
         }
 
         // Half extents in micro-pixels; a 20 px collider gives 10,000,000.
-        var halfColliderWidth = (long)settings.ColliderWidthPixels * 1000000L / 2L;
-        var halfColliderHeight = (long)settings.ColliderHeightPixels * 1000000L / 2L;
+        var halfColliderWidth = (long)settings.ColliderWidthPixels * FixedVector2.UnitsPerPixel / 2L;
+        var halfColliderHeight = (long)settings.ColliderHeightPixels * FixedVector2.UnitsPerPixel / 2L;
 
         // Drop-through applies only when grounded; the platform found here is ignored during this
         // tick's vertical move.
@@ -104,7 +104,7 @@ public static class MovementSimulator
         // after leaving it.
         if (evaluatedJumpBufferTicks > 0 && (startedGrounded || evaluatedCoyoteTicks > 0))
         {
-            nextVelocity = nextVelocity.WithY(settings.JumpVelocityPixelsPerSecond * 1000000L);
+            nextVelocity = nextVelocity.WithY(settings.JumpVelocityPixelsPerSecond * FixedVector2.UnitsPerPixel);
             previousVerticalAccelerationRemainder = 0L;
             previousVerticalPositionRemainder = 0L;
             // Tapping jump for a single tick gets the cut jump at once, not a full one.

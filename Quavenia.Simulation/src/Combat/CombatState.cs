@@ -39,8 +39,8 @@ public sealed class CombatTarget
         Center = center;
         // Half-extents are stored in micro-pixels as long, so a half-width of 16 pixels becomes
         // 16,000,000.
-        HalfWidthMicroPixels = checked(halfWidthPixels * 1000000L);
-        HalfHeightMicroPixels = checked(halfHeightPixels * 1000000L);
+        HalfWidthMicroPixels = checked(halfWidthPixels * FixedVector2.UnitsPerPixel);
+        HalfHeightMicroPixels = checked(halfHeightPixels * FixedVector2.UnitsPerPixel);
         MaximumHealth = maximumHealth;
         // A new target starts at full health.
         Health = maximumHealth;

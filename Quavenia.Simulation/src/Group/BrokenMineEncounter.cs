@@ -748,7 +748,7 @@ public sealed class BrokenMineEncounter
         // Micro-pixel differences are widened to Int128 so that squared distances cannot overflow.
         var dx = (System.Int128)player.Center.XMicroPixels - shape.Center.XMicroPixels;
         var dy = (System.Int128)player.Center.YMicroPixels - shape.Center.YMicroPixels;
-        var radiusScale = (System.Int128)1000000L;
+        var radiusScale = (System.Int128)FixedVector2.UnitsPerPixel;
         switch (shape.Kind)
         {
             case HazardKind.Circle:
