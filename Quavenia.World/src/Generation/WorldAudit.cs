@@ -65,7 +65,7 @@ public sealed class WorldAudit
         _tiles.GroupBy(t => t).ToDictionary(g => g.Key, g => g.LongCount());
 
     /// <summary>For each layer below the surface: the open-tile fraction and the fraction of open tiles reachable without mining.</summary>
-    public IReadOnlyDictionary<WorldLayer, (double Open, double RightEdge)> LayerOpenness()
+    public IReadOnlyDictionary<WorldLayer, (double Open, double Reachable)> LayerOpenness()
     {
         Dictionary<WorldLayer, (long Cells, long Open, long Edge)> totals = [];
         for (int row = 0; row < Height; row++)

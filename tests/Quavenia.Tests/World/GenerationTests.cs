@@ -14,7 +14,7 @@ public class GenerationTests
         // Each generated kind has block data of its own rather than the unmineable Air fallback.
         Assert.All(audit.TileCounts().Keys, kind => Assert.Equal(kind, TerrainBlocks.Get(kind).Kind));
         var openness = audit.LayerOpenness();
-        Assert.All([WorldLayer.UpperCaverns, WorldLayer.DeepCaverns], layer => Assert.True(openness[layer].RightEdge > 0.5));
+        Assert.All([WorldLayer.UpperCaverns, WorldLayer.DeepCaverns], layer => Assert.True(openness[layer].Reachable > 0.5));
         Assert.InRange(audit.LavaReachPower(), 1, 7);
     }
 
