@@ -67,7 +67,7 @@ public sealed class WorldAudit
     /// <summary>For each layer below the surface: the open-tile fraction and the fraction of open tiles reachable without mining.</summary>
     public IReadOnlyDictionary<WorldLayer, (double Open, double Reachable)> LayerOpenness()
     {
-        Dictionary<WorldLayer, (long Cells, long Open, long Edge)> totals = [];
+        Dictionary<WorldLayer, (long Cells, long Open, long Reachable)> totals = [];
         for (int row = 0; row < Height; row++)
         {
             long y = _d.SkyY + row;
@@ -78,16 +78,16 @@ public sealed class WorldAudit
                 if (y < Generator.Layout.SurfaceY(x)) continue;
                 WorldLayer layer = Generator.LayerAt(x, y);
                 int i = row * Width + column;
-                (long cells, long open, long edge) = totals.GetValueOrDefault(layer);
+                (long cells, long open, long reachable) = totals.GetValueOrDefault(layer);
                 bool isOpen = _tiles[i] == TerrainTileKind.Air;
-                // Edge counts open tiles reachable with power zero, that is, without mining
+                // Reachable counts open tiles reachable with power zero, that is, without mining
                 // anything.
-                totals[layer] = (cells + 1, open + (isOpen ? 1 : 0), edge + (isOpen && _reach[i] == 0 ? 1 : 0));
+                totals[layer] = (cells + 1, open + (isOpen ? 1 : 0), reachable + (isOpen && _reach[i] == 0 ? 1 : 0));
             }
         }
-        // If a layer has no open tiles, its edge fraction is reported as zero instead of dividing
+        // If a layer has no open tiles, its reachable fraction is reported as zero instead of dividing
         // by zero.
-        return totals.ToDictionary(p => p.Key, p => ((double)p.Value.Open / p.Value.Cells, p.Value.Open == 0 ? 0.0 : (double)p.Value.Edge / p.Value.Open));
+        return totals.ToDictionary(p => p.Key, p => ((double)p.Value.Open / p.Value.Cells, p.Value.Open == 0 ? 0.0 : (double)p.Value.Reachable / p.Value.Open));
     }
 
     /// <summary>The easiest barrier between the surface and any lava pool, or unreachable when no lava was generated.</summary>
