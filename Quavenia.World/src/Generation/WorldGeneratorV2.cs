@@ -219,7 +219,7 @@ public sealed class WorldGeneratorV2
         if (layer == WorldLayer.Underdeep && depth > 0)
         {
             if (y < UnderY(x) + 6) return false;
-            return FixedNoise.Fractal2(_seed, 99, x, y, 64, HearthwellSafeDepth, 2) > 47000;
+            return FixedNoise.Fractal2(_seed, 99, x, y, 64, 40, 2) > 47000;
         }
         // Columns -113..112 stay solid for the first 40 rows under the surface, which is checked
         // before cave mouths so no mouth opens there.
