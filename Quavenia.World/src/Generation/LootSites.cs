@@ -58,7 +58,7 @@ public static class LootSites
         ulong salt = 5_000;
         long next = layout.Segments[0].EndExclusive + 60;
         // Candidates stop short of the right edge, leaving room for the ruin and its margin.
-        while (next < layout.Dimensions.MaxX - 20 - 80)
+        while (next < layout.Dimensions.MaxX - WorldLayoutV2.IronreachWallWidth - 80)
         {
             long candidate = next;
             // Candidates strictly between -218 and 171 are skipped. They still consume a salt, so

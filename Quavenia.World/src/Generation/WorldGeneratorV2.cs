@@ -148,16 +148,16 @@ public sealed class WorldGeneratorV2
             // Above ground, only ocean and Mire columns start with water, filled from sea level or
             // the pool level downward (larger y is lower).
             return biome == Biome.Ocean && y >= SeaLevelY || biome == Biome.Mire && y >= MirePoolY
-                ? LiquidCell.Encode(LiquidKind.Water, 8)
+                ? LiquidCell.Encode(LiquidKind.Water, LiquidCell.Full)
                 : (byte)0;
         }
         WorldLayer layer = LayerAt(x, y);
         // Lava only fills Underdeep caves that lie at least 55 rows under the wobbled Underdeep
         // top.
-        if (layer == WorldLayer.Underdeep && y >= UnderY(x) + 55) return LiquidCell.Encode(LiquidKind.Lava, 8);
+        if (layer == WorldLayer.Underdeep && y >= UnderY(x) + 55) return LiquidCell.Encode(LiquidKind.Lava, LiquidCell.Full);
         return layer is WorldLayer.UpperCaverns or WorldLayer.DeepCaverns
                && FixedNoise.Value2(_seed, 120, x, y, 20, 14) > 62000
-            ? LiquidCell.Encode(LiquidKind.Water, 8)
+            ? LiquidCell.Encode(LiquidKind.Water, LiquidCell.Full)
             : (byte)0;
     }
 
@@ -218,7 +218,7 @@ public sealed class WorldGeneratorV2
         // rows of the layer always stay solid as a crust.
         if (layer == WorldLayer.Underdeep && depth > 0)
         {
-            if (y < UnderY(x) + 6) return false;
+            if (y < UnderY(x) + UnderdeepCrust) return false;
             return FixedNoise.Fractal2(_seed, 99, x, y, 64, 40, 2) > 47000;
         }
         // Columns -113..112 stay solid for the first 40 rows under the surface, which is checked
@@ -226,7 +226,7 @@ public sealed class WorldGeneratorV2
         if (x is >= -113 and <= 112 && depth < HearthwellSafeDepth) return false;
 
         // No caves within 24 tiles of the right edge.
-        if (x > Dimensions.MaxX - 20 - 4) return false;
+        if (x > Dimensions.MaxX - WorldLayoutV2.IronreachWallWidth - 4) return false;
         if (InCaveMouth(x, y)) return true;
         if (depth < 12) return false;
         if (FixedNoise.Value2(_seed, 94, x, y, 288, 176) > 30000)
