@@ -11,7 +11,7 @@ public static class TerrainTileRules
     {
         var hardness = TerrainBlocks.Get(tile).Hardness;
         // Hardness 0 and hardness 99 or more are both treated as unmineable.
-        return hardness > 0 && hardness < 99;
+        return hardness > 0 && hardness < TerrainBlocks.Unbreakable;
     }
 
     public static TerrainTileKind MiningReward(TerrainTileKind tile)

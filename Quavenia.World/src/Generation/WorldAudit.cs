@@ -44,7 +44,7 @@ public sealed class WorldAudit
 
     /// <summary>The pickaxe power needed to remove a block; zero is empty space and the max means unreachable.</summary>
     public static int MiningCost(TerrainTileKind kind) =>
-        kind == TerrainTileKind.Air ? 0 : TerrainBlocks.Get(kind) is { Hardness: > 0 and < 99 } b ? b.RequiredPickaxePower : Unreachable;
+        kind == TerrainTileKind.Air ? 0 : TerrainBlocks.Get(kind) is { Hardness: > 0 and < TerrainBlocks.Unbreakable } b ? b.RequiredPickaxePower : Unreachable;
 
     /// <summary>
     /// Outside the window, tiles read as bedrock, liquid as zero and reach as unreachable.
