@@ -18,7 +18,7 @@ public sealed record TerrainChunkSnapshot
             throw new ArgumentOutOfRangeException(nameof(revision));
         }
         // Both layers must hold exactly 4096 cells.
-        if (foreground.Length != 4096 || background.Length != 4096)
+        if (foreground.Length != TerrainChunkCodec.TileCount || background.Length != TerrainChunkCodec.TileCount)
         {
             throw new ArgumentException("A chunk snapshot must contain exactly 4096 cells per layer.");
         }

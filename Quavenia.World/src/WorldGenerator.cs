@@ -41,11 +41,11 @@ public sealed class WorldGenerator
         long chunkY,
         ReadOnlySpan<byte> foreground)
         => _v2?.GenerateLiquidChunk(chunkX, chunkY, foreground)
-            ?? new byte[4096];
+            ?? new byte[TerrainChunkCodec.TileCount];
 
     public byte[] GenerateLiquidChunk(long chunkX, long chunkY)
         => _v2?.GenerateLiquidChunk(chunkX, chunkY)
-            ?? new byte[4096];
+            ?? new byte[TerrainChunkCodec.TileCount];
 
     public long SurfaceY(long x)
         => _v2?.Layout.SurfaceY(x) ?? 0;
