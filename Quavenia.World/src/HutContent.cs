@@ -97,7 +97,7 @@ public static partial class HutContent
         TreeSpecies.Cactus => new(13, 2, 4, "cactus", [TerrainTileKind.Sand]),
         TreeSpecies.Mangrove => new(8, 6, 11, "mangrove_wood", [TerrainTileKind.MireGrass]),
         TreeSpecies.Fir => new(18, 7, 13, "fir_wood", [TerrainTileKind.Grass, TerrainTileKind.Gravel, TerrainTileKind.Snow, TerrainTileKind.Stone]),
-        _ => new(14, 5, MaximumTreeHeight, "timber", [TerrainTileKind.Grass]),
+        _ => new(14, MinimumTreeHeight, MaximumTreeHeight, "timber", [TerrainTileKind.Grass]),
     };
     public static string WoodFor(WorldScope scope, long x) =>
         SpeciesRules(Species(scope, x)).Wood;
@@ -105,7 +105,7 @@ public static partial class HutContent
     {
         // Columns -16..14 never get a natural tree.
         if (x is >= -16 and <= 14) return false;
-        if (scope.GeneratorVersion == 4) return false;
+        if (scope.GeneratorVersion == WorldGenerator.HubGeneratorVersion) return false;
         var species = Species(scope, x); var rule = SpeciesRules(species);
         var spacing = rule.Spacing; var block = WorldGeometry.FloorDiv(x, spacing);
         ulong hash = unchecked((ulong)(block * -7046029254386353131L)) ^ scope.Seed ^
