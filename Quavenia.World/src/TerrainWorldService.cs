@@ -91,8 +91,7 @@ public sealed class TerrainWorldService
                         out cached,
                         out _))
                 {
-                    var generated = _generator.Generate(tile);
-                    return generated.Foreground != TerrainTileKind.Air;
+                    return _generator.Generate(tile).Foreground != TerrainTileKind.Air;
                 }
             }
             return cached.GetForeground(tile.LocalX, tile.LocalY) != TerrainTileKind.Air;
@@ -916,7 +915,7 @@ public sealed class TerrainWorldService
         TerrainSessionState? session,
         TerrainChunkDelta? delta)
     {
-        var result = new TerrainActionResult(
+        return new TerrainActionResult(
             command.OperationId,
             command.Kind,
             false,
@@ -926,7 +925,6 @@ public sealed class TerrainWorldService
             session?.DirtCount ?? 0,
             session?.StoneCount ?? 0,
             session?.IronOreCount ?? 0);
-        return result;
     }
 
     private static TerrainInterestUpdate RejectInterest(

@@ -80,8 +80,7 @@ public sealed class WorldDropSimulator
         var pickups = new List<(WorldDrop, Guid)>();
         foreach (var drop in _drops.Values)
         {
-            var nearest = Nearest(drop, tick, collectors);
-            if (nearest is { } target)
+            if (Nearest(drop, tick, collectors) is { } target)
             {
                 drop.Resting = false;
                 drop.Magnetized = true;
