@@ -39,7 +39,7 @@ public sealed class TerrainWorldService
         _resultsByOperation = new();
     private readonly Queue<(string SessionId, Guid OperationId)> _operationOrder = new();
     private readonly WorldGenerator _generator;
-    private readonly QueueChunkCacheFactory _chunkFactory;
+    private readonly GeneratedChunkFactory _chunkFactory;
     private readonly ITerrainPersistence? _persistence;
     private readonly HomesteadWorldService? _homestead;
     private readonly ConcurrentDictionary<ChunkKey, TerrainChunkSnapshot> _baselines = new();
@@ -53,7 +53,7 @@ public sealed class TerrainWorldService
         Scope = scope ?? throw new ArgumentNullException(nameof(scope));
         _generator = new WorldGenerator(scope);
         ChunkCache = new TerrainChunkCache(chunkCacheCapacity);
-        _chunkFactory = new QueueChunkCacheFactory(_generator);
+        _chunkFactory = new GeneratedChunkFactory(_generator);
         _persistence = persistence;
         _homestead = homestead;
     }
@@ -1008,10 +1008,10 @@ public sealed class TerrainWorldService
         public HashSet<ChunkKey> InterestKeys { get; set; } = [];
     }
 
-    private sealed class QueueChunkCacheFactory
+    private sealed class GeneratedChunkFactory
     {
         private readonly WorldGenerator _generator;
-        public QueueChunkCacheFactory(WorldGenerator generator) => _generator = generator;
+        public GeneratedChunkFactory(WorldGenerator generator) => _generator = generator;
         public TerrainChunk Create(ChunkKey key) =>
             TerrainChunk.Generate(key, _generator);
     }
