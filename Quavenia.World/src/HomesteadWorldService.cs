@@ -27,11 +27,9 @@ public sealed class HomesteadWorldService
     {
         lock (_gate)
         {
-            var claims = _persistence?.ReadRegionClaims(Scope).ToArray() ?? Array.Empty<HomesteadClaim>();
             // Runs under the same lock as the read, so no caller ever sees claims that failed
             // these checks. If a check throws, _claims still holds its previous array.
-            ValidateLoadedClaims(claims);
-            _claims = claims;
+            LoadUnderLock();
         }
     }
 
