@@ -168,9 +168,8 @@ public sealed class TerrainChunk
         _foreground[index] = (byte)delta.Foreground;
         _background[index] = (byte)delta.Background;
         Revision = delta.NewRevision;
-        // An authoritative delta reflects state held elsewhere, so the chunk stays clean. Only
-        // local Mutate calls mark it dirty.
-        IsDirty = false;
+        // An authoritative delta reflects state held elsewhere, so it marks nothing dirty; only
+        // local Mutate calls do. Unsaved local edits in other cells stay unsaved.
         return TerrainDeltaApplyResult.Applied;
     }
 

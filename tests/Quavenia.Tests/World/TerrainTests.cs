@@ -69,6 +69,16 @@ public class TerrainTests
         var interest = service.UpdateInterest("s1", x, y, new ChunkCoordinate(-1, 0));
         Assert.True(interest.Accepted, interest.RejectionCode);
         Assert.Equal(TerrainTileKind.Air, (TerrainTileKind)interest.Snapshots[4].Foreground[44]);
+
+        // Without storage the edit stays unsaved, and an authoritative delta for another cell keeps it so.
+        var (unsaved, _, _) = Standing();
+        var (authority, _, _) = Standing();
+        Assert.True(unsaved.ExecuteAction("s1", x, y, Command(TerrainActionKind.Mine, -20, 0, 0), 1_000).Result.Accepted);
+        Assert.True(authority.ExecuteAction("s1", x, y, Command(TerrainActionKind.Mine, -20, 0, 0), 1_000).Result.Accepted);
+        var delta = authority.ExecuteAction("s1", x, y, Command(TerrainActionKind.Mine, -21, 0, 1), 1_100).Delta!;
+        Assert.True(unsaved.ChunkCache.TryGet(delta.Key, out var chunk));
+        Assert.Equal(TerrainDeltaApplyResult.Applied, chunk!.ApplyAuthoritativeDelta(delta));
+        Assert.Equal(1, unsaved.ChunkCache.DirtyCount);
     }
 
     [Fact]
